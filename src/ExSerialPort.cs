@@ -23,7 +23,8 @@ namespace PeldaRo
         protected override void Dispose(bool disposing)
         {
             FieldInfo internalSerialStreamField = typeof(SerialPort).GetField("internalSerialStream", BindingFlags.NonPublic | BindingFlags.Instance);
-            Stream internalSerialStream = (Stream)internalSerialStreamField.GetValue(this);
+            // Mono's SerialPort has no such field; then there is no stream to dispose here.
+            Stream internalSerialStream = (internalSerialStreamField != null) ? (Stream)internalSerialStreamField.GetValue(this) : null;
             
             if (internalSerialStream != null)
             {

@@ -53,8 +53,8 @@ namespace PeldaRo
                 m_TableArray[(int)TableId.TT_THROTTLE_SPEED_RAM].GetTableFromEcu(ref m_ObdPort);
                 NrNewObdLogQueueEntries += (m_TableArray[(int)TableId.TT_THROTTLE_SPEED_RAM].m_NrRows + 1);
 
-                m_TableArray[(int)TableId.TT_FUEL_TRIM_LONG_TERM_RAM].GetTableFromEcu(ref m_ObdPort);
-                NrNewObdLogQueueEntries += (m_TableArray[(int)TableId.TT_FUEL_TRIM_LONG_TERM_RAM].m_NrRows + 1);
+                m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].GetTableFromEcu(ref m_ObdPort);
+                NrNewObdLogQueueEntries += (m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_NrRows + 1);
 
                 m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].GetTableFromEcu(ref m_ObdPort);
                 NrNewObdLogQueueEntries += (m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].m_NrRows + 1);
@@ -205,17 +205,17 @@ namespace PeldaRo
             {
                 ResetInternalLoggingTables();
 
-                m_TableArray[(int)TableId.TT_INT_LOGGING_STANDARD].GetTableFromEcu(ref m_ObdPort);
-                NrNewObdLogQueueEntries += (m_TableArray[(int)TableId.TT_INT_LOGGING_STANDARD].m_NrRows + 1);
+                m_TableArray[(int)TableId.TT_INTERNAL_SAMPLES_COUNT].GetTableFromEcu(ref m_ObdPort);
+                NrNewObdLogQueueEntries += (m_TableArray[(int)TableId.TT_INTERNAL_SAMPLES_COUNT].m_NrRows + 1);
 
-                m_TableArray[(int)TableId.TT_INT_LOGGING_PARAMETERS].GetTableFromEcu(ref m_ObdPort);
-                NrNewObdLogQueueEntries += (m_TableArray[(int)TableId.TT_INT_LOGGING_PARAMETERS].m_NrRows + 1);
+                m_TableArray[(int)TableId.TT_INTERNAL_SLOT_1].GetTableFromEcu(ref m_ObdPort);
+                NrNewObdLogQueueEntries += (m_TableArray[(int)TableId.TT_INTERNAL_SLOT_1].m_NrRows + 1);
 
-                m_TableArray[(int)TableId.TT_INT_LOGGING_IDLE].GetTableFromEcu(ref m_ObdPort);
-                NrNewObdLogQueueEntries += (m_TableArray[(int)TableId.TT_INT_LOGGING_IDLE].m_NrRows + 1);
+                m_TableArray[(int)TableId.TT_INTERNAL_SLOT_2].GetTableFromEcu(ref m_ObdPort);
+                NrNewObdLogQueueEntries += (m_TableArray[(int)TableId.TT_INTERNAL_SLOT_2].m_NrRows + 1);
 
-                m_TableArray[(int)TableId.TT_INT_LOGGING_TRANSIENT].GetTableFromEcu(ref m_ObdPort);
-                NrNewObdLogQueueEntries += (m_TableArray[(int)TableId.TT_INT_LOGGING_TRANSIENT].m_NrRows + 1);
+                m_TableArray[(int)TableId.TT_INTERNAL_SLOT_3].GetTableFromEcu(ref m_ObdPort);
+                NrNewObdLogQueueEntries += (m_TableArray[(int)TableId.TT_INTERNAL_SLOT_3].m_NrRows + 1);
             }
             catch (Exception Ex)
             {
@@ -236,8 +236,8 @@ namespace PeldaRo
             {
                 ResetInternalPowerMeasurementTables();
 
-                m_TableArray[(int)TableId.TT_INT_POWER_MEASUREMENT].GetTableFromEcu(ref m_ObdPort);
-                NrNewObdLogQueueEntries += (m_TableArray[(int)TableId.TT_INT_POWER_MEASUREMENT].m_NrRows + 1);
+                m_TableArray[(int)TableId.TT_INTERNAL_POWER_MEASUREMENT].GetTableFromEcu(ref m_ObdPort);
+                NrNewObdLogQueueEntries += (m_TableArray[(int)TableId.TT_INTERNAL_POWER_MEASUREMENT].m_NrRows + 1);
             }
             catch (Exception Ex)
             {
@@ -271,7 +271,7 @@ namespace PeldaRo
                 if (m_TableArray[(int)TableId.TT_IDLE_RPM_RAM].GetTableState() != DataTable.TableState.TS_FILLED) GotTablesFromEcu = false;
                 if (m_TableArray[(int)TableId.TT_IDLE_FUEL_RAM].GetTableState() != DataTable.TableState.TS_FILLED) GotTablesFromEcu = false;
                 if (m_TableArray[(int)TableId.TT_THROTTLE_SPEED_RAM].GetTableState() != DataTable.TableState.TS_FILLED) GotTablesFromEcu = false;
-                if (m_TableArray[(int)TableId.TT_FUEL_TRIM_LONG_TERM_RAM].GetTableState() != DataTable.TableState.TS_FILLED) GotTablesFromEcu = false;
+                if (m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].GetTableState() != DataTable.TableState.TS_FILLED) GotTablesFromEcu = false;
                 if (m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].GetTableState() != DataTable.TableState.TS_FILLED) GotTablesFromEcu = false;
                 if (m_TableArray[(int)TableId.TT_IGN_BASE_IDLE_RAM].GetTableState() != DataTable.TableState.TS_FILLED) GotTablesFromEcu = false;
                 if (m_TableArray[(int)TableId.TT_AFR_AIR_TEMP_CORR_RAM].GetTableState() != DataTable.TableState.TS_FILLED) GotTablesFromEcu = false;
@@ -339,10 +339,10 @@ namespace PeldaRo
             bool LoggingFinished = true;
             try
             {
-                if (m_TableArray[(int)TableId.TT_INT_LOGGING_STANDARD].GetTableState() != DataTable.TableState.TS_FILLED) LoggingFinished = false;
-                if (m_TableArray[(int)TableId.TT_INT_LOGGING_PARAMETERS].GetTableState() != DataTable.TableState.TS_FILLED) LoggingFinished = false;
-                if (m_TableArray[(int)TableId.TT_INT_LOGGING_IDLE].GetTableState() != DataTable.TableState.TS_FILLED) LoggingFinished = false;
-                if (m_TableArray[(int)TableId.TT_INT_LOGGING_TRANSIENT].GetTableState() != DataTable.TableState.TS_FILLED) LoggingFinished = false;
+                if (m_TableArray[(int)TableId.TT_INTERNAL_SAMPLES_COUNT].GetTableState() != DataTable.TableState.TS_FILLED) LoggingFinished = false;
+                if (m_TableArray[(int)TableId.TT_INTERNAL_SLOT_1].GetTableState() != DataTable.TableState.TS_FILLED) LoggingFinished = false;
+                if (m_TableArray[(int)TableId.TT_INTERNAL_SLOT_2].GetTableState() != DataTable.TableState.TS_FILLED) LoggingFinished = false;
+                if (m_TableArray[(int)TableId.TT_INTERNAL_SLOT_3].GetTableState() != DataTable.TableState.TS_FILLED) LoggingFinished = false;
             }
             catch (Exception Ex)
             {
@@ -361,16 +361,16 @@ namespace PeldaRo
             bool PowerMeasurementFinished = false;
             try
             {
-                if (m_TableArray[(int)TableId.TT_INT_POWER_MEASUREMENT].GetTableState() == DataTable.TableState.TS_FILLED)
+                if (m_TableArray[(int)TableId.TT_INTERNAL_POWER_MEASUREMENT].GetTableState() == DataTable.TableState.TS_FILLED)
                 {
                     bool AddToPowerTableArray = false;
 
                     // copy header of power table
-                    byte[] TableHeader = m_TableArray[(int)TableId.TT_INT_POWER_MEASUREMENT].m_TableHeader;
+                    byte[] TableHeader = m_TableArray[(int)TableId.TT_INTERNAL_POWER_MEASUREMENT].m_TableHeader;
                     // The new table's size comes from the received table, so a differently sized
                     // answer is copied as it stands.
-                    int NrRows = m_TableArray[(int)TableId.TT_INT_POWER_MEASUREMENT].m_NrRows;
-                    int NrCols = m_TableArray[(int)TableId.TT_INT_POWER_MEASUREMENT].m_NrCols;
+                    int NrRows = m_TableArray[(int)TableId.TT_INTERNAL_POWER_MEASUREMENT].m_NrRows;
+                    int NrCols = m_TableArray[(int)TableId.TT_INTERNAL_POWER_MEASUREMENT].m_NrCols;
                     // The new table's id is its index in m_PowerTableArray. With 3 stored runs,
                     // the next one gets id 3 and lands at index 3.
                     int NextPowerMeasurementId = m_PowerTableArray.Count;
@@ -381,7 +381,7 @@ namespace PeldaRo
                     {
                         for (int c = 0; c < NrCols; c++)
                         {
-                            NewPowerTable.m_TableData[r, c] = m_TableArray[(int)TableId.TT_INT_POWER_MEASUREMENT].m_TableData[r, c];
+                            NewPowerTable.m_TableData[r, c] = m_TableArray[(int)TableId.TT_INTERNAL_POWER_MEASUREMENT].m_TableData[r, c];
                             // A table that is all zero is treated as no measurement. One nonzero
                             // cell anywhere is enough to keep it.
                             if( NewPowerTable.m_TableData[r, c] != 0)
@@ -405,7 +405,7 @@ namespace PeldaRo
                     }
 
                     // process power measurement only
-                    m_TableArray[(int)TableId.TT_INT_POWER_MEASUREMENT].m_TableState = DataTable.TableState.TS_EMPTY;
+                    m_TableArray[(int)TableId.TT_INTERNAL_POWER_MEASUREMENT].m_TableState = DataTable.TableState.TS_EMPTY;
                     PowerMeasurementFinished = true;
 
                 }
@@ -426,7 +426,7 @@ namespace PeldaRo
         public void MakeFlashTablesEqualToRamTables()
         {
             // Useful when you want to create a copy of the ram tables to the flash tables
-            for (TableId Id = TableId.TT_FIRST; Id <= TableId.TT_INT_POWER_MEASUREMENT; Id++)
+            for (TableId Id = TableId.TT_FIRST; Id <= TableId.TT_INTERNAL_POWER_MEASUREMENT; Id++)
             {
                 // tables which are not used
                 if (m_TableArray[(int)Id] != null)

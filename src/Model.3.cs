@@ -328,6 +328,142 @@ namespace PeldaRo
             return retval;
         }
 
+        /// <summary>
+        /// Checks the licence key against the VIN, then lets the ECU prove its identity: five
+        /// random bytes go out and its answer is validated by Util. The silent licence step of the
+        /// cycle reads the resulting flags. Without a full licence the Tech2 log licence is tried
+        /// (RP_NOT_IMPLEMENTED), else the check fails.
+        /// </summary>
+        /// <returns>The retval process.</returns>
+        private RetvalProcess CheckEcuIdentity()
+        {
+            RetvalProcess retval = RetvalProcess.RP_PROCESSING;
+
+            try
+            {
+                switch (SubState)
+                {
+                    case SUB_STATE.INIT:
+                    case SUB_STATE.REQUEST:
+                        m_Util.ValidateFullLicense(m_VinNr);
+                        if (!m_Util.m_ValidFullLicense)
+                        {
+                            SubState = SUB_STATE.INIT;
+                            retval = (CheckTech2License() == true) ? RetvalProcess.RP_NOT_IMPLEMENTED : RetvalProcess.RP_ERROR;
+                            break;
+                        }
+
+                        m_ProgressValue = 0;
+                        m_ProgressMax = 1;
+                        new Random().NextBytes(m_RandomNr);
+
+                        string lCmdStr = "500A" + BitConverter.ToString(m_RandomNr).Replace("-", "");
+                        m_Util.CalcAndAddCheckSum(ref lCmdStr, Util.DataSize.TDS_08_BITS, false);
+                        m_ObdPort.WriteCommandToEcu(lCmdStr, ObdComm.CHECK_METHOD.CM_MODE_PID_CHECKSUM);
+
+                        m_TimeOutSw.Reset();
+                        m_TimeOutSw.Start();
+                        SubState = SUB_STATE.PROCESS;
+                        break;
+
+                    case SUB_STATE.PROCESS:
+                        ObdComm.AnswerDescription AnswerData = new ObdComm.AnswerDescription();
+                        if (m_ObdPort.GetAnswerFromEcu(ref AnswerData))
+                        {
+                            m_Util.ValidateConnectedEcu(m_VinNr, ref m_RandomNr, ref AnswerData.Answer);
+                            SubState = SUB_STATE.INIT;
+                            retval = RetvalProcess.RP_SUCCEEDED;
+                        }
+                        else if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                        {
+                            m_ProgressText = "";
+                            SubState = SUB_STATE.INIT;
+                            retval = RetvalProcess.RP_OBD_TIMEOUT;
+                        }
+                        else if (m_AppIsClosing)
+                        {
+                            m_ProgressText = "Closing...";
+                            SubState = SUB_STATE.INIT;
+                            retval = RetvalProcess.RP_APP_CLOSING;
+                        }
+                        break;
+
+                    default:
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                m_CtrlMainForm.MessageBoxWrapper("Model: CheckEcuIdentity " + ex.Message, "Exception", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                SubState = SUB_STATE.INIT;
+                retval = RetvalProcess.RP_ERROR;
+            }
+            return retval;
+        }
+
+        /// <summary>
+        /// Sends the OBD unlock code to the ECU. Succeeds on an answer that passes the check.
+        /// </summary>
+        /// <returns>The retval process.</returns>
+        private RetvalProcess UnlockObdInterface()
+        {
+            RetvalProcess retval = RetvalProcess.RP_PROCESSING;
+
+            try
+            {
+                switch (SubState)
+                {
+                    case SUB_STATE.INIT:
+                    case SUB_STATE.REQUEST:
+                        m_ProgressValue = 0;
+                        m_ProgressMax = 1;
+
+                        string lCmdStr = "500B" + BitConverter.ToString(Util.m_ObdUnlockCode).Replace("-", "");
+                        m_Util.CalcAndAddCheckSum(ref lCmdStr, Util.DataSize.TDS_08_BITS, false);
+                        m_ObdPort.WriteCommandToEcu(lCmdStr, ObdComm.CHECK_METHOD.CM_MODE_PID_CHECKSUM);
+
+                        m_TimeOutSw.Reset();
+                        m_TimeOutSw.Start();
+                        SubState = SUB_STATE.PROCESS;
+                        break;
+
+                    case SUB_STATE.PROCESS:
+                        ObdComm.AnswerDescription AnswerData = new ObdComm.AnswerDescription();
+                        if (m_ObdPort.GetAnswerFromEcu(ref AnswerData))
+                        {
+                            SubState = SUB_STATE.INIT;
+                            if (AnswerData.Answer[0] == 0x90 && AnswerData.Answer[1] == 0x0B)
+                                retval = RetvalProcess.RP_SUCCEEDED;
+                            else
+                                retval = RetvalProcess.RP_ERROR;
+                        }
+                        else if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                        {
+                            m_ProgressText = "";
+                            SubState = SUB_STATE.INIT;
+                            retval = RetvalProcess.RP_OBD_TIMEOUT;
+                        }
+                        else if (m_AppIsClosing)
+                        {
+                            m_ProgressText = "Closing...";
+                            SubState = SUB_STATE.INIT;
+                            retval = RetvalProcess.RP_APP_CLOSING;
+                        }
+                        break;
+
+                    default:
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                m_CtrlMainForm.MessageBoxWrapper("Model: UnlockObdInterface " + ex.Message, "Exception", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                SubState = SUB_STATE.INIT;
+                retval = RetvalProcess.RP_ERROR;
+            }
+            return retval;
+        }
+
         private RetvalProcess FlashRamTablesIntoEcu(ref int aRefErrorNr)
         {
             RetvalProcess retval = RetvalProcess.RP_PROCESSING;

@@ -727,6 +727,33 @@ namespace PeldaRo
             return Retval;
         }
 
+        /// <summary>
+        /// Reads SectorSize bytes of the bin file from StartOffset and sends them to RAM at
+        /// StartAddress in 5023 write commands, address then data bytes, as the table headers are
+        /// written. Returns the number of commands sent; 0 without a bin file.
+        /// </summary>
+        private int WriteBinFileToRam(uint StartAddress, ushort StartOffset, ushort SectorSize)
+        {
+            const int BYTES_PER_COMMAND = 4;
+            int NrOfCommands = 0;
+
+            if (m_BinReader == null) return 0;
+
+            m_BinReader.BaseStream.Seek(StartOffset, System.IO.SeekOrigin.Begin);
+            byte[] Data = m_BinReader.ReadBytes(SectorSize);
+
+            for (int i = 0; i < Data.Length; i += BYTES_PER_COMMAND)
+            {
+                string Cmd = "5023 " + ((StartAddress + i) & 0xFFFF).ToString("X4") + " ";
+                for (int j = i; j < Math.Min(i + BYTES_PER_COMMAND, Data.Length); j++)
+                    Cmd += Data[j].ToString("X2");
+
+                m_ObdPort.WriteCommandToEcu(Cmd, ObdComm.CHECK_METHOD.CM_MODE_PID_CHECKSUM);
+                NrOfCommands++;
+            }
+            return NrOfCommands;
+        }
+
         private bool CheckSoftwareVersion()
         {
             bool SwVersionIsOk = false;

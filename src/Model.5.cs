@@ -11,13 +11,6 @@ namespace PeldaRo
         /// SubState holds its position, and every exit path sets SubState back to INIT so the next
         /// operation starts clean.
         /// </summary>
-        enum SUB_STATE
-        {
-            INIT,
-            REQUEST,
-            PROCESS
-        }
-
         #region Flash CAN table headers functions
 
         /// <summary>

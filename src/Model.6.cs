@@ -319,7 +319,7 @@ namespace PeldaRo
                     // 0.
                     if (m_TableArray[aTrimTableIndex].m_TableData[i, j] > MIN_SAMPLE_NR_FOR_FUEL_PROCESSING)
                     {
-                        PercList[j] = m_Util.CalcFuelTrim(m_TableArray[aTrimTableIndex].m_TableData[i, j],
+                        PercList[j] = (Int32)m_Util.CalcFuelTrim(m_TableArray[aTrimTableIndex].m_TableData[i, j],
                                                             m_TableArray[aStftArrayIndex].m_TableData[i, j]);
                         break;
                     }

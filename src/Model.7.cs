@@ -478,7 +478,7 @@ namespace PeldaRo
         {
             bool RetVal = false;
 
-            DataTable SampleCountTable = m_TableArray[(int)TableId.TT_AFR_SAMPLE_COUNT];
+            DataTable SampleCountTable = m_TableArray[(int)TableId.TT_INTERNAL_SAMPLES_COUNT];
 
             if (SampleCountTable.m_TableState == DataTable.TableState.TS_FILLED)
             {
@@ -832,7 +832,7 @@ namespace PeldaRo
         bool GetCellContentIfLearned(TableId aDestinationTableId, int aSampleCountRow, int aSampleCountCol, int RowOffset, int ColOffset, ref double CellContent)
         {
             bool RetVal = false;
-            DataTable SampleCountTable = m_TableArray[(int)TableId.TT_AFR_SAMPLE_COUNT];
+            DataTable SampleCountTable = m_TableArray[(int)TableId.TT_INTERNAL_SAMPLES_COUNT];
             DataTable TargetTable = m_TableArray[(int)aDestinationTableId];
 
             if (TargetTable.m_TableState == DataTable.TableState.TS_FILLED)

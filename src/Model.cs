@@ -48,6 +48,7 @@ namespace PeldaRo
         private const byte ECU_TABLE_CONFIG_NR_STAGE_3 = 30;
 
         private const int OBD_TIMEOUT = 2000;
+        private const int MIN_TIMOUT_PER_COMMAND_MS = 2000;
         private const int OBD_TIMEOUT_LOGGING = 2000;
         private const int FLASH_WAIT_DELAY = 1000;
         private const byte ERROR_IDX = 4;
@@ -202,6 +203,168 @@ namespace PeldaRo
         public int[] m_FuelTrimLongTermArray;
         public bool m_NoConnectionMsgFirstTime;
 
+#region Constructor
+
+        public Model(CtrlFormMain aMainForm)
+        {
+            try
+            {
+                m_CtrlMainForm = aMainForm;
+                m_Util = new Util();
+
+                // Working objects used by the cycle, the file reader and writer and the views
+                // before anything else assigns them.
+                m_TimeOutSw = new Stopwatch();
+                m_CycleCommand = new Queue<CycleCommand>();
+                m_PowerTableArray = new List<DataTable>();
+                m_ReferencePowerTableArray = new List<DataTable>();
+                m_ErrorCodeDescription = new List<string>();
+                m_FuelCorClass = new FUEL_COR_CLASS();
+                // The fuel trim answer (69 bytes) carries 21 words from byte 27 on.
+                m_FuelTrimLongTermArray = new int[21];
+                m_LastSelection = new LastSelection();
+                // CheckEcuIdentity sends five random bytes to the ECU.
+                m_RandomNr = new byte[5];
+
+                // These strings are compared or cut before a file or the ECU fills them.
+                m_FileName = "";
+                m_VinNr = "";
+                m_PcVersionNr = "";
+                m_SensorValues = "";
+                m_SystemMonitors = "";
+                m_NoteText = "";
+
+                // Byte offsets into row 0 of the generic parameters tables, in declaration order.
+                // The injector factor is a word, so it takes two bytes.
+                IDX_MAX_MAP_DELTA = 0;
+                IDX_SPEED_LIMIT_LOW_RPM = 1;
+                IDX_SPEED_LIMIT_ON = 2;
+                IDX_SPEED_LIMIT_OFF = 3;
+                IDX_AIR_INTAKE_TEMP_SENSOR = 4;
+                IDX_FAN_TEMP_ON = 5;
+                IDX_FAN_TEMP_OFF = 6;
+                IDX_REV_LIMIT_THROTTLE_ON = 7;
+                IDX_REV_LIMIT_THROTTLE_OFF = 8;
+                IDX_REV_LIMIT_IGNITION_HIGH = 9;
+                IDX_REV_LIMIT_IGNITION_LOW = 10;
+                IDX_THROTTLE_BODY = 11;
+                IDX_CAT_CHECK = 12;
+                IDX_INJECTOR_FACTOR = 13;
+                IDX_MAP_SENSOR_VOLT = 15;
+                IDX_MAP_SENSOR_KPA = 16;
+                IDX_FUEL_MODE = 17;
+                IDX_MAP_RANGE = 18;
+                IDX_P0300_CHECK = 19;
+                IDX_MULTIPARAMETER_01 = 20;
+                IDX_MINIMUM_PULSE_WIDTH = 21;
+                IDX_EGR_CORRESPONDING_VALUES = 22;
+                IDX_DEAD_TIME_TABLE_FUEL_PRESSURE = 23;
+                int GenericParametersSize = IDX_DEAD_TIME_TABLE_FUEL_PRESSURE + 1;
+
+                // The shape of every table: { id, rows, columns, bits per cell }. Ids without a row
+                // (0, 19, 244 to 247) stay null. Power measurement tables are read back from a file
+                // with the generic parameters shape, so table 248 has that shape too.
+                int[,] TableShapes = new int[,]
+                {
+                    { (int)TableId.TT_FUEL_LAMBDA_1_FLASH,              20, 37, 16 },
+                    { (int)TableId.TT_FUEL_LAMBDA_1_RAM,                20, 37, 16 },
+                    { (int)TableId.TT_AFR_COOLANT_TEMP_CORR_FLASH,       1, 17,  8 },
+                    { (int)TableId.TT_AFR_COOLANT_TEMP_CORR_RAM,         1, 17,  8 },
+                    { (int)TableId.TT_IGNITION_CORRECTION_FLASH,        20, 37,  8 },
+                    { (int)TableId.TT_IGNITION_CORRECTION_RAM,          20, 37,  8 },
+                    { (int)TableId.TT_IGN_CTRL_IDLE_FLASH,               1, 17,  8 },
+                    { (int)TableId.TT_IGN_CTRL_IDLE_RAM,                 1, 17,  8 },
+                    { (int)TableId.TT_IGN_MAP_AIRTEMP_FLASH,            16, 14,  8 },
+                    { (int)TableId.TT_IGN_MAP_AIRTEMP_RAM,              16, 14,  8 },
+                    { (int)TableId.TT_FUEL_AFR_FLASH,                   11, 17,  8 },
+                    { (int)TableId.TT_FUEL_AFR_RAM,                     11, 17,  8 },
+                    { (int)TableId.TT_IDLE_RPM_FLASH,                    1, 17,  8 },
+                    { (int)TableId.TT_IDLE_RPM_RAM,                      1, 17,  8 },
+                    { (int)TableId.TT_IDLE_FUEL_FLASH,                  17, 13,  8 },
+                    { (int)TableId.TT_IDLE_FUEL_RAM,                    17, 13,  8 },
+                    { (int)TableId.TT_THROTTLE_SPEED_FLASH,              2, 11,  8 },
+                    { (int)TableId.TT_THROTTLE_SPEED_RAM,                2, 11,  8 },
+                    { (int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM,        5, 36,  8 },
+                    { (int)TableId.TT_GENERIC_PARAMETERS_FLASH,          1, GenericParametersSize, 8 },
+                    { (int)TableId.TT_GENERIC_PARAMETERS_RAM,            1, GenericParametersSize, 8 },
+                    { (int)TableId.TT_IGN_BASE_IDLE_FLASH,               1, 17,  8 },
+                    { (int)TableId.TT_IGN_BASE_IDLE_RAM,                 1, 17,  8 },
+                    { (int)TableId.TT_AFR_AIR_TEMP_CORR_FLASH,           1, 17,  8 },
+                    { (int)TableId.TT_AFR_AIR_TEMP_CORR_RAM,             1, 17,  8 },
+                    { (int)TableId.TT_TRANSIENT_THROTTLE_DELTA_FLASH,    1, 17,  8 },
+                    { (int)TableId.TT_TRANSIENT_THROTTLE_DELTA_RAM,      1, 17,  8 },
+                    { (int)TableId.TT_TRANSIENT_MAP_DELTA_FLASH,         1, 17,  8 },
+                    { (int)TableId.TT_TRANSIENT_MAP_DELTA_RAM,           1, 17,  8 },
+                    { (int)TableId.TT_TRANSIENT_THROTTLE_POS_FLASH,      1, 17,  8 },
+                    { (int)TableId.TT_TRANSIENT_THROTTLE_POS_RAM,        1, 17,  8 },
+                    { (int)TableId.TT_TRANSIENT_MAP_DURATION_FLASH,      1,  2,  8 },
+                    { (int)TableId.TT_TRANSIENT_MAP_DURATION_RAM,        1,  2,  8 },
+                    { (int)TableId.TT_THROTTLE_PEDAL_RESPONSE_FLASH,     1, 33, 16 },
+                    { (int)TableId.TT_THROTTLE_PEDAL_RESPONSE_RAM,       1, 33, 16 },
+                    { (int)TableId.TT_INJECTOR_DEAD_TIME_FLASH,          1, 17,  8 },
+                    { (int)TableId.TT_INJECTOR_DEAD_TIME_RAM,            1, 17,  8 },
+                    { (int)TableId.TT_WARMUP_CORRECTION_FLASH,           1, 17,  8 },
+                    { (int)TableId.TT_WARMUP_CORRECTION_RAM,             1, 17,  8 },
+                    { (int)TableId.TT_SHORT_PULS_ADDER_FLASH,            1, 17,  8 },
+                    { (int)TableId.TT_SHORT_PULS_ADDER_RAM,              1, 17,  8 },
+                    { (int)TableId.TT_INTERNAL_SAMPLES_COUNT,           20, 37, 16 },
+                    { (int)TableId.TT_INTERNAL_SLOT_1,                  20, 37, 16 },
+                    { (int)TableId.TT_INTERNAL_SLOT_2,                  20, 37, 16 },
+                    { (int)TableId.TT_INTERNAL_SLOT_3,                  20, 37, 16 },
+                    { (int)TableId.TT_INTERNAL_POWER_MEASUREMENT,        1, GenericParametersSize, 8 }
+                };
+
+                m_TableArray = new DataTable[(int)TableId.TT_LAST];
+                for (int i = 0; i < TableShapes.GetLength(0); i++)
+                {
+                    int Id = TableShapes[i, 0];
+                    bool Is16Bits = (TableShapes[i, 3] == 16);
+
+                    // Odd ids are the flash copies and even ids the RAM copies; the error history
+                    // and the internal logging and power measurement tables stay out of the
+                    // checksum.
+                    DataTable.TableChecksumType ChecksumType;
+                    if ((Id == (int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM) || (Id >= (int)TableId.TT_INTERNAL_SAMPLES_COUNT))
+                        ChecksumType = DataTable.TableChecksumType.TT_DO_NOT_USE_FOR_CHECKSUM;
+                    else if ((Id % 2) == 1)
+                        ChecksumType = DataTable.TableChecksumType.TT_CHECKSUM_TABLE_FLASH;
+                    else
+                        ChecksumType = DataTable.TableChecksumType.TT_CHECKSUM_TABLE_RAM;
+
+                    m_TableArray[Id] = new DataTable(Id, new byte[2], TableShapes[i, 2], TableShapes[i, 1],
+                                                     Is16Bits ? Util.DataSize.TDS_16_BITS : Util.DataSize.TDS_08_BITS,
+                                                     0, Is16Bits ? 65535 : 255, ChecksumType);
+                }
+
+                ResetFuelTrimData();
+                SyncModelWithConfigFile(true);
+
+                // The OBD and TC-08 objects start their own threads; both need the model before
+                // any of their calls can reach it.
+                m_ObdPort = new ObdComm(aMainForm);
+                m_ObdPort.InitObdComm(this);
+                m_PicoTech = new PicoTech();
+                m_PicoTech.SetModelReference(this);
+                InitStrings();
+                m_ObdLogger = new ObdLogging(aMainForm);
+
+                m_SaveState = SAVE_STATE.SS_NOT_INITIALISED;
+                // The first step clears the progress display and then waits for a command.
+                m_CycleState = CYCLE_STATE.CS_MCC_WAIT_FOR_MASTER_COMMAND_REINIT;
+
+                // Everything the cycle reads exists now, so its thread can start.
+                m_MainCycleStarter = new System.Threading.ThreadStart(MainCycleStateMachine);
+                m_MainCycleThread = new System.Threading.Thread(m_MainCycleStarter);
+                m_MainCycleThread.Name = "Main cycle Thread";
+                m_MainCycleThread.Start();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Model: Model " + ex.Message, "Exception", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+#endregion
 
 #region Kennfeld-Auswertungs-Methoden
 
@@ -222,10 +385,10 @@ namespace PeldaRo
             int RpmIdxInt = (int)RpmIdxR;
             int MapIdxInt = (int)MapIdxR;
 
-            int t_0_0 = m_TableArray[(int)DataTable.TableNumber.TN_COMMANDED_AFR].m_TableData[MapIdxInt, RpmIdxInt];
-            int t_1_0 = m_TableArray[(int)DataTable.TableNumber.TN_COMMANDED_AFR].m_TableData[MapIdxInt, RpmIdxInt + 1];
-            int t_0_1 = m_TableArray[(int)DataTable.TableNumber.TN_COMMANDED_AFR].m_TableData[MapIdxInt + 1, RpmIdxInt];
-            int t_1_1 = m_TableArray[(int)DataTable.TableNumber.TN_COMMANDED_AFR].m_TableData[MapIdxInt + 1, RpmIdxInt + 1];
+            int t_0_0 = m_TableArray[(int)TableId.TT_FUEL_AFR_RAM].m_TableData[MapIdxInt, RpmIdxInt];
+            int t_1_0 = m_TableArray[(int)TableId.TT_FUEL_AFR_RAM].m_TableData[MapIdxInt, RpmIdxInt + 1];
+            int t_0_1 = m_TableArray[(int)TableId.TT_FUEL_AFR_RAM].m_TableData[MapIdxInt + 1, RpmIdxInt];
+            int t_1_1 = m_TableArray[(int)TableId.TT_FUEL_AFR_RAM].m_TableData[MapIdxInt + 1, RpmIdxInt + 1];
 
             double WeightRpm = (lRpm % (RpmXScaling)) / RpmXScaling;
             double WeightMap = (lMap % (MapYScaling)) / MapYScaling;
@@ -239,7 +402,7 @@ namespace PeldaRo
         public bool Is300kPaFixActive()
         {
             bool ret = false;
-            if ((m_TableArray[(int)DataTable.TableNumber.TN_PROGNR_DATA_MODE].m_TableData[0, IDX_MULTIPARAMETER_01] & 0x08) != 0) ret = true;
+            if ((m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].m_TableData[0, IDX_MULTIPARAMETER_01] & 0x08) != 0) ret = true;
             return ret;
         }
 
@@ -256,14 +419,14 @@ namespace PeldaRo
 
         public int GetInjectorFactor()
         {
-            int ret = m_TableArray[(int)DataTable.TableNumber.TN_PROGNR_DATA_MODE].m_TableData[0, IDX_INJECTOR_FACTOR] * 256;
-            ret += m_TableArray[(int)DataTable.TableNumber.TN_PROGNR_DATA_MODE].m_TableData[0, IDX_INJECTOR_FACTOR];
+            int ret = m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].m_TableData[0, IDX_INJECTOR_FACTOR] * 256;
+            ret += m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].m_TableData[0, IDX_INJECTOR_FACTOR];
             return ret;
         }
 
         public FM_MAIN_FUEL_MODE GetMainFuelMode()
         {
-            byte Status = (byte)m_TableArray[(int)DataTable.TableNumber.TN_PROGNR_DATA_MODE].m_TableData[0, IDX_FUEL_MODE];
+            byte Status = (byte)m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].m_TableData[0, IDX_FUEL_MODE];
             FM_MAIN_FUEL_MODE ret; 
             if ((Status & 0x01) == 0) ret = FM_MAIN_FUEL_MODE.FM_ALPHA_N; else ret = FM_MAIN_FUEL_MODE.FM_SPEED_DENSITY;
             return ret;
@@ -271,7 +434,7 @@ namespace PeldaRo
 
         public FM_IDLE_FUEL_MODE GetIdleFuelMode()
         {
-            byte Status = (byte)m_TableArray[(int)DataTable.TableNumber.TN_PROGNR_DATA_MODE].m_TableData[0, IDX_FUEL_MODE];
+            byte Status = (byte)m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].m_TableData[0, IDX_FUEL_MODE];
             FM_IDLE_FUEL_MODE ret;
             if ((Status & 0x02) == 0) ret = FM_IDLE_FUEL_MODE.IFM_SPEED_DENSITY; else ret = FM_IDLE_FUEL_MODE.IFM_ALPHA_N;
             return ret;
@@ -279,14 +442,14 @@ namespace PeldaRo
 
         public double GetMapRangeFactor()
         {
-            int MapRange = m_TableArray[(int)DataTable.TableNumber.TN_PROGNR_DATA_MODE].m_TableData[0, IDX_MAP_RANGE];
+            int MapRange = m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].m_TableData[0, IDX_MAP_RANGE];
             return (((double)MapRange) * BUG_FIX_MapRangeCorrFactor());
         }
 
 
         public Util.IATSensor GetIATSensorType()
         {
-            return ((Util.IATSensor)m_TableArray[(int)DataTable.TableNumber.TN_PROGNR_DATA_MODE].m_TableData[0, IDX_AIR_INTAKE_TEMP_SENSOR]);
+            return ((Util.IATSensor)m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].m_TableData[0, IDX_AIR_INTAKE_TEMP_SENSOR]);
         }
 
         public string GetErrorCode(int ErrorIdx)
@@ -302,8 +465,8 @@ namespace PeldaRo
             if ((aSlot > 0) && (aSlot <= 8))
             {
                 aSlot -= 1; // aSlot ist 1 bis 8!
-                ret = (m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 2 + aSlot * 2] * 256)
-                    + m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_TableData[ERROR_HISTORY_EXTREMES_ROW, (2 + aSlot * 2) + 1];
+                ret = (m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 2 + aSlot * 2] * 256)
+                    + m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, (2 + aSlot * 2) + 1];
             }
             return ret;
         }
@@ -311,8 +474,8 @@ namespace PeldaRo
         public int GetLastErrorIndex()
         {
             int ret = 0;
-            if (m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].GetTableState() == DataTable.TableState.TS_FILLED)
-                ret = m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 18];
+            if (m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].GetTableState() == DataTable.TableState.TS_FILLED)
+                ret = m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 18];
             return ret;
         }
 
@@ -326,7 +489,7 @@ namespace PeldaRo
         public int GetErrorInHistory(int ErrorInHistory)
         {
             int Result = 0;
-            if (m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].GetTableState() == DataTable.TableState.TS_FILLED)
+            if (m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].GetTableState() == DataTable.TableState.TS_FILLED)
             {
                 if (GetErrorCodeFromSlot(MAX_ERRORS_IN_HISTORY) == 0)
                 {
@@ -345,93 +508,93 @@ namespace PeldaRo
 
         public int GetNrOffRowsInHistory()
         {
-            return m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_NrCols;
+            return m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_NrCols;
         }
 
         // Data is Signed 0 - 2600 Umdrehungen pro Minute
         public double GetExtremeEngineRpm()
         {
-            return m_Util.ConvertWord2EngineRpm((byte)m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 20],
-                                                (byte)m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 21]);
+            return m_Util.ConvertWord2EngineRpm((byte)m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 20],
+                                                (byte)m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 21]);
         }
 
         // Data is Unsigned 0-253;  254 = Fehler; 255 = n.v.
         public double GetExtremeVehicleSpeed()
         {
-            return m_Util.ConvertToVehicleSpeed((byte)m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 22]);
+            return m_Util.ConvertToVehicleSpeed((byte)m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 22]);
         }
 
         // 5 Volt = 100%    Data is Unsigned 0-253;  254 = Fehler; 255 = n.v.
         public double GetExtremeBatteryVoltage()
         {
-            return m_Util.ConvertByte2ObdBatteryVoltage((byte)m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 23]);
+            return m_Util.ConvertByte2ObdBatteryVoltage((byte)m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 23]);
         }
 
         // 100.0 / 0.5 ;  100 / 253 = 0.39525
         public double GetExtremeCoolantTemp()
         {
-            return m_Util.ConvertToTemp((byte)m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 24]);
+            return m_Util.ConvertToTemp((byte)m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 24]);
         }
 
         // Achtung kann unterschiedlich sein je nach IATSensor!
         // ℃= Source * 100/253 * 1/0.3125) - 50
         public double GetExtremeIntakeTemp()
         {
-            return m_Util.ConvertAirIntakeTemp((byte)m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 25], GetIATSensorType());
+            return m_Util.ConvertAirIntakeTemp((byte)m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 25], GetIATSensorType());
         }
 
         // 510.0 kPa = 100% ;  100.0 / 0.5 ; -2;  100.0 / 0.5 - 2 ; 100.0 / 253 = 0.39525
         // Data is Unsigned 0-253;  254 = Fehler; 255 = n.v.
         public double GetExtremeMapValue()
         {
-            return m_Util.ConvertByte2MapValue((byte)m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 26],  Is300kPaFixActive());
+            return m_Util.ConvertByte2MapValue((byte)m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 26],  Is300kPaFixActive());
         }
 
         public double GetExtremeKnockRetardCil1()
         {
-            return m_Util.ConvertByte2KnockRetardDegrees((byte)m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 27]);
+            return m_Util.ConvertByte2KnockRetardDegrees((byte)m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 27]);
         }
 
         public double GetExtremeKnockRetardCil2()
         {
-            return m_Util.ConvertByte2KnockRetardDegrees((byte)m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 28]);
+            return m_Util.ConvertByte2KnockRetardDegrees((byte)m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 28]);
         }
 
         public double GetExtremeKnockRetardCil3()
         {
-            return m_Util.ConvertByte2KnockRetardDegrees((byte)m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 29]);
+            return m_Util.ConvertByte2KnockRetardDegrees((byte)m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 29]);
         }
 
         public double GetExtremeKnockRetardCil4()
         {
-            return m_Util.ConvertByte2KnockRetardDegrees((byte)m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 30]);
+            return m_Util.ConvertByte2KnockRetardDegrees((byte)m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 30]);
         }
 
         public double GetExtremeNrOffMisfiresCil1()
         {
-            return m_Util.ConvertToNrOffMisfires((byte)m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 31]);
+            return m_Util.ConvertToNrOffMisfires((byte)m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 31]);
         }
 
         public double GetExtremeNrOffMisfiresCil2()
         {
-            return m_Util.ConvertToNrOffMisfires((byte)m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 32]);
+            return m_Util.ConvertToNrOffMisfires((byte)m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 32]);
         }
 
         public double GetExtremeNrOffMisfiresCil3()
         {
-            return m_Util.ConvertToNrOffMisfires((byte)m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 33]);
+            return m_Util.ConvertToNrOffMisfires((byte)m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 33]);
         }
 
         public double GetExtremeNrOffMisfiresCil4()
         {
-            return m_Util.ConvertToNrOffMisfires((byte)m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 34]);
+            return m_Util.ConvertToNrOffMisfires((byte)m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 34]);
         }
 
         // 100 kPa difference is taken for diagnosis 100.0 / 0.4
         // Data is Unsigned 0-253;  254 = Fehler; 255 = n.v.
         public double GetExtremeFlyMapDelta()
         {
-            return m_Util.ConvertByte2MapValue((byte)m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 35],  Is300kPaFixActive());
+            return m_Util.ConvertByte2MapValue((byte)m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 35],  Is300kPaFixActive());
         }
 
 #endregion
@@ -527,48 +690,50 @@ namespace PeldaRo
             bool RetVal = true;
             try
             {
-                if (m_TableArray[(int)DataTable.TableNumber.TN_FLASH_REV_LIMIT_IGNITION].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_RAM_REV_LIMIT_IGNITION].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_FLASH_KEY_OFF_TIME].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_RAM_KEY_OFF_TIME].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_FLASH_REV_LIMITER].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_RAM_REV_LIMITER].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_FLASH_MAX_MAP_DELTA].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_RAM_MAX_MAP_DELTA].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_FLASH_FUEL_TRIM_VOLUMETRIC].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_RAM_FUEL_TRIM_VOLUMETRIC].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_FLASH_FUEL_TRIM_ALPHA_N].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_RAM_FUEL_TRIM_ALPHA_N].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_FLASH_TARGET_LAMBDA].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_RAM_TARGET_LAMBDA].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_FLASH_COMMANDED_AFR].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_RAM_COMMANDED_AFR].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_PROGNR_DATA_MODE_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_PROGNR_DATA_MODE].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_FLASH_TABLE_CONFIG].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_TABLE_CONFIG].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_FLASH_INJECTION_TIMING_MAP].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_INJECTION_TIMING_MAP].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_FLASH_EGR_PID_CLOSED_LOOP_TABLE].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_EGR_PID_CLOSED_LOOP_TABLE].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_FLASH_ANALOG_DATA_FILTER_SCALING].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_ANALOG_DATA_FILTER_SCALING].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_FLASH_KNOCK_RETARD_DESTRUCT].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_KNOCK_RETARD_DESTRUCT].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_FLASH_COOLANT_TEMPERATURE_ENRICHMENT].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_COOLANT_TEMPERATURE_ENRICHMENT].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_FLASH_IGNITION_RETARD_MAP].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_IGNITION_RETARD_MAP].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_FLASH_IGNITION_BASE_MAP].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_IGNITION_BASE_MAP].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_FLASH_TECH2_STARTUP].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                if (m_TableArray[(int)DataTable.TableNumber.TN_TECH2_STARTUP].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_FUEL_LAMBDA_1_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_FUEL_LAMBDA_1_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_AFR_COOLANT_TEMP_CORR_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_AFR_COOLANT_TEMP_CORR_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_IGNITION_CORRECTION_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_IGNITION_CORRECTION_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_IGN_CTRL_IDLE_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_IGN_CTRL_IDLE_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_IGN_MAP_AIRTEMP_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_IGN_MAP_AIRTEMP_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_FUEL_AFR_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_FUEL_AFR_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_IDLE_RPM_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_IDLE_RPM_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_IDLE_FUEL_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_IDLE_FUEL_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_THROTTLE_SPEED_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_THROTTLE_SPEED_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_IGN_BASE_IDLE_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_IGN_BASE_IDLE_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_AFR_AIR_TEMP_CORR_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_AFR_AIR_TEMP_CORR_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_TRANSIENT_THROTTLE_DELTA_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_TRANSIENT_THROTTLE_DELTA_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_TRANSIENT_MAP_DELTA_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_TRANSIENT_MAP_DELTA_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_TRANSIENT_THROTTLE_POS_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_TRANSIENT_THROTTLE_POS_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_TRANSIENT_MAP_DURATION_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_TRANSIENT_MAP_DURATION_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_THROTTLE_PEDAL_RESPONSE_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_THROTTLE_PEDAL_RESPONSE_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_INJECTOR_DEAD_TIME_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_INJECTOR_DEAD_TIME_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_WARMUP_CORRECTION_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                if (m_TableArray[(int)TableId.TT_WARMUP_CORRECTION_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
 
                 if (m_EcuTableConfigNr >= 5)
                 {
-                    if (m_TableArray[(int)DataTable.TableNumber.TN_FLASH_WATER_NMETHANOL_CORRECTION].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
-                    if (m_TableArray[(int)DataTable.TableNumber.TN_WATER_NMETHANOL_CORRECTION].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                    if (m_TableArray[(int)TableId.TT_SHORT_PULS_ADDER_FLASH].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
+                    if (m_TableArray[(int)TableId.TT_SHORT_PULS_ADDER_RAM].GetTableState() != DataTable.TableState.TS_EMPTY) RetVal = false;
                 }
 
             }
@@ -586,27 +751,27 @@ namespace PeldaRo
         {
             try
             {
-                m_TableArray[(int)DataTable.TableNumber.TN_RAM_REV_LIMIT_IGNITION].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_RAM_KEY_OFF_TIME].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_RAM_REV_LIMITER].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_RAM_MAX_MAP_DELTA].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_RAM_FUEL_TRIM_VOLUMETRIC].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_RAM_FUEL_TRIM_ALPHA_N].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_RAM_TARGET_LAMBDA].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_RAM_COMMANDED_AFR].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_MIN_PULSE_WIDTH_TAB].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_TABLE_ERROR_HIST].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_PROGNR_DATA_MODE].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_TABLE_CONFIG].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_INJECTION_TIMING_MAP].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_EGR_PID_CLOSED_LOOP_TABLE].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_ANALOG_DATA_FILTER_SCALING].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_KNOCK_RETARD_DESTRUCT].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_COOLANT_TEMPERATURE_ENRICHMENT].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_IGNITION_RETARD_MAP].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_IGNITION_BASE_MAP].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_TECH2_STARTUP].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_WATER_NMETHANOL_CORRECTION].InitTable();
+                m_TableArray[(int)TableId.TT_FUEL_LAMBDA_1_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_AFR_COOLANT_TEMP_CORR_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_IGNITION_CORRECTION_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_IGN_CTRL_IDLE_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_IGN_MAP_AIRTEMP_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_FUEL_AFR_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_IDLE_RPM_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_IDLE_FUEL_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_THROTTLE_SPEED_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_IGN_BASE_IDLE_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_AFR_AIR_TEMP_CORR_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_TRANSIENT_THROTTLE_DELTA_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_TRANSIENT_MAP_DELTA_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_TRANSIENT_THROTTLE_POS_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_TRANSIENT_MAP_DURATION_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_THROTTLE_PEDAL_RESPONSE_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_INJECTOR_DEAD_TIME_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_WARMUP_CORRECTION_RAM].InitTable();
+                m_TableArray[(int)TableId.TT_SHORT_PULS_ADDER_RAM].InitTable();
             }
             catch (Exception e)
             {
@@ -619,26 +784,26 @@ namespace PeldaRo
         {
             try
             {
-                m_TableArray[(int)DataTable.TableNumber.TN_FLASH_REV_LIMIT_IGNITION].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_FLASH_KEY_OFF_TIME].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_FLASH_REV_LIMITER].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_FLASH_MAX_MAP_DELTA].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_FLASH_FUEL_TRIM_VOLUMETRIC].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_FLASH_FUEL_TRIM_ALPHA_N].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_FLASH_TARGET_LAMBDA].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_FLASH_COMMANDED_AFR].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_FLASH_MIN_PULSE_WIDTH_TAB].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_PROGNR_DATA_MODE_FLASH].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_FLASH_TABLE_CONFIG].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_FLASH_INJECTION_TIMING_MAP].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_FLASH_EGR_PID_CLOSED_LOOP_TABLE].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_FLASH_ANALOG_DATA_FILTER_SCALING].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_FLASH_KNOCK_RETARD_DESTRUCT].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_FLASH_COOLANT_TEMPERATURE_ENRICHMENT].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_FLASH_IGNITION_RETARD_MAP].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_FLASH_IGNITION_BASE_MAP].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_FLASH_TECH2_STARTUP].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_FLASH_WATER_NMETHANOL_CORRECTION].InitTable();
+                m_TableArray[(int)TableId.TT_FUEL_LAMBDA_1_FLASH].InitTable();
+                m_TableArray[(int)TableId.TT_AFR_COOLANT_TEMP_CORR_FLASH].InitTable();
+                m_TableArray[(int)TableId.TT_IGNITION_CORRECTION_FLASH].InitTable();
+                m_TableArray[(int)TableId.TT_IGN_CTRL_IDLE_FLASH].InitTable();
+                m_TableArray[(int)TableId.TT_IGN_MAP_AIRTEMP_FLASH].InitTable();
+                m_TableArray[(int)TableId.TT_FUEL_AFR_FLASH].InitTable();
+                m_TableArray[(int)TableId.TT_IDLE_RPM_FLASH].InitTable();
+                m_TableArray[(int)TableId.TT_IDLE_FUEL_FLASH].InitTable();
+                m_TableArray[(int)TableId.TT_THROTTLE_SPEED_FLASH].InitTable();
+                m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_FLASH].InitTable();
+                m_TableArray[(int)TableId.TT_IGN_BASE_IDLE_FLASH].InitTable();
+                m_TableArray[(int)TableId.TT_AFR_AIR_TEMP_CORR_FLASH].InitTable();
+                m_TableArray[(int)TableId.TT_TRANSIENT_THROTTLE_DELTA_FLASH].InitTable();
+                m_TableArray[(int)TableId.TT_TRANSIENT_MAP_DELTA_FLASH].InitTable();
+                m_TableArray[(int)TableId.TT_TRANSIENT_THROTTLE_POS_FLASH].InitTable();
+                m_TableArray[(int)TableId.TT_TRANSIENT_MAP_DURATION_FLASH].InitTable();
+                m_TableArray[(int)TableId.TT_THROTTLE_PEDAL_RESPONSE_FLASH].InitTable();
+                m_TableArray[(int)TableId.TT_INJECTOR_DEAD_TIME_FLASH].InitTable();
+                m_TableArray[(int)TableId.TT_WARMUP_CORRECTION_FLASH].InitTable();
+                m_TableArray[(int)TableId.TT_SHORT_PULS_ADDER_FLASH].InitTable();
             }
             catch (Exception e)
             {
@@ -650,10 +815,10 @@ namespace PeldaRo
         {
             try
             {
-                m_TableArray[(int)DataTable.TableNumber.TN_TAB_INTRNL_LOGGING_FAST].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_TAB_INTRNL_LOGGING_MIDDLE].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_TAB_INTRNL_LOGGING_SLOW].InitTable();
-                m_TableArray[(int)DataTable.TableNumber.TN_TAB_INTRNL_LOGGING_ALMOST_STANDSTILL].InitTable();
+                m_TableArray[(int)TableId.TT_INTERNAL_SAMPLES_COUNT].InitTable();
+                m_TableArray[(int)TableId.TT_INTERNAL_SLOT_1].InitTable();
+                m_TableArray[(int)TableId.TT_INTERNAL_SLOT_2].InitTable();
+                m_TableArray[(int)TableId.TT_INTERNAL_SLOT_3].InitTable();
             }
             catch (Exception e)
             {
@@ -665,7 +830,7 @@ namespace PeldaRo
         {
             try
             {
-                m_TableArray[(int)DataTable.TableNumber.TN_TAB_INTRNL_POWER_OPTIONS].InitTable();
+                m_TableArray[(int)TableId.TT_INTERNAL_POWER_MEASUREMENT].InitTable();
             }
             catch (Exception e)
             {

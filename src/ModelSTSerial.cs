@@ -306,11 +306,11 @@ namespace PeldaRo
                                 {
                                     // The reference reader does not check word counts, so a short
                                     // line throws and ends the whole load through the catch.
-                                    case 4: m_PowerMeasurementWeightRef = Convert.ToDouble(m_Util.ScaleDn(words[2], 1.0, "F0")); break;                  // [Save Mode T] - Weight [Kg]
-                                    case 5: m_TireCircumferenceRef = Convert.ToDouble(m_Util.ScaleDn(words[3], 1.0, "F0")); break;                       // [Save Mode T] - Tire [m]
-                                    case 6: m_AmbientTempRef = Convert.ToDouble(m_Util.ScaleDn(words[2], 1.0, "F0")); break;                             // [Save Mode T] - Air Temp [C]
-                                    case 7: m_HumidityRef = Convert.ToDouble(m_Util.ScaleDn(words[2], 1.0, "F0")); break;                                // [Save Mode T] - Humidity [%]
-                                    case 8: m_BaroPressureRef = Convert.ToDouble(m_Util.ScaleDn(words[2], 1.0, "F0")); break;                            // [Save Mode T] - Baro [mbar] 
+                                    case 4: m_PowerMeasurementWeightRef = Convert.ToDouble(m_Util.ScaleDn(words[2], 1, "F0")); break;                  // [Save Mode T] - Weight [Kg]
+                                    case 5: m_TireCircumferenceRef = Convert.ToDouble(m_Util.ScaleDn(words[3], 1, "F0")); break;                       // [Save Mode T] - Tire [m]
+                                    case 6: m_AmbientTempRef = Convert.ToDouble(m_Util.ScaleDn(words[2], 1, "F0")); break;                             // [Save Mode T] - Air Temp [C]
+                                    case 7: m_HumidityRef = Convert.ToDouble(m_Util.ScaleDn(words[2], 1, "F0")); break;                                // [Save Mode T] - Humidity [%]
+                                    case 8: m_BaroPressureRef = Convert.ToDouble(m_Util.ScaleDn(words[2], 1, "F0")); break;                            // [Save Mode T] - Baro [mbar] 
                                     case 9: m_AltitudeRef = 0D; break; // Future use
 
                                     case 30: m_EgrOutUnitRef = words[1]; break;
@@ -318,7 +318,7 @@ namespace PeldaRo
                                     case 32: m_EgrInHighRef = Convert.ToDouble(m_Util.ScaleDn(words[1], FLASH_WAIT_DELAY, "F2")); break;
                                     case 33: m_EgrOutLowRef = Convert.ToDouble(m_Util.ScaleDn(words[1], FLASH_WAIT_DELAY, "F2")); break;                         
                                     case 34: m_EgrOutHighRef = Convert.ToDouble(m_Util.ScaleDn(words[1], FLASH_WAIT_DELAY, "F2")); break;                       
-                                    case 35: m_EgrInDelayRef = Convert.ToDouble(m_Util.ScaleDn(words[1], 1.0, "F0")); break;                        
+                                    case 35: m_EgrInDelayRef = Convert.ToDouble(m_Util.ScaleDn(words[1], 1, "F0")); break;                        
                                     case 36: m_EgrMeasurementsProcessed = Convert.ToBoolean(words[1]); break;              
                                 }
                             }
@@ -550,11 +550,11 @@ namespace PeldaRo
                                         // when its line has enough words, so short lines from
                                         // older files keep the defaults.
                                         case 3: if (words.Length>2) m_MeasurementsProcessed = Convert.ToBoolean(words[2]); break;                  // [Save Mode T] - Measurement prossesed(<*> or blank)
-                                        case 4: if (words.Length > 2) m_PowerMeasurementWeight = Convert.ToDouble(m_Util.ScaleDn(words[2], 1.0, "F0")); break;    // [Save Mode T] - Weight [Kg]
-                                        case 5: if (words.Length > 3) m_TireCircumference = Convert.ToDouble(m_Util.ScaleDn(words[3], 1.0, "F0")); break;         // [Save Mode T] - Tire [m]
-                                        case 6: if (words.Length > 2) m_AmbientTemp = Convert.ToDouble(m_Util.ScaleDn(words[2], 1.0, "F0")); break;              // [Save Mode T] - Air Temp [C]
-                                        case 7: if (words.Length > 2) m_Humidity = Convert.ToDouble(m_Util.ScaleDn(words[2], 1.0, "F0")); break;                 // [Save Mode T] - Humidity [%]
-                                        case 8: if (words.Length > 2) m_BaroPress = Convert.ToDouble(m_Util.ScaleDn(words[2], 1.0, "F0")); break;                 // [Save Mode T] - Baro [mbar] 
+                                        case 4: if (words.Length > 2) m_PowerMeasurementWeight = Convert.ToDouble(m_Util.ScaleDn(words[2], 1, "F0")); break;    // [Save Mode T] - Weight [Kg]
+                                        case 5: if (words.Length > 3) m_TireCircumference = Convert.ToDouble(m_Util.ScaleDn(words[3], 1, "F0")); break;         // [Save Mode T] - Tire [m]
+                                        case 6: if (words.Length > 2) m_AmbientTemp = Convert.ToDouble(m_Util.ScaleDn(words[2], 1, "F0")); break;              // [Save Mode T] - Air Temp [C]
+                                        case 7: if (words.Length > 2) m_Humidity = Convert.ToDouble(m_Util.ScaleDn(words[2], 1, "F0")); break;                 // [Save Mode T] - Humidity [%]
+                                        case 8: if (words.Length > 2) m_BaroPress = Convert.ToDouble(m_Util.ScaleDn(words[2], 1, "F0")); break;                 // [Save Mode T] - Baro [mbar] 
                                         case 9: m_Altitude = 0D; break; // Future use
                                         // TC08 always loads disabled, whatever the file says.
                                         case 10: m_TC08Enabled = false; break;                                              // TC08 is disabled by default
@@ -585,7 +585,7 @@ namespace PeldaRo
                                         case 32: if (words.Length > 1) m_EgrInHigh = Convert.ToDouble(m_Util.ScaleDn(words[1], FLASH_WAIT_DELAY, "F2")); break;
                                         case 33: if (words.Length > 1) m_EgrOutLow = Convert.ToDouble(m_Util.ScaleDn(words[1], FLASH_WAIT_DELAY, "F2")); break;                         // [Save Mode T] - EGR psi measurement
                                         case 34: if (words.Length > 1) m_EgrOutHigh = Convert.ToDouble(m_Util.ScaleDn(words[1], FLASH_WAIT_DELAY, "F2")); break;                       // [Save Mode T] - EGR psi measurement
-                                        case 35: if (words.Length > 1) m_EgrInDelay = Convert.ToDouble(m_Util.ScaleDn(words[1], 1.0, "F0")); break;                        // [Save Mode T] - EGR psi measurement
+                                        case 35: if (words.Length > 1) m_EgrInDelay = Convert.ToDouble(m_Util.ScaleDn(words[1], 1, "F0")); break;                        // [Save Mode T] - EGR psi measurement
                                         case 36: if (words.Length > 1) m_EgrMeasurementsProcessed = Convert.ToBoolean(words[1]); break;              // [Save Mode T] - EGR psi measurement
                                     }
                                 }
@@ -603,7 +603,7 @@ namespace PeldaRo
                                     // Each table header line is matched against every table id
                                     // below TT_MOD_VERY_OLD. Index 0 and ids from TT_MOD_VERY_OLD
                                     // upward are never loaded from a file.
-                                    for (Int32 i = 1; i < (Int32)TableId.TT_MOD_VERY_OLD; i++)
+                                    for (Int32 i = 1; i < (Int32)TableId.TT_LAST; i++)
                                     {
                                         if (m_TableArray[i] != null)
                                         {

@@ -122,6 +122,7 @@ namespace PeldaRo
         private float m_Channel06 = 0.0f;
         private float m_Channel07 = 0.0f;
         private float m_Channel08 = 0.0f;
+        private System.Diagnostics.Stopwatch m_LastSampleSw = System.Diagnostics.Stopwatch.StartNew();
         #endregion
 
         #region -- Constructor
@@ -425,9 +426,32 @@ namespace PeldaRo
                     this.m_Channel06 = temp_buffer[6, 0];
                     this.m_Channel07 = temp_buffer[7, 0];
                     this.m_Channel08 = temp_buffer[8, 0];
+                    this.m_LastSampleSw.Restart();
                     m_ImComMutex.ReleaseMutex();
                 }
             }
+        }
+
+        /// <summary>
+        /// Writes the nine channels (CJC, 01..08) as the log row carries them after the OBD bytes:
+        /// the temperature x10 as a signed 16-bit word, "MM LL " per channel. Returns the
+        /// milliseconds since the worker last stored a sample.
+        /// </summary>
+        public long GetLastTC08Samples(ref string aSampleText)
+        {
+            m_ImComMutex.WaitOne();
+            float[] lChannels = { m_ChannelCJC, m_Channel01, m_Channel02, m_Channel03, m_Channel04,
+                                  m_Channel05, m_Channel06, m_Channel07, m_Channel08 };
+            long lDelay = m_LastSampleSw.ElapsedMilliseconds;
+            m_ImComMutex.ReleaseMutex();
+
+            aSampleText = "";
+            foreach (float lTemp in lChannels)
+            {
+                Int16 lWord = (Int16)Math.Round(lTemp * 10.0);
+                aSampleText += ((lWord >> 8) & 0xFF).ToString("X2") + " " + (lWord & 0xFF).ToString("X2") + " ";
+            }
+            return lDelay;
         }
 
         /// <summary>

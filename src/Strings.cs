@@ -633,7 +633,7 @@ namespace PeldaRo
 		{
 			// Refreshes the section so that a language changed in the config file on disk is
 			// picked up by each new instance without a restart.
-			ConfigurationManager.RefreshSection("Language");
+			ConfigurationManager.RefreshSection("appSettings");
 
 			// A missing Language key gives null, which ConvertToLanguage maps to English.
 			this.InitStrings(this.ConvertToLanguage(ConfigurationManager.AppSettings["Language"]));

@@ -68,6 +68,7 @@ namespace PeldaRo
         private byte[] m_LogLicenseArr = new byte[8];
 
         public static byte[] m_ObdUnlockCode = new byte[4];
+        public static int m_LongMinValue = int.MinValue;
 
         public System.Globalization.NumberFormatInfo m_NrFormatProvider = new System.Globalization.NumberFormatInfo();
 
@@ -981,6 +982,52 @@ namespace PeldaRo
                 m_ValidLogLicense = false;
             }
             return m_ValidLogLicense;
+        }
+
+        /// <summary>
+        /// The inverse of CalcAndAddCheckSum: the last word must equal the XOR of all words before
+        /// it, each word read as hex at its own width.
+        /// </summary>
+        public bool ChecksumCheck(ref string[] words)
+        {
+            bool retVal = false;
+
+            try
+            {
+                long CheckSum = 0;
+
+                for (int i = 0; i < words.Length - 1; i++)
+                    CheckSum ^= Convert.ToInt64(words[i], 16);
+
+                retVal = (words.Length > 1) && (CheckSum == Convert.ToInt64(words[words.Length - 1], 16));
+            }
+            catch (Exception) { retVal = false; }
+
+            return retVal;
+        }
+
+        /// <summary>
+        /// MD5 over the data of every table of the given checksum type, in id order, each cell as
+        /// many bytes as the table's data size, most significant byte first.
+        /// </summary>
+        public byte[] MD5CheckFlashTables(ref DataTable[] aTables, DataTable.TableChecksumType aType)
+        {
+            System.IO.MemoryStream lData = new System.IO.MemoryStream();
+
+            foreach (DataTable lTable in aTables)
+            {
+                if (lTable == null || lTable.m_TableType != aType)
+                    continue;
+
+                int lBytes = (lTable.m_TableDataSize == DataSize.TDS_32_BITS) ? 4 : (lTable.m_TableDataSize == DataSize.TDS_16_BITS) ? 2 : 1;
+
+                for (int lRow = 0; lRow < lTable.m_NrRows; lRow++)
+                    for (int lCol = 0; lCol < lTable.m_NrCols; lCol++)
+                        for (int b = lBytes - 1; b >= 0; b--)
+                            lData.WriteByte((byte)(lTable.m_TableData[lRow, lCol] >> (8 * b)));
+            }
+
+            return MD5.Create().ComputeHash(lData.ToArray());
         }
 
         public bool CompareMd5Checksum(byte[] aLhs, byte[] aRhs)

@@ -23,8 +23,8 @@ namespace PeldaRo
 		{
 			m_Model = aModel;
 			m_GridRef = aGrid;
-                m_ConnectedTableRam = m_Model.m_TableArray[(int)Model.TABLE_SET.TABLE_SIM_COOLANT_CORR];
-                m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TABLE_SET.TABLE_AFR_COOLANT_CORR];
+                m_ConnectedTableRam = m_Model.m_TableArray[(int)Model.TableId.TT_AFR_COOLANT_TEMP_CORR_RAM];
+                m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableId.TT_AFR_COOLANT_TEMP_CORR_FLASH];
                 m_TableFontSize = 8;
                 m_DisplayValueFactor = new double[m_ConnectedTableRam.m_NrRows, m_ConnectedTableFlash.m_NrCols];
                 m_DisplayNrOfDecimals = 1;

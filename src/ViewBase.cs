@@ -75,7 +75,7 @@ namespace PeldaRo
             {
                 // Clicking is handled only for this one table, and only the top-left header cell
                 // starts the smoothing prompt.
-                if (m_ViewBase.m_ConnectedTableRam.m_TableIdx != (int)Model.TableId.TMAP_CALC_TABLE) return;
+                if (m_ViewBase.m_ConnectedTableRam.m_TableIdx != (int)Model.TableId.TT_FUEL_LAMBDA_1_RAM) return;
                 
                 if (sender.Position.Row == 0 && sender.Position.Column == 0)
                 {

@@ -23,8 +23,8 @@ namespace PeldaRo
 		{
 			m_Model = aModel;
 			m_GridRef = aGrid;
-                m_ConnectedTableRam = m_Model.m_TableArray[(int)Model.TABLE_SET.TABLE_SIM_AFR];
-                m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TABLE_SET.TABLE_FUEL_AFR];
+                m_ConnectedTableRam = m_Model.m_TableArray[(int)Model.TableId.TT_FUEL_AFR_RAM];
+                m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableId.TT_FUEL_AFR_FLASH];
                 m_TableFontSize = 10;
                 // The arrays are sized rows from the RAM table and columns from the flash table.
                 // The fill loop uses only the RAM table's sizes, so both tables must have the same

@@ -29,6 +29,11 @@ namespace PeldaRo
             // so the two must have matching sizes or the loops below can index out of range.
             m_DisplayOffset = new int[m_ConnectedTableRam.m_NrRows, m_ConnectedTableFlash.m_NrCols];
             m_DisplayValueFactor = new double[m_ConnectedTableRam.m_NrRows, m_ConnectedTableFlash.m_NrCols];
+            for (int row = 0; row < m_ConnectedTableRam.m_NrRows; row++)
+            {
+                for (int col = 0; col < m_ConnectedTableRam.m_NrCols; col++)
+                    m_DisplayValueFactor[row, col] = 1;
+            }
         }
         
         public void InitStrings()

@@ -72,6 +72,37 @@ namespace PeldaRo
 		}
 
 
+		// Sets up the grid and the cell views that SyncViewWithModel uses. Needs InitStrings first.
+		public void InitControls()
+		{
+			try
+			{
+				m_GridRef.FixedRows = 1;
+				m_GridRef.FixedColumns = 1;
+				m_GridRef.RowsCount = m_ModelRef.m_TableArray[(int)m_TableIdInternalSamplesCount].m_NrRows + m_GridRef.FixedRows;
+				m_GridRef.ColumnsCount = m_ModelRef.m_TableArray[(int)m_TableIdInternalSamplesCount].m_NrCols + m_GridRef.FixedColumns;
+
+				m_CellView.BackColor = System.Drawing.Color.White;
+				m_ViewGridMore050.BackColor = System.Drawing.Color.FromArgb(255, 255, 160);
+				m_ViewGridMore100.BackColor = System.Drawing.Color.FromArgb(160, 230, 160);
+				m_ViewGridMore200.BackColor = System.Drawing.Color.FromArgb(100, 200, 100);
+				foreach (SourceGrid.Cells.Views.Cell lView in new SourceGrid.Cells.Views.Cell[] { m_HeaderView, m_CellView, m_ViewGridMore050, m_ViewGridMore100, m_ViewGridMore200 })
+					lView.TextAlignment = DevAge.Drawing.ContentAlignment.MiddleCenter;
+
+				for (int i = m_GridRef.FixedRows; i < m_GridRef.RowsCount; i++)
+					for (int j = m_GridRef.FixedColumns; j < m_GridRef.ColumnsCount; j++)
+						m_GridRef[i, j] = new SourceGrid.Cells.Cell(CELL_INIT_VALUE);
+
+				m_ProcessMeasurements.Text = m_Str.ProcessMeasurements;
+				m_ShowNrOfMeasurements.Text = m_Str.ShowNumberOfMeasurements;
+			}
+			catch (Exception exc)
+			{
+				MessageBox.Show("ViewInternalLogging: InitControls " + exc.Message, "Exception", MessageBoxButtons.OK, MessageBoxIcon.Error);
+			}
+		}
+
+
 		// Synchronizes screen with model.
 		public void SyncViewWithModel()
 		{

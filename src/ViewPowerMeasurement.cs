@@ -734,6 +734,155 @@ namespace PeldaRo
         }
 
         /// <summary>
+        /// Runs the pipeline for every power run and every reference run, draws their curves,
+        /// fills the pre-run conditions and fills the fuel correction cells the runs passed.
+        /// </summary>
+        public void SyncViewWithModel()
+        {
+            const int MIN_RPM = 1000;
+            const int MAX_RPM = 7000;
+            const int DELTA_RPM = 100;
+            const double SKIP_FIRST_SEC = 0.5;
+
+            try
+            {
+                ClearContainters();
+
+                Util.WeatherCorrResult lWeather = m_Util.WeatherCorrection(m_Model.m_AmbientTemp, m_Model.m_BaroPress, m_Model.m_Humidity, m_Model.m_Altitude);
+                m_Model.m_DynoCorr = lWeather.DynoCorrectionFactor;
+                m_Model.m_AirDensity = lWeather.AirDensity;
+                lWeather = m_Util.WeatherCorrection(m_Model.m_AmbientTempRef, m_Model.m_BaroPressureRef, m_Model.m_HumidityRef, m_Model.m_AltitudeRef);
+                m_Model.m_DynoCorrRef = lWeather.DynoCorrectionFactor;
+                m_Model.m_AirDensityRef = lWeather.AirDensity;
+
+                for (int k = 0; k < m_Model.m_PowerTableArray.Count; k++)
+                {
+                    List<PowerSample> lSamples = new List<PowerSample>();
+                    List<RpmMappedSample> lRpmList = new List<RpmMappedSample>();
+                    ConvertTableToPowerSampleList(ref m_Model.m_PowerTableArray, k, ref lSamples, ref m_PreRunConditionsArr);
+                    CalculateMeanValues(k, ref lSamples);
+                    MapValuesToRpm(k, ref lSamples, ref lRpmList, ref m_PreRunConditionsArr, MIN_RPM, MAX_RPM, DELTA_RPM,
+                                   m_Model.m_PowerMeasurementWeight, m_Model.m_TireCircumference, m_Model.m_DynoCorr, m_Model.m_AirDensity);
+                    FillFuelCorrArr(ref lRpmList, SKIP_FIRST_SEC);
+                    m_EmbeddedPowerMeasurementContainer.Add(lRpmList);
+                }
+                for (int k = 0; k < m_Model.m_ReferencePowerTableArray.Count; k++)
+                {
+                    List<PowerSample> lSamples = new List<PowerSample>();
+                    List<RpmMappedSample> lRpmList = new List<RpmMappedSample>();
+                    ConvertTableToPowerSampleList(ref m_Model.m_ReferencePowerTableArray, k, ref lSamples, ref m_RefPreRunConditionsArr);
+                    CalculateMeanValues(k, ref lSamples);
+                    MapValuesToRpm(k, ref lSamples, ref lRpmList, ref m_RefPreRunConditionsArr, MIN_RPM, MAX_RPM, DELTA_RPM,
+                                   m_Model.m_PowerMeasurementWeightRef, m_Model.m_TireCircumferenceRef, m_Model.m_DynoCorrRef, m_Model.m_AirDensityRef);
+                    m_ReferencePowerMeasurementContainer.Add(lRpmList);
+                }
+
+                // The per-run curves draw from the first point lists, so only the measured runs
+                // fill them; the reference is drawn by its mean curves.
+                CreateCurves(ref m_EmbeddedPowerMeasurementContainer, false);
+                FillCurves(m_EmbeddedPowerMeasurementContainer, 0, true, out m_MaxMeanPowerPk, out m_MaxMeanPowerRpm, out m_MaxMeanTorqueNm, out m_MaxMeanTorqueRpm);
+                int lFirstRefList = m_PointPairListArr.Count;
+                CreateCurves(ref m_ReferencePowerMeasurementContainer, true);
+                FillCurves(m_ReferencePowerMeasurementContainer, lFirstRefList, false, out m_MaxMeanPowerPkRef, out m_MaxMeanPowerRpmRef, out m_MaxMeanTorqueNmRef, out m_MaxMeanTorqueRpmRef);
+
+                m_PreRunConditions.Text = GetPreRunText(m_PreRunConditionsArr, m_MaxMeanPowerPk, m_MaxMeanPowerRpm, m_MaxMeanTorqueNm, m_MaxMeanTorqueRpm);
+                m_PreRunRefConditions.Text = GetPreRunText(m_RefPreRunConditionsArr, m_MaxMeanPowerPkRef, m_MaxMeanPowerRpmRef, m_MaxMeanTorqueNmRef, m_MaxMeanTorqueRpmRef);
+
+                m_LoadPowerMeasurementButton.Enabled = (m_Model.m_PowerTableArray.Count > 0);
+                m_ProcessEgrInputdataButton.Enabled = (m_Model.m_PowerTableArray.Count > 0) && !m_Model.GetEgrMeasurementsProcessed();
+
+                m_PowerMeasureGraph.AxisChange();
+                m_PowerMeasureGraph.Invalidate();
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show("ViewPowerMeasurement: SyncViewWithModel " + e.Message, "Exception", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+        /// <summary>
+        /// Fills the curves CreateCurves made for aContainer, whose point lists start at
+        /// aFirstList: each run's own curves when aPerRun, then the mean over the runs per rpm bin.
+        /// </summary>
+        private void FillCurves(List<List<RpmMappedSample>> aContainer, int aFirstList, bool aPerRun,
+                                out double aMaxPowerPk, out double aMaxPowerRpm, out double aMaxTorqueNm, out double aMaxTorqueRpm)
+        {
+            aMaxPowerPk = 0;
+            aMaxPowerRpm = 0;
+            aMaxTorqueNm = 0;
+            aMaxTorqueRpm = 0;
+            if (aContainer.Count == 0) return;
+
+            int lMeanList = aFirstList + aContainer.Count * (int)CURVE_LINES.CL_LAST;
+            for (int n = 0; n < aContainer[0].Count; n++)
+            {
+                double[] lSum = new double[(int)CURVE_LINES.CL_MAP + 1];
+                double lSumRpm = 0;
+                int lCount = 0;
+
+                for (int k = 0; k < aContainer.Count; k++)
+                {
+                    RpmMappedSample s = aContainer[k][n];
+                    if (s.m_RpmMappedRpm <= 0) continue;
+
+                    double[] lValues = GetCurveValues(s.m_RpmMappedRpm, s.m_RpmMappedPowerPK, s.m_RpmMappedEgr, s.m_RpmMappedIgnition, s.m_RpmMappedLambda, s.m_RpmMappedKnock, s.m_RpmMappedMap);
+                    for (int t = 0; t < lValues.Length; t++)
+                    {
+                        if (aPerRun)
+                            m_PointPairListArr[aFirstList + k * (int)CURVE_LINES.CL_LAST + t].Add(s.m_RpmMappedRpm, lValues[t]);
+                        lSum[t] += lValues[t];
+                    }
+                    lSumRpm += s.m_RpmMappedRpm;
+                    lCount++;
+                }
+                if (lCount == 0) continue;
+
+                double lRpm = lSumRpm / lCount;
+                double lPower = lSum[(int)CURVE_LINES.CL_POWER] / lCount;
+                double lTorque = lSum[(int)CURVE_LINES.CL_TORQUE] / lCount;
+                // The mean curves come in the order torque, power, EGR, ignition, lambda, knock, MAP.
+                m_PointPairListArr[lMeanList].Add(lRpm, lTorque);
+                m_PointPairListArr[lMeanList + 1].Add(lRpm, lPower);
+                for (int t = (int)CURVE_LINES.CL_EGR_INP; t <= (int)CURVE_LINES.CL_MAP; t++)
+                    m_PointPairListArr[lMeanList + t].Add(lRpm, lSum[t] / lCount);
+
+                if (lPower > aMaxPowerPk) { aMaxPowerPk = lPower; aMaxPowerRpm = lRpm; }
+                if (lTorque > aMaxTorqueNm) { aMaxTorqueNm = lTorque; aMaxTorqueRpm = lRpm; }
+            }
+        }
+
+        /// <summary>
+        /// The values one rpm bin shows, indexed by CURVE_LINES from power to MAP.
+        /// </summary>
+        private double[] GetCurveValues(double aRpm, double aPowerPk, double anEgr, double anIgnition, double aLambda, double aKnock, double aMap)
+        {
+            return new double[] { aPowerPk,
+                                  m_Util.ConvertPowerToTorque(aPowerPk, aRpm),
+                                  m_Util.ConvertEgrInput(anEgr, m_Model.m_EgrInLow, m_Model.m_EgrInHigh, m_Model.m_EgrOutLow, m_Model.m_EgrOutHigh),
+                                  m_Util.ConvertByte2ObdIgnitionDegrees((byte)Math.Round(anIgnition)),
+                                  m_Util.ConvertByte2ObdLambdaVoltage((byte)Math.Round(aLambda)),
+                                  m_Util.ConvertByte2KnockRetardDegrees((byte)Math.Round(aKnock)),
+                                  aMap };
+        }
+
+        private string GetPreRunText(List<PreRunCondtionSample> aPreRunConditionsArr, double aMaxPowerPk, double aMaxPowerRpm, double aMaxTorqueNm, double aMaxTorqueRpm)
+        {
+            string lText = "";
+            for (int k = 0; k < aPreRunConditionsArr.Count; k++)
+            {
+                lText += (k + 1) + ": " + m_Str.SelecterGear + " " + aPreRunConditionsArr[k].m_SelectedGear + ", " +
+                         m_Str.IntakeTemp + " " + aPreRunConditionsArr[k].m_InletAirTemp.ToString("F0") + " C, " +
+                         m_Str.CoolantTemp + " " + aPreRunConditionsArr[k].m_CoolantAirTemp.ToString("F0") + " C" + Environment.NewLine;
+            }
+            if (aPreRunConditionsArr.Count > 0)
+            {
+                lText += m_Str.PmGraphLabelPower + " " + aMaxPowerPk.ToString("F1") + " @ " + aMaxPowerRpm.ToString("F0") + Environment.NewLine +
+                         m_Str.PmGraphLabelTorque + " " + aMaxTorqueNm.ToString("F1") + " @ " + aMaxTorqueRpm.ToString("F0");
+            }
+            return lText;
+        }
+
+        /// <summary>
         /// Gear is expected between 1 and 5; other values fall back to gear 2 in MapValuesToRpm.
         /// </summary>
         class PreRunCondtionSample

@@ -29,6 +29,11 @@ namespace PeldaRo
         /// The two lists are indexed by ThrottlePedalGraphArrAssignment. The entries for the
         /// original and new curves must exist before SyncViewWithModel runs.
         /// </summary>
+        enum ThrottlePedalGraphArrAssignment
+        {
+            EV_ORIGINAL,
+            EV_NEW
+        }
         List<PointPairList> m_PointPairListArr = new List<PointPairList>();
         List<LineItem>        m_LineItemArr      = new List<LineItem>();
 
@@ -41,8 +46,8 @@ namespace PeldaRo
         {
             m_Model          = aModel;
             m_GridRef        = aThrottleSpeedGrid;
-            m_ConnectedTableRam   = m_Model.m_TableArray[(int)Model.TableType.TT_THROTTLE_PEDAL_POSITION_TO_THROTTLE_BODY_TARGET_POSITION_RAM];
-            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableType.TT_THROTTLE_PEDAL_POSITION_TO_THROTTLE_BODY_TARGET_POSITION];
+            m_ConnectedTableRam   = m_Model.m_TableArray[(int)Model.TableId.TT_THROTTLE_PEDAL_RESPONSE_RAM];
+            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableId.TT_THROTTLE_PEDAL_RESPONSE_FLASH];
 
             // Both arrays are sized from RAM rows and flash columns, so the two tables must share
             // a shape.
@@ -78,7 +83,7 @@ namespace PeldaRo
             {
                 // Types 0 and 2 share one preset family, and so do types 1 and 3. Any other type
                 // only asserts in debug builds, and the table is left unchanged.
-                switch (m_Model.m_TableArray[(int)Model.TableType.TT_THROTTLE_BODY_RAM].m_TableData[0, m_Model.IDX_THROTTLE_BODY])
+                switch (m_Model.m_TableArray[(int)Model.TableId.TT_GENERIC_PARAMETERS_RAM].m_TableData[0, m_Model.IDX_THROTTLE_BODY])
                 {
                     case 0:
                     case 2:
@@ -212,6 +217,27 @@ namespace PeldaRo
         }
 
         /// <summary>
+        /// Sets up the grid, the preset selector and the two graph curves that SyncViewWithModel
+        /// fills. Needs InitStrings first.
+        /// </summary>
+        public void InitControls()
+        {
+            InitGridControll();
+
+            m_GroupBox.Text = m_Str.ThrottleResponsePreset;
+            m_ComboBox.Items.Clear();
+            m_ComboBox.Items.AddRange(new object[] { m_Str.ThrottleRespCbOrg, m_Str.ThrottleRespCbLinear, m_Str.ThrottleRespCbSport });
+
+            m_ResponseGraph.GraphPane.CurveList.Clear();
+            m_PointPairListArr.Clear();
+            m_LineItemArr.Clear();
+            m_PointPairListArr.Add(new PointPairList());
+            m_PointPairListArr.Add(new PointPairList());
+            m_LineItemArr.Add(m_ResponseGraph.GraphPane.AddCurve(m_Str.ThrottleRespCbOrg, m_PointPairListArr[(int)ThrottlePedalGraphArrAssignment.EV_ORIGINAL], System.Drawing.Color.Gray, SymbolType.None));
+            m_LineItemArr.Add(m_ResponseGraph.GraphPane.AddCurve(m_Str.ThrottleResponsePreset, m_PointPairListArr[(int)ThrottlePedalGraphArrAssignment.EV_NEW], System.Drawing.Color.Blue, SymbolType.None));
+        }
+
+        /// <summary>
         /// The pedal index is used directly as a fractional column after the fixed header columns.
         /// </summary>
         public void PositionCrossHair(Boolean visible, float aPedalIndex)
@@ -251,13 +277,13 @@ namespace PeldaRo
                 // table has been read, and otherwise it stays empty.
                 m_PointPairListArr[(int)ThrottlePedalGraphArrAssignment.EV_ORIGINAL].Clear();
 
-                if (m_Model.m_TableArray[(int)Model.TableType.TT_THROTTLE_BODY_RAM].m_TableState == DataTable.TableState.TS_FILLED)
+                if (m_Model.m_TableArray[(int)Model.TableId.TT_GENERIC_PARAMETERS_RAM].m_TableState == DataTable.TableState.TS_FILLED)
                 {
                     // The loop length comes from the original preset for types 0 and 2. Every
                     // preset read inside must be at least that long.
                     for (int x = 0; x < m_Util.m_PresetOrgTbOrginal.Length; x++)
                     {
-                        switch (m_Model.m_TableArray[(int)Model.TableType.TT_THROTTLE_BODY_RAM].m_TableData[0, m_Model.IDX_THROTTLE_BODY])
+                        switch (m_Model.m_TableArray[(int)Model.TableId.TT_GENERIC_PARAMETERS_RAM].m_TableData[0, m_Model.IDX_THROTTLE_BODY])
                         {
                             case 0:
                             case 2:

@@ -28,8 +28,8 @@ namespace PeldaRo
         {
             m_Model          = aModel;
             m_GridRef        = aThrottleSpeedGrid;
-            m_ConnectedTableRam   = m_Model.m_TableArray[(int)Model.TableType.TT_SELECTED_GEAR_MINUS_1_SPEED_SCALING_RAM];
-            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableType.TT_SELECTED_GEAR_MINUS_1_SPEED_SCALING];
+            m_ConnectedTableRam   = m_Model.m_TableArray[(int)Model.TableId.TT_THROTTLE_SPEED_RAM];
+            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableId.TT_THROTTLE_SPEED_FLASH];
 
             // Both arrays are sized from RAM rows and flash columns, so the two tables must have
             // the same shape for the fill loop below to stay in range.
@@ -47,6 +47,11 @@ namespace PeldaRo
                 }
             }
             m_GroupBox = aThrottleSpeedGroupBox;
+        }
+
+        public void InitControls()
+        {
+            InitGridControll();
         }
 
         public void PositionCrossHair(Boolean visible, int selected_gear, float engine_rpm)

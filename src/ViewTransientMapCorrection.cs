@@ -26,8 +26,8 @@ namespace PeldaRo
         {
             m_Model          = aModel;
             m_GridRef        = aTransientThrottlePosGrid;
-            m_ConnectedTableRam   = m_Model.m_TableArray[(int)Model.TableType.TT_TRANSIENT_MAP_CURVE_CORRECTION_RAM];
-            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableType.TT_TRANSIENT_MAP_CURVE_CORRECTION];
+            m_ConnectedTableRam   = m_Model.m_TableArray[(int)Model.TableId.TT_TRANSIENT_THROTTLE_POS_RAM];
+            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableId.TT_TRANSIENT_THROTTLE_POS_FLASH];
 
             // Both arrays are sized from RAM rows and flash columns, so the two tables must share
             // a shape.
@@ -43,6 +43,11 @@ namespace PeldaRo
                     m_DisplayValueFactor[r, c]         = 1.5625F;
                 }
             }
+        }
+
+        public void InitControls()
+        {
+            InitGridControll();
         }
 
         /// <summary>

@@ -28,8 +28,8 @@ namespace PeldaRo
         {
             m_Model          = aModel;
             m_GridRef        = aTransientMapDeltaGrid;
-            m_ConnectedTableRam   = m_Model.m_TableArray[(int)Model.TableType.TT_TRANSIENT_COMPENSATION_MAP_DELTA_RAM];
-            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableType.TT_TRANSIENT_COMPENSATION_MAP_DELTA];
+            m_ConnectedTableRam   = m_Model.m_TableArray[(int)Model.TableId.TT_TRANSIENT_MAP_DELTA_RAM];
+            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableId.TT_TRANSIENT_MAP_DELTA_FLASH];
 
             // Both arrays are sized from RAM rows and flash columns, so the two tables must share
             // a shape.
@@ -47,6 +47,11 @@ namespace PeldaRo
             }
 
             m_GroupBox = aGroupBox;
+        }
+
+        public void InitControls()
+        {
+            InitGridControll();
         }
 
         /// <summary>

@@ -26,8 +26,8 @@ namespace PeldaRo
         {
             m_Model          = aModel;
             m_GridRef        = aTransientMapDurationGrid;
-            m_ConnectedTableRam   = m_Model.m_TableArray[(int)Model.TableType.TT_TRANSIENT_MAP_CURVE_DURATION_3PTS_PT0_PT1_RAM];
-            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableType.TT_TRANSIENT_MAP_CURVE_DURATION_3PTS_PT0_PT1];
+            m_ConnectedTableRam   = m_Model.m_TableArray[(int)Model.TableId.TT_TRANSIENT_MAP_DURATION_RAM];
+            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableId.TT_TRANSIENT_MAP_DURATION_FLASH];
 
             // Both arrays are sized from RAM rows and flash columns, so the two tables must share
             // a shape.
@@ -43,6 +43,11 @@ namespace PeldaRo
                     m_DisplayValueFactor[r, c]         = 0.39215686274509803;
                 }
             }
+        }
+
+        public void InitControls()
+        {
+            InitGridControll();
         }
 
         /// <summary>

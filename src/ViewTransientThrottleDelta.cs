@@ -25,8 +25,8 @@ namespace PeldaRo
         {
             m_Model          = aModel;
             m_GridRef        = aTransientThrottleDeltaGrid;
-            m_ConnectedTableRam   = m_Model.m_TableArray[(int)Model.TableType.TT_TRANSIENT_COMPENSATION_THROTTLE_DELTA_RAM];
-            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableType.TT_TRANSIENT_COMPENSATION_THROTTLE_DELTA];
+            m_ConnectedTableRam   = m_Model.m_TableArray[(int)Model.TableId.TT_TRANSIENT_THROTTLE_DELTA_RAM];
+            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableId.TT_TRANSIENT_THROTTLE_DELTA_FLASH];
 
             // Both arrays are sized from RAM rows and flash columns, so the two tables must share
             // a shape.
@@ -42,6 +42,11 @@ namespace PeldaRo
                     m_DisplayValueFactor[r, c]         = 0.39215686274509803;
                 }
             }
+        }
+
+        public void InitControls()
+        {
+            InitGridControll();
         }
 
         /// <summary>
