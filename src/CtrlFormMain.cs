@@ -17,6 +17,7 @@ namespace PeldaRo
         private CtrlFormProcess m_CtrlFormProcess;
         private volatile bool m_ProgressChanged = false;
         private string m_LastConsoleAnswer;
+        private bool m_UpdatingViews = false;
         private int m_SampleIdx = -1;
 
         private ViewGeneralData m_ViewGeneralData;
@@ -105,7 +106,7 @@ namespace PeldaRo
                 TrackSelection(lView);
             foreach (CheckBox lCheckBox in new CheckBox[] { m_CbShowNrOfMeasurements, m_CbShowFuelTrims, m_CbShowLambdaValues, m_CbShowKnockValues })
                 lCheckBox.CheckedChanged += delegate { m_ViewInternalLogging.SyncViewWithModel(); };
-            m_TbNote.TextChanged += delegate { m_Model.SetNoteText(m_TbNote.Text); };
+            m_TbNote.TextChanged += delegate { if (!m_UpdatingViews) m_Model.SetNoteText(m_TbNote.Text); };
             m_ProgressTimer.Tick += new EventHandler(ProgressTimer_Tick);
             m_ProgressTimer.Start();
         }
@@ -709,7 +710,9 @@ namespace PeldaRo
         {
             RunOnUiThread(delegate
             {
+                m_UpdatingViews = true;
                 SyncViewWithModel();
+                m_UpdatingViews = false;
                 m_TabControl.Refresh();
             });
         }
@@ -718,14 +721,23 @@ namespace PeldaRo
         {
             RunOnUiThread(delegate
             {
+                // The views show the Model here; only the user's own edits go back to it.
+                m_UpdatingViews = true;
                 InitControls();
-                ModelHasChanged_AUM_ALL();
+                SyncViewWithModel();
+                m_UpdatingViews = false;
+                m_TabControl.Refresh();
             });
         }
 
         public void ModelHasChanged_AUM_NOTABS()
         {
-            RunOnUiThread(SyncViewWithModel);
+            RunOnUiThread(delegate
+            {
+                m_UpdatingViews = true;
+                SyncViewWithModel();
+                m_UpdatingViews = false;
+            });
         }
 
         /// <summary>

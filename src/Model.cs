@@ -262,8 +262,8 @@ namespace PeldaRo
                 int GenericParametersSize = IDX_DEAD_TIME_TABLE_FUEL_PRESSURE + 1;
 
                 // The shape of every table: { id, rows, columns, bits per cell }. Ids without a row
-                // (0, 19, 244 to 247) stay null. Power measurement tables are read back from a file
-                // with the generic parameters shape, so table 248 has that shape too.
+                // (0, 19, 244 to 247) stay null. A power run fills one 2 kB sector: 64 rows of 32
+                // bytes.
                 int[,] TableShapes = new int[,]
                 {
                     { (int)TableId.TT_FUEL_LAMBDA_1_FLASH,              20, 37, 16 },
@@ -311,7 +311,7 @@ namespace PeldaRo
                     { (int)TableId.TT_INTERNAL_SLOT_1,                  20, 37, 16 },
                     { (int)TableId.TT_INTERNAL_SLOT_2,                  20, 37, 16 },
                     { (int)TableId.TT_INTERNAL_SLOT_3,                  20, 37, 16 },
-                    { (int)TableId.TT_INTERNAL_POWER_MEASUREMENT,        1, GenericParametersSize, 8 }
+                    { (int)TableId.TT_INTERNAL_POWER_MEASUREMENT,       64, 32,  8 }
                 };
 
                 m_TableArray = new DataTable[(int)TableId.TT_LAST];
@@ -420,7 +420,7 @@ namespace PeldaRo
         public int GetInjectorFactor()
         {
             int ret = m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].m_TableData[0, IDX_INJECTOR_FACTOR] * 256;
-            ret += m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].m_TableData[0, IDX_INJECTOR_FACTOR];
+            ret += m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].m_TableData[0, IDX_INJECTOR_FACTOR + 1];
             return ret;
         }
 

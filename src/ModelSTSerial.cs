@@ -354,11 +354,11 @@ namespace PeldaRo
                                 if ("TABLE_ID: " == line.Substring(0, MIN_SAMPLE_NR_FOR_FUEL_PROCESSING))
                                 {
                                     // Each power table borrows its header and size from the
-                                    // generic-parameters flash table, so that table must already
-                                    // exist.
-                                    Byte[] lTableHeader = m_TableArray[(Int32)TableId.TT_GENERIC_PARAMETERS_FLASH].m_TableHeader;
-                                    Int32 lNrRows = m_TableArray[(Int32)TableId.TT_GENERIC_PARAMETERS_FLASH].m_NrRows;
-                                    Int32 lNrCols = m_TableArray[(Int32)TableId.TT_GENERIC_PARAMETERS_FLASH].m_NrCols;
+                                    // internal power measurement table, so that table must
+                                    // already exist.
+                                    Byte[] lTableHeader = m_TableArray[(Int32)TableId.TT_INTERNAL_POWER_MEASUREMENT].m_TableHeader;
+                                    Int32 lNrRows = m_TableArray[(Int32)TableId.TT_INTERNAL_POWER_MEASUREMENT].m_NrRows;
+                                    Int32 lNrCols = m_TableArray[(Int32)TableId.TT_INTERNAL_POWER_MEASUREMENT].m_NrCols;
                                     m_ReferencePowerTableArray.Add(new DataTable(lTableNr, lTableHeader, lNrCols, lNrRows, Util.DataSize.TDS_08_BITS, 0, 255, DataTable.TableChecksumType.TT_DO_NOT_USE_FOR_CHECKSUM));
                                     if (!m_ReferencePowerTableArray[m_ReferencePowerTableArray.Count - 1].ReadFromFile(ref m_StreamReader))
                                     {
@@ -487,13 +487,13 @@ namespace PeldaRo
                                 if ((words.Length > 0) && (line == MODE_SECTION))
                                 {
                                     // Check if the saved file had VIN string
-                                    if (ModeArrayCounter != 5) return false;         // this line was reached too soon.
+                                    if (ModeArrayCounter != 5) { m_StreamReader.Close(); return false; }         // this line was reached too soon.
                                     // check if we are out of vin string bounds
-                                    if (m_VinNr.Length < 59) return false;
+                                    if (m_VinNr.Length < 59) { m_StreamReader.Close(); return false; }
                                     // check if we are out of software version string bounds
-                                    if (m_PcVersionNr.Length < 7) return false;
+                                    if (m_PcVersionNr.Length < 7) { m_StreamReader.Close(); return false; }
                                     // check if we are out of ecu type bounds
-                                    if ((m_EcuBuildNr < 100) || (m_EcuBuildNr > 200)) return false;
+                                    if ((m_EcuBuildNr < 100) || (m_EcuBuildNr > 200)) { m_StreamReader.Close(); return false; }
 
                                     ModeArrayCounter = 0;
                                     ReadStateMachine = ReadFromFileState.RFF_READ_MODE;
@@ -512,7 +512,7 @@ namespace PeldaRo
                                         // parsed.
                                         case 5:
                                             m_EcuTableConfigNr = Convert.ToInt16(words[0]);
-                                            if (!CheckSoftwareVersion()) return false;
+                                            if (!CheckSoftwareVersion()) { m_StreamReader.Close(); return false; }
                                             break;
                                     }
                                 }
@@ -611,7 +611,8 @@ namespace PeldaRo
                                             {
                                                 // A header that matches no table is skipped, and its
                                                 // data lines are then tried as headers too.
-                                                m_TableArray[i].ReadFromFile(ref m_StreamReader);
+                                                // A table that fails to read refuses the whole file.
+                                                if (!m_TableArray[i].ReadFromFile(ref m_StreamReader)) { m_StreamReader.Close(); return false; }
                                             }
                                         }
                                     }
@@ -644,9 +645,9 @@ namespace PeldaRo
 
                                     if ("TABLE_ID: " == line.Substring(0, MIN_SAMPLE_NR_FOR_FUEL_PROCESSING))
                                     {
-                                        Byte[] lTableHeader = m_TableArray[(Int32)TableId.TT_GENERIC_PARAMETERS_FLASH].m_TableHeader;
-                                        Int32 lNrRows = m_TableArray[(Int32)TableId.TT_GENERIC_PARAMETERS_FLASH].m_NrRows;
-                                        Int32 lNrCols = m_TableArray[(Int32)TableId.TT_GENERIC_PARAMETERS_FLASH].m_NrCols;
+                                        Byte[] lTableHeader = m_TableArray[(Int32)TableId.TT_INTERNAL_POWER_MEASUREMENT].m_TableHeader;
+                                        Int32 lNrRows = m_TableArray[(Int32)TableId.TT_INTERNAL_POWER_MEASUREMENT].m_NrRows;
+                                        Int32 lNrCols = m_TableArray[(Int32)TableId.TT_INTERNAL_POWER_MEASUREMENT].m_NrCols;
                                         m_PowerTableArray.Add(new DataTable(lTableNr, lTableHeader, lNrCols, lNrRows, Util.DataSize.TDS_08_BITS, 0, 255, DataTable.TableChecksumType.TT_DO_NOT_USE_FOR_CHECKSUM));
                                         if (!m_PowerTableArray[m_PowerTableArray.Count - 1].ReadFromFile(ref m_StreamReader))
                                         {

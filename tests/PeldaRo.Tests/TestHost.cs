@@ -1,0 +1,207 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace PeldaRo.Tests
+{
+    /// <summary>
+    /// Runs the program's windows on one STA thread with a message loop for the whole test run,
+    /// and answers the modal dialogs they show (recording their texts).
+    /// </summary>
+    internal static class Ui
+    {
+        private static Control s_Marshal;
+        private static readonly object s_Lock = new object();
+
+        /// <summary>The texts of the message boxes shown since the last Clear, "caption|text".</summary>
+        public static readonly List<string> Messages = new List<string>();
+        /// <summary>The answer given to every message box and dialog.</summary>
+        public static DialogResult Answer = DialogResult.Yes;
+
+        public static void Run(Action anAction)
+        {
+            Start();
+            Exception lError = null;
+            s_Marshal.Invoke((MethodInvoker)delegate
+            {
+                try { anAction(); }
+                catch (Exception ex) { lError = ex; }
+            });
+            if (lError != null) throw new Exception("On the UI thread: " + lError.Message, lError);
+        }
+
+        public static T Run<T>(Func<T> aFunction)
+        {
+            T lResult = default(T);
+            Run(() => { lResult = aFunction(); });
+            return lResult;
+        }
+
+        public static void ClearMessages()
+        {
+            lock (Messages) Messages.Clear();
+        }
+
+        public static string[] GetMessages()
+        {
+            lock (Messages) return Messages.ToArray();
+        }
+
+        /// <summary>
+        /// Waits on the test thread until the condition holds, letting the UI thread run.
+        /// </summary>
+        public static bool WaitFor(Func<bool> aCondition, int aTimeoutMs = 20000)
+        {
+            DateTime lEnd = DateTime.Now.AddMilliseconds(aTimeoutMs);
+            while (DateTime.Now < lEnd)
+            {
+                if (aCondition()) return true;
+                Thread.Sleep(20);
+            }
+            return aCondition();
+        }
+
+        public static bool WaitForMessage(string aText, int aTimeoutMs = 20000)
+        {
+            return WaitFor(() => Array.Exists(GetMessages(), m => m.Contains(aText)), aTimeoutMs);
+        }
+
+        private static void Start()
+        {
+            lock (s_Lock)
+            {
+                if (s_Marshal != null) return;
+
+                ManualResetEvent lReady = new ManualResetEvent(false);
+                Thread lThread = new Thread(() =>
+                {
+                    s_Marshal = new Control();
+                    s_Marshal.CreateControl();
+                    IntPtr lHandle = s_Marshal.Handle;
+                    System.Windows.Forms.Timer lTimer = new System.Windows.Forms.Timer();
+                    lTimer.Interval = 50;
+                    lTimer.Tick += delegate { AnswerDialogs(); };
+                    lTimer.Start();
+                    lReady.Set();
+                    Application.Run();
+                });
+                lThread.SetApartmentState(ApartmentState.STA);
+                lThread.IsBackground = true;
+                lThread.Start();
+                lReady.WaitOne();
+            }
+        }
+
+        /// <summary>
+        /// Closes every modal dialog but the program's own windows: message boxes are recorded and
+        /// answered with Answer.
+        /// </summary>
+        private static void AnswerDialogs()
+        {
+            List<Form> lForms = new List<Form>();
+            foreach (Form lForm in Application.OpenForms) lForms.Add(lForm);
+
+            foreach (Form lForm in lForms)
+            {
+                if (!lForm.Modal || !lForm.Visible) continue;
+
+                if (lForm.GetType().FullName.Contains("MessageBox"))
+                {
+                    FieldInfo lTextField = lForm.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                    string lText = (lTextField != null) ? (string)lTextField.GetValue(lForm) : "";
+                    lock (Messages) Messages.Add(lForm.Text + "|" + lText);
+                }
+                else
+                {
+                    lock (Messages) Messages.Add(lForm.GetType().Name + "|" + lForm.Text);
+                }
+                lForm.DialogResult = Answer;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Reads and writes the private state of the program's objects.
+    /// </summary>
+    internal static class Priv
+    {
+        public static T Get<T>(object anObject, string aName)
+        {
+            return (T)FindField(anObject.GetType(), aName).GetValue(anObject);
+        }
+
+        public static void Set(object anObject, string aName, object aValue)
+        {
+            FindField(anObject.GetType(), aName).SetValue(anObject, aValue);
+        }
+
+        public static object Call(object anObject, string aName, params object[] anArgs)
+        {
+            for (Type lType = anObject.GetType(); lType != null; lType = lType.BaseType)
+            {
+                MethodInfo lMethod = lType.GetMethod(aName, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+                if (lMethod != null) return lMethod.Invoke(anObject, anArgs);
+            }
+            throw new MissingMethodException(aName);
+        }
+
+        private static FieldInfo FindField(Type aType, string aName)
+        {
+            for (Type lType = aType; lType != null; lType = lType.BaseType)
+            {
+                FieldInfo lField = lType.GetField(aName, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+                if (lField != null) return lField;
+            }
+            throw new MissingFieldException(aName);
+        }
+    }
+
+    /// <summary>
+    /// The main window with its Model, opened on the UI thread and closed at the end of a test.
+    /// </summary>
+    internal sealed class MainWindow : IDisposable
+    {
+        public CtrlFormMain Form;
+        public Model Model;
+
+        public MainWindow()
+        {
+            Ui.ClearMessages();
+            Ui.Answer = DialogResult.Yes;
+            Form = Ui.Run(() => { CtrlFormMain lForm = new CtrlFormMain(new string[0]); lForm.Show(); return lForm; });
+            Model = Priv.Get<Model>(Form, "m_Model");
+        }
+
+        public static string TestMap
+        {
+            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "TestMap.smp"); }
+        }
+
+        public T Field<T>(string aName)
+        {
+            return Priv.Get<T>(Form, aName);
+        }
+
+        /// <summary>Clicks a menu item or button of the window, as the user would.</summary>
+        public void Click(string aName)
+        {
+            object lItem = Priv.Get<object>(Form, aName);
+            Ui.Run(() =>
+            {
+                if (lItem is ToolStripItem) ((ToolStripItem)lItem).PerformClick();
+                else ((Button)lItem).PerformClick();
+            });
+        }
+
+        public void Dispose()
+        {
+            Ui.Answer = DialogResult.No;
+            Ui.Run(() => Form.Close());
+            Priv.Get<Thread>(Model, "m_MainCycleThread").Join(10000);
+            Ui.Answer = DialogResult.Yes;
+        }
+    }
+}
