@@ -148,6 +148,12 @@ namespace PeldaRo.Tests
             throw new MissingMethodException(aName);
         }
 
+        /// <summary>The value of the private enum field aName of aType named aValue.</summary>
+        public static object Enum(object anObject, string aName, string aValue)
+        {
+            return System.Enum.Parse(FindField(anObject.GetType(), aName).FieldType, aValue);
+        }
+
         private static FieldInfo FindField(Type aType, string aName)
         {
             for (Type lType = aType; lType != null; lType = lType.BaseType)
@@ -194,6 +200,24 @@ namespace PeldaRo.Tests
                 if (lItem is ToolStripItem) ((ToolStripItem)lItem).PerformClick();
                 else ((Button)lItem).PerformClick();
             });
+        }
+
+        /// <summary>
+        /// Holds the Model's cycle in a state that does nothing, so commands stay queued.
+        /// </summary>
+        public void ParkCycle()
+        {
+            Priv.Set(Model, "m_CycleState", System.Enum.ToObject(Priv.Enum(Model, "m_CycleState", "CS_RESET_ALL").GetType(), -1));
+            Thread.Sleep(50);
+        }
+
+        /// <summary>The commands queued for the Model's cycle.</summary>
+        public List<string> QueuedCommands()
+        {
+            List<string> lCommands = new List<string>();
+            foreach (object lCommand in Priv.Get<System.Collections.IEnumerable>(Model, "m_CycleCommand"))
+                lCommands.Add(Priv.Get<object>(lCommand, "m_Command").ToString());
+            return lCommands;
         }
 
         public void Dispose()

@@ -28,7 +28,7 @@ namespace PeldaRo.Tests
             foreach (DataTable lTable in aModel.m_TableArray)
             {
                 if (lTable == null) continue;
-                int lId = lTable.m_TableIdx & ~1;
+                int lId = (lTable.m_TableIdx + 1) & ~1;
                 for (int r = 0; r < lTable.m_NrRows; r++)
                     for (int c = 0; c < lTable.m_NrCols; c++)
                         lTable.m_TableData[r, c] = (lTable.m_TableDataSize == Util.DataSize.TDS_16_BITS) ? 20000 + 400 * r + 150 * c + lId : (20 + 3 * r + 5 * c + lId) % 200 + 20;
