@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using Xunit;
 
 namespace PeldaRo.Tests
 {
@@ -198,7 +199,14 @@ namespace PeldaRo.Tests
             Ui.Run(() =>
             {
                 if (lItem is ToolStripItem) ((ToolStripItem)lItem).PerformClick();
-                else ((Button)lItem).PerformClick();
+                else
+                {
+                    // A button is clicked on its own tab page, which the user opens first.
+                    Control lPage = (Control)lItem;
+                    while (!(lPage is TabPage)) lPage = lPage.Parent;
+                    ((TabControl)lPage.Parent).SelectedTab = (TabPage)lPage;
+                    ((Button)lItem).PerformClick();
+                }
             });
         }
 
@@ -226,6 +234,58 @@ namespace PeldaRo.Tests
             Ui.Run(() => Form.Close());
             Priv.Get<Thread>(Model, "m_MainCycleThread").Join(10000);
             Ui.Answer = DialogResult.Yes;
+        }
+    }
+
+    /// <summary>
+    /// The ECU stand-in (stubs/ecu) on the pseudo-terminal the tests' ComPort setting names,
+    /// started from the test map; it logs every request and dumps its memory.
+    /// </summary>
+    internal sealed class StandIn : IDisposable
+    {
+        public const string PORT = "/tmp/peldaro-test-ecu";
+        public readonly string LogFile = Path.Combine(Path.GetTempPath(), "peldaro-ecu.log");
+        public readonly string DumpFile = Path.Combine(Path.GetTempPath(), "peldaro-ecu-dump.smp");
+        private System.Diagnostics.Process m_Socat;
+
+        public StandIn()
+        {
+            string lRoot = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
+            File.Delete(LogFile);
+            File.Delete(DumpFile);
+            File.Delete(PORT);
+            m_Socat = System.Diagnostics.Process.Start("socat", "pty,link=" + PORT + ",raw,echo=0 EXEC:\"mono " +
+                Path.Combine(lRoot, "stubs/ecu/bin/EcuStandIn.exe") + " " + MainWindow.TestMap + " --log " + LogFile + " --dump " + DumpFile + "\"");
+            Assert.True(Ui.WaitFor(() => File.Exists(PORT) && File.Exists(DumpFile), 10000), "the stand-in did not start");
+        }
+
+        /// <summary>The requests the stand-in received, as sent.</summary>
+        public string[] Requests()
+        {
+            using (FileStream lStream = new FileStream(LogFile, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite))
+            using (StreamReader lReader = new StreamReader(lStream))
+                return lReader.ReadToEnd().Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        /// <summary>The stand-in's memory as a .smp map: table id to rows of words.</summary>
+        public Dictionary<int, string[]> Tables()
+        {
+            Dictionary<int, string[]> lTables = new Dictionary<int, string[]>();
+            string[] lLines = File.ReadAllLines(DumpFile);
+            for (int i = 0; i < lLines.Length; i++)
+            {
+                if (!lLines[i].StartsWith("TABLE_ID: ") || lLines.Length < i) continue;
+                List<string> lRows = new List<string>();
+                for (int j = i + 1; j < lLines.Length && lLines[j].Trim() != ""; j++) lRows.Add(lLines[j].Trim());
+                if (!lTables.ContainsKey(Convert.ToInt32(lLines[i].Substring(10), 16)))
+                    lTables[Convert.ToInt32(lLines[i].Substring(10), 16)] = lRows.ToArray();
+            }
+            return lTables;
+        }
+
+        public void Dispose()
+        {
+            try { m_Socat.Kill(); m_Socat.WaitForExit(5000); } catch (InvalidOperationException) { }
         }
     }
 }
