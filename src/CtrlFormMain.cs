@@ -313,12 +313,18 @@ namespace PeldaRo
         }
 
         /// <summary>
-        /// Positions the crosshair of every table view from a logged sample; none hides them.
+        /// Positions the crosshair of every table view from a logged sample; none hides them and
+        /// stepping through the samples starts again at the first.
         /// </summary>
         private void PositionCrossHairs(ObdDataRow d)
         {
             bool lShow = (d != null);
-            if (d == null) d = new ObdDataRow();
+            if (d == null)
+            {
+                d = new ObdDataRow();
+                m_SampleIdx = -1;
+                m_TbLoggingValues.Text = "";
+            }
 
             m_ViewFuelLambda1.PositionCrossHair(lShow && d.m_FuelLambda1Used, (float)d.m_FuelLambda1Yaxis, (float)d.m_FuelLambda1Xaxis);
             m_ViewIgnCorrection.PositionCrossHair(lShow && d.m_IgnCorrectionUsed, (float)d.m_IgnCorrectionYaxis, (float)d.m_IgnCorrectionXaxis);
@@ -367,9 +373,14 @@ namespace PeldaRo
                 m_Str.ThrottleFlyPotmeter2, m_Str.MapSensorVoltage, m_Str.IntakeTempVoltage, m_Str.CoolantTempVoltage,
                 m_Str.KnockRetardCilinder1, m_Str.KnockRetardCilinder2, m_Str.KnockRetardCilinder3, m_Str.KnockRetardCilinder4,
                 m_Str.KnockSensorVoltage, m_Str.MainRelaisState, m_Str.FuelPumpRelaisState, m_Str.IgnitionState,
-                m_Str.Lambda1Heater, m_Str.Lambda2Heater, m_Str.CoolantFan, m_Str.FakedMapVoltage, m_Str.EcuCalcAFR };
+                m_Str.Lambda1Heater, m_Str.Lambda2Heater, m_Str.CoolantFan, m_Str.FakedMapVoltage, m_Str.EcuCalcAFR,
+                null, null, null, null, null, null, null, null, null, m_Str.InjectorTime, m_Str.CalculatedDutyCycle, null,
+                m_Str.NrOfMisFireCil1, m_Str.NrOfMisFireCil2, m_Str.NrOfMisFireCil3, m_Str.NrOfMisFireCil4, m_Str.PulsWidthAdderShort };
             for (int i = 0; i < lMoreLabels.Length; i++)
-                lText.AppendLine(lMoreLabels[i] + " " + d.GetValue(49 + i).ToString("F1"));
+            {
+                if (lMoreLabels[i] != null)
+                    lText.AppendLine(lMoreLabels[i] + " " + d.GetValue(49 + i).ToString("F1"));
+            }
             m_TbLoggingValues.Text = lText.ToString();
         }
 
@@ -589,9 +600,7 @@ namespace PeldaRo
             if (MessageBox.Show(m_Str.DialogClearLoggedData, m_Str.MsgTitleQuestion, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
             {
                 m_Model.m_ObdLogger.ClearLoggedData(ref m_Model);
-                m_SampleIdx = -1;
                 PositionCrossHairs(null);
-                m_TbLoggingValues.Text = "";
             }
         }
 

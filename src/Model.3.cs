@@ -494,7 +494,7 @@ namespace PeldaRo
                         ObdComm.AnswerDescription AnswerData = new ObdComm.AnswerDescription();
                         if (m_ObdPort.GetAnswerFromEcu(ref AnswerData))
                         {
-                            if (AnswerData.AnswerMode == 0x90 && AnswerData.AnswerPID == 0x01)
+                            if (AnswerData.AnswerMode == 0x90 && AnswerData.AnswerPID == 0x42)
                             {
                                 // Byte 4 of the answer is passed back as the ECU's error number.
                                 // No length check is made first, so a short answer ends up in the

@@ -445,8 +445,8 @@ namespace PeldaRo
                         {
                             case RetvalProcess.RP_SUCCEEDED:
                                 // Cells marked as busy are promoted to written only after every
-                                // answer has arrived. On error they fall back to not written, so a
-                                // later write sends them again.
+                                // answer has arrived. On error or timeout they fall back to not
+                                // written, so a later write sends them again.
                                 PromoteAllCellsWriteState(DataTable.CellWriteState.WTE_BUSY_WRITING_TO_ECU, DataTable.CellWriteState.WTE_WRITTEN_TO_ECU);
                                 SubState = SUB_STATE.INIT;
                                 Retval = RetvalProcess.RP_SUCCEEDED;
@@ -456,6 +456,12 @@ namespace PeldaRo
                                 PromoteAllCellsWriteState(DataTable.CellWriteState.WTE_BUSY_WRITING_TO_ECU, DataTable.CellWriteState.WTE_NOT_WRITTEN_TO_ECU);
                                 SubState = SUB_STATE.INIT;
                                 Retval = RetvalProcess.RP_ERROR;
+                                break;
+
+                            case RetvalProcess.RP_OBD_TIMEOUT:
+                                PromoteAllCellsWriteState(DataTable.CellWriteState.WTE_BUSY_WRITING_TO_ECU, DataTable.CellWriteState.WTE_NOT_WRITTEN_TO_ECU);
+                                SubState = SUB_STATE.INIT;
+                                Retval = RetvalProcess.RP_OBD_TIMEOUT;
                                 break;
                         }
                         break;
@@ -699,9 +705,8 @@ namespace PeldaRo
                         break;
 
                     case SUB_STATE.PROCESS:
-                        // RAM writes and header writes share the 0x23 answer check. Any result
-                        // other than success or error leaves the state at PROCESS for the next
-                        // call.
+                        // RAM writes and header writes share the 0x23 answer check. While answers
+                        // are still awaited the state stays at PROCESS for the next call.
                         switch (ProcessCommandOutput(0x23))
                         {
                             case RetvalProcess.RP_SUCCEEDED:
@@ -712,6 +717,11 @@ namespace PeldaRo
                             case RetvalProcess.RP_ERROR:
                                 SubState = SUB_STATE.INIT;
                                 Retval = RetvalProcess.RP_ERROR;
+                                break;
+
+                            case RetvalProcess.RP_OBD_TIMEOUT:
+                                SubState = SUB_STATE.INIT;
+                                Retval = RetvalProcess.RP_OBD_TIMEOUT;
                                 break;
                         }
                         break;
@@ -964,6 +974,11 @@ namespace PeldaRo
                             case RetvalProcess.RP_ERROR:
                                 SubState = SUB_STATE.INIT;
                                 Retval = RetvalProcess.RP_ERROR;
+                                break;
+
+                            case RetvalProcess.RP_OBD_TIMEOUT:
+                                SubState = SUB_STATE.INIT;
+                                Retval = RetvalProcess.RP_OBD_TIMEOUT;
                                 break;
                         }
                         break;

@@ -58,6 +58,11 @@ namespace PeldaRo
                                 SubState = SUB_STATE.INIT;
                                 Retval = RetvalProcess.RP_ERROR;
                                 break;
+
+                            case RetvalProcess.RP_OBD_TIMEOUT:
+                                SubState = SUB_STATE.INIT;
+                                Retval = RetvalProcess.RP_OBD_TIMEOUT;
+                                break;
                         } // switch
 
                         break;

@@ -508,6 +508,7 @@ namespace EcuStandIn
                 case 0x51:  // internal logging mode
                     if (paramCount < 1 || param > 3) return Status(0x51, param, 0x01);
                     LoggingMode = param;
+                    if (LoggingMode == 2) RecordPowerRun();
                     m_Dirty = true;
                     return Status(0x51, param, 0x00);
 
@@ -639,6 +640,27 @@ namespace EcuStandIn
             Accumulate(slot2, row, col, n, liveRow[14]);
             count.Set(row, col, Math.Min(n + 1, MaxCell(count)));
             m_Dirty = true;
+        }
+
+        /// <summary>
+        /// Power measurement (mode 2): the next full throttle pull, which this stand-in makes at
+        /// once, is recorded in table 248 as ViewPowerMeasurement reads it: gear, intake air and
+        /// coolant temperature (+40), then 7-byte samples at 64 a second (rpm * 4 as a word, EGR
+        /// feedback, ignition, lambda, knock, MAP). Second gear, 1500 to 6000 rpm.
+        /// </summary>
+        private void RecordPowerRun()
+        {
+            EcuTable t;
+            if (!Tables.TryGetValue(248, out t)) return;
+            int samples = (t.Rows * t.Cols - 3) / 7;
+            List<byte> run = new List<byte> { 2, 25 + 40, 90 + 40 };
+            for (int s = 0; s < samples; s++)
+            {
+                int quarterRpm = (1500 + 4500 * s / samples) * 4;
+                run.AddRange(new byte[] { (byte)(quarterRpm >> 8), (byte)quarterRpm, 0, (30 + 64) * 2, 180, 0, 100 });
+            }
+            for (int i = 0; i < run.Count; i++)
+                t.Set(i / t.Cols, i % t.Cols, run[i]);
         }
 
         private static void Accumulate(EcuTable t, int row, int col, long samples, int value)

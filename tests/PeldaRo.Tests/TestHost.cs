@@ -96,6 +96,17 @@ namespace PeldaRo.Tests
             }
         }
 
+        private static Button FindOkButton(Control aParent)
+        {
+            foreach (Control lControl in aParent.Controls)
+            {
+                if (lControl is Button && lControl.Text == "OK") return (Button)lControl;
+                Button lButton = FindOkButton(lControl);
+                if (lButton != null) return lButton;
+            }
+            return null;
+        }
+
         /// <summary>
         /// Closes every modal dialog but the program's own windows: message boxes are recorded and
         /// answered with Answer.
@@ -118,6 +129,13 @@ namespace PeldaRo.Tests
                 else
                 {
                     lock (Messages) Messages.Add(lForm.GetType().Name + "|" + lForm.Text);
+                    // A dialog of the program's own is confirmed with its OK button, as a user does.
+                    Button lOk = FindOkButton(lForm);
+                    if (Answer == DialogResult.OK && lOk != null)
+                    {
+                        lOk.PerformClick();
+                        continue;
+                    }
                 }
                 lForm.DialogResult = Answer;
             }
