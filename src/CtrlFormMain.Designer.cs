@@ -195,10 +195,10 @@ namespace PeldaRo
 
             // Status strip: the progress bar, the status text and the logging and connected states
             this.m_ProgressBar.Size = new System.Drawing.Size(200, 16);
-            this.m_LbStatus.AutoSize = true;
-            this.m_RbLogging.AutoSize = true;
+            this.m_LbStatus.MinimumSize = new System.Drawing.Size(400, 18);
+            this.m_RbLogging.MinimumSize = new System.Drawing.Size(250, 18);
             this.m_RbLogging.AutoCheck = false;
-            this.m_RbConnected.AutoSize = true;
+            this.m_RbConnected.MinimumSize = new System.Drawing.Size(150, 18);
             this.m_RbConnected.AutoCheck = false;
             this.m_StatusStrip.Items.AddRange(new ToolStripItem[] { this.m_ProgressBar, new ToolStripControlHost(this.m_LbStatus),
                 new ToolStripControlHost(this.m_RbLogging), new ToolStripControlHost(this.m_RbConnected) });

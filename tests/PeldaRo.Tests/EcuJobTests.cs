@@ -203,30 +203,19 @@ namespace PeldaRo.Tests
                 ViewBase lView = lWindow.Field<ViewBase>("m_ViewFuelLambda1");
                 DataTable lRam = lView.m_ConnectedTableRam;
 
-                TypeIntoCell(lView, 3, 4, "1234");
+                MainWindow.TypeIntoCell(lView, 3, 4, "1234");
                 Assert.True(Ui.WaitFor(() => lRam.m_CellWriteState[2, 3] == DataTable.CellWriteState.WTE_WRITTEN_TO_ECU));
                 Assert.Equal(1234, Cell(lStandIn.Tables(), 2, 2, 3));
                 AssertNoFailure();
 
                 // The ECU stops answering: the cell is not written and the user is told.
                 lStandIn.Dispose();
-                TypeIntoCell(lView, 3, 5, "2345");
+                MainWindow.TypeIntoCell(lView, 3, 5, "2345");
                 Assert.True(Ui.WaitForMessage(s_Str.MsgErrorCommunicationErrorBody));
                 Assert.Equal(DataTable.CellWriteState.WTE_NOT_WRITTEN_TO_ECU, lRam.m_CellWriteState[2, 4]);
             }
         }
 
-        /// <summary>Types aText into a cell of the view's grid as the user does.</summary>
-        private static void TypeIntoCell(ViewBase aView, int aRow, int aCol, string aText)
-        {
-            Ui.Run(() =>
-            {
-                aView.m_GridRef.PerformCellClick(aRow, aCol);
-                aView.m_TextBoxEditor.Control.Text = aText;
-                aView.m_GridRef.PerformKeyDown(Keys.Enter);
-                aView.m_GridRef.PerformKeyUp(Keys.Enter);
-            });
-        }
 
         [Fact]
         public void EachEcuMenuItemRunAsAUserEndsInTheLicenceRefusal()

@@ -10,36 +10,18 @@ namespace PeldaRo.Tests
     /// </summary>
     public class EditTests
     {
-        private static MainWindow OpenTestMap()
-        {
-            MainWindow lWindow = new MainWindow();
-            Assert.True(Ui.Run(() => lWindow.Model.ReadFromFile(MainWindow.TestMap)));
-            return lWindow;
-        }
-
-        /// <summary>Types aText into a cell of the view's grid as the user does.</summary>
-        private static void TypeIntoCell(ViewBase aView, int aRow, int aCol, string aText)
-        {
-            Ui.Run(() =>
-            {
-                aView.m_GridRef.PerformCellClick(aRow, aCol);
-                aView.m_TextBoxEditor.Control.Text = aText;
-                aView.m_GridRef.PerformKeyDown(Keys.Enter);
-                aView.m_GridRef.PerformKeyUp(Keys.Enter);
-            });
-        }
 
         [Fact]
         public void ATypedValueIsStoredLabelledAndSentAndAnOutOfRangeValueIsRefused()
         {
-            using (MainWindow lWindow = OpenTestMap())
+            using (MainWindow lWindow = MainWindow.WithTestMap())
             {
                 ViewBase lView = lWindow.Field<ViewBase>("m_ViewFuelLambda1");
                 DataTable lRam = lView.m_ConnectedTableRam;
                 Strings lStr = new Strings();
 
                 lWindow.ParkCycle();
-                TypeIntoCell(lView, 3, 4, "1234");
+                MainWindow.TypeIntoCell(lView, 3, 4, "1234");
                 Assert.Equal(1234, lRam.m_TableData[2, 3]);
                 Assert.Equal(DataTable.CellViewState.CS_USER_MODIFIED, lRam.m_CellViewState[2, 3]);
                 Assert.Equal(DataTable.CellWriteState.WTE_NOT_WRITTEN_TO_ECU, lRam.m_CellWriteState[2, 3]);
@@ -49,11 +31,11 @@ namespace PeldaRo.Tests
                 Assert.Contains("CC_WRITE_LABELLED_CELLS_TO_ECU", lWindow.QueuedCommands());
 
                 int lBefore = lRam.m_TableData[4, 4];
-                TypeIntoCell(lView, 5, 5, "99999");
+                MainWindow.TypeIntoCell(lView, 5, 5, "99999");
                 Assert.True(Ui.WaitForMessage(lStr.DialogValueConstrain));
                 Assert.Equal(lBefore, lRam.m_TableData[4, 4]);
 
-                TypeIntoCell(lView, 5, 5, "+5");
+                MainWindow.TypeIntoCell(lView, 5, 5, "+5");
                 Assert.True(Ui.WaitForMessage(lStr.DialogInvalidInput));
                 Assert.Equal(lBefore, lRam.m_TableData[4, 4]);
             }
@@ -62,7 +44,7 @@ namespace PeldaRo.Tests
         [Fact]
         public void EditingASelectionChangesExactlyTheSelectedCells()
         {
-            using (MainWindow lWindow = OpenTestMap())
+            using (MainWindow lWindow = MainWindow.WithTestMap())
             {
                 ViewBase lView = lWindow.Field<ViewBase>("m_ViewIgnCorrection");
                 DataTable lRam = lView.m_ConnectedTableRam;
@@ -124,7 +106,7 @@ namespace PeldaRo.Tests
         [Fact]
         public void AThrottlePresetFillsThePedalTable()
         {
-            using (MainWindow lWindow = OpenTestMap())
+            using (MainWindow lWindow = MainWindow.WithTestMap())
             {
                 DataTable lPedal = lWindow.Model.m_TableArray[(int)Model.TableId.TT_THROTTLE_PEDAL_RESPONSE_RAM];
                 Ui.Run(() => lWindow.Field<ComboBox>("m_CbThrottlePreset").SelectedIndex = 1);

@@ -12,8 +12,7 @@ namespace PeldaRo.Tests
     {
         private static MainWindow OpenTestMap()
         {
-            MainWindow lWindow = new MainWindow();
-            Assert.True(Ui.Run(() => lWindow.Model.ReadFromFile(MainWindow.TestMap)));
+            MainWindow lWindow = MainWindow.WithTestMap();
             lWindow.ParkCycle();
             return lWindow;
         }

@@ -200,6 +200,26 @@ namespace PeldaRo.Tests
             Model = Priv.Get<Model>(Form, "m_Model");
         }
 
+        /// <summary>A window that has opened the test map.</summary>
+        public static MainWindow WithTestMap()
+        {
+            MainWindow lWindow = new MainWindow();
+            Assert.True(Ui.Run(() => lWindow.Model.ReadFromFile(TestMap)));
+            return lWindow;
+        }
+
+        /// <summary>Types aText into a cell of the view's grid as the user does.</summary>
+        public static void TypeIntoCell(ViewBase aView, int aRow, int aCol, string aText)
+        {
+            Ui.Run(() =>
+            {
+                aView.m_GridRef.PerformCellClick(aRow, aCol);
+                aView.m_TextBoxEditor.Control.Text = aText;
+                aView.m_GridRef.PerformKeyDown(Keys.Enter);
+                aView.m_GridRef.PerformKeyUp(Keys.Enter);
+            });
+        }
+
         public static string TestMap
         {
             get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "TestMap.smp"); }

@@ -123,7 +123,7 @@ namespace PeldaRo.Tests
             for (int i = 0; i < lRow.Length; i++) lRow[i] = (byte)((i * 11 + aSample * 7) % 120);
             lRow[0] = 0x90;
             lRow[1] = 0x30;
-            lRow[2] = 0x0B;                     // rpm high byte: about 2800
+            lRow[2] = 0x0B;                     // rpm word / 4: about 700 rpm
             lRow[3] = (byte)(0x00 + aSample);
             lRow[6] = 130;                      // coolant
             lRow[7] = 120;                      // intake air
