@@ -280,6 +280,19 @@ namespace PeldaRo
         }
 
         /// <summary>
+        /// The views show the Model again, re-initialised first after a new data set. Only the
+        /// user's own edits go back to the Model, not these.
+        /// </summary>
+        private void ShowModel(bool aReinitialise)
+        {
+            m_UpdatingViews = true;
+            if (aReinitialise)
+                InitControls();
+            SyncViewWithModel();
+            m_UpdatingViews = false;
+        }
+
+        /// <summary>
         /// Runs the action on the UI thread: at once when called there, else queued without
         /// waiting. Calls that arrive while the window is closed are dropped.
         /// </summary>
@@ -717,36 +730,17 @@ namespace PeldaRo
 
         public void ModelHasChanged_AUM_ALL()
         {
-            RunOnUiThread(delegate
-            {
-                m_UpdatingViews = true;
-                SyncViewWithModel();
-                m_UpdatingViews = false;
-                m_TabControl.Refresh();
-            });
+            RunOnUiThread(delegate { ShowModel(false); m_TabControl.Refresh(); });
         }
 
         public void ModelHasChanged_AUM_ALL_INIT()
         {
-            RunOnUiThread(delegate
-            {
-                // The views show the Model here; only the user's own edits go back to it.
-                m_UpdatingViews = true;
-                InitControls();
-                SyncViewWithModel();
-                m_UpdatingViews = false;
-                m_TabControl.Refresh();
-            });
+            RunOnUiThread(delegate { ShowModel(true); m_TabControl.Refresh(); });
         }
 
         public void ModelHasChanged_AUM_NOTABS()
         {
-            RunOnUiThread(delegate
-            {
-                m_UpdatingViews = true;
-                SyncViewWithModel();
-                m_UpdatingViews = false;
-            });
+            RunOnUiThread(delegate { ShowModel(false); });
         }
 
         /// <summary>

@@ -739,11 +739,6 @@ namespace PeldaRo
         /// </summary>
         public void SyncViewWithModel()
         {
-            const int MIN_RPM = 1000;
-            const int MAX_RPM = 7000;
-            const int DELTA_RPM = 100;
-            const double SKIP_FIRST_SEC = 0.5;
-
             try
             {
                 ClearContainters();
@@ -755,27 +750,10 @@ namespace PeldaRo
                 m_Model.m_DynoCorrRef = lWeather.DynoCorrectionFactor;
                 m_Model.m_AirDensityRef = lWeather.AirDensity;
 
-                for (int k = 0; k < m_Model.m_PowerTableArray.Count; k++)
-                {
-                    List<PowerSample> lSamples = new List<PowerSample>();
-                    List<RpmMappedSample> lRpmList = new List<RpmMappedSample>();
-                    ConvertTableToPowerSampleList(ref m_Model.m_PowerTableArray, k, ref lSamples, ref m_PreRunConditionsArr);
-                    CalculateMeanValues(k, ref lSamples);
-                    MapValuesToRpm(k, ref lSamples, ref lRpmList, ref m_PreRunConditionsArr, MIN_RPM, MAX_RPM, DELTA_RPM,
-                                   m_Model.m_PowerMeasurementWeight, m_Model.m_TireCircumference, m_Model.m_DynoCorr, m_Model.m_AirDensity);
-                    FillFuelCorrArr(ref lRpmList, SKIP_FIRST_SEC);
-                    m_EmbeddedPowerMeasurementContainer.Add(lRpmList);
-                }
-                for (int k = 0; k < m_Model.m_ReferencePowerTableArray.Count; k++)
-                {
-                    List<PowerSample> lSamples = new List<PowerSample>();
-                    List<RpmMappedSample> lRpmList = new List<RpmMappedSample>();
-                    ConvertTableToPowerSampleList(ref m_Model.m_ReferencePowerTableArray, k, ref lSamples, ref m_RefPreRunConditionsArr);
-                    CalculateMeanValues(k, ref lSamples);
-                    MapValuesToRpm(k, ref lSamples, ref lRpmList, ref m_RefPreRunConditionsArr, MIN_RPM, MAX_RPM, DELTA_RPM,
-                                   m_Model.m_PowerMeasurementWeightRef, m_Model.m_TireCircumferenceRef, m_Model.m_DynoCorrRef, m_Model.m_AirDensityRef);
-                    m_ReferencePowerMeasurementContainer.Add(lRpmList);
-                }
+                RunPipeline(m_Model.m_PowerTableArray, m_PreRunConditionsArr, m_EmbeddedPowerMeasurementContainer, true,
+                            m_Model.m_PowerMeasurementWeight, m_Model.m_TireCircumference, m_Model.m_DynoCorr, m_Model.m_AirDensity);
+                RunPipeline(m_Model.m_ReferencePowerTableArray, m_RefPreRunConditionsArr, m_ReferencePowerMeasurementContainer, false,
+                            m_Model.m_PowerMeasurementWeightRef, m_Model.m_TireCircumferenceRef, m_Model.m_DynoCorrRef, m_Model.m_AirDensityRef);
 
                 // The per-run curves draw from the first point lists, so only the measured runs
                 // fill them; the reference is drawn by its mean curves.
@@ -797,6 +775,32 @@ namespace PeldaRo
             catch (Exception e)
             {
                 MessageBox.Show("ViewPowerMeasurement: SyncViewWithModel " + e.Message, "Exception", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+        /// <summary>
+        /// Runs the pipeline for every power run of aPowerTables into aContainer; the measured
+        /// runs (aFillFuelCorr) also fill the fuel correction cells they passed.
+        /// </summary>
+        private void RunPipeline(List<DataTable> aPowerTables, List<PreRunCondtionSample> aPreRunConditionsArr, List<List<RpmMappedSample>> aContainer,
+                                 bool aFillFuelCorr, double aWeight, double aTireCircumference, double aDynoCorr, double anAirDensity)
+        {
+            const int MIN_RPM = 1000;
+            const int MAX_RPM = 7000;
+            const int DELTA_RPM = 100;
+            const double SKIP_FIRST_SEC = 0.5;
+
+            for (int k = 0; k < aPowerTables.Count; k++)
+            {
+                List<PowerSample> lSamples = new List<PowerSample>();
+                List<RpmMappedSample> lRpmList = new List<RpmMappedSample>();
+                ConvertTableToPowerSampleList(ref aPowerTables, k, ref lSamples, ref aPreRunConditionsArr);
+                CalculateMeanValues(k, ref lSamples);
+                MapValuesToRpm(k, ref lSamples, ref lRpmList, ref aPreRunConditionsArr, MIN_RPM, MAX_RPM, DELTA_RPM,
+                               aWeight, aTireCircumference, aDynoCorr, anAirDensity);
+                if (aFillFuelCorr)
+                    FillFuelCorrArr(ref lRpmList, SKIP_FIRST_SEC);
+                aContainer.Add(lRpmList);
             }
         }
 

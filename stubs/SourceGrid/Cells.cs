@@ -448,15 +448,7 @@ namespace SourceGrid.Cells.Controllers
         {
         }
 
-        public virtual void OnKeyPress(CellContext sender, KeyPressEventArgs e)
-        {
-        }
-
         public virtual void OnClick(CellContext sender, EventArgs e)
-        {
-        }
-
-        public virtual void OnDoubleClick(CellContext sender, EventArgs e)
         {
         }
 
@@ -472,20 +464,6 @@ namespace SourceGrid.Cells.Controllers
         /// Called when an edit starts, before the editor is shown.
         /// </summary>
         public virtual void OnEditStarted(CellContext sender, EventArgs e)
-        {
-        }
-
-        /// <summary>
-        /// Called when an edit ends, committed or cancelled, after the editor is hidden.
-        /// </summary>
-        public virtual void OnEditEnded(CellContext sender, EventArgs e)
-        {
-        }
-
-        /// <summary>
-        /// Called after a cell's value was changed by an edit or a paste.
-        /// </summary>
-        public virtual void OnValueChanged(CellContext sender, EventArgs e)
         {
         }
 
