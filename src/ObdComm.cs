@@ -397,7 +397,7 @@ namespace PeldaRo{
 				if (m_AnswerQueueLocked == false)
 				{
 					m_AnswerQueueLocked = true;
-					m_AnswerQueue.Enqueue(anObdAnswer);
+					lock (m_AnswerQueue) m_AnswerQueue.Enqueue(anObdAnswer);
 					m_AnswerQueueLocked = false;
 					break;
 				}
@@ -458,7 +458,7 @@ namespace PeldaRo{
 								{
 									LineCounter = 0;
 									m_CommandQueueLocked = true;
-									Command = m_CommandQueue.Dequeue();
+									lock (m_CommandQueue) Command = m_CommandQueue.Dequeue();
 									m_CommandQueueLocked = false;
 									WriteToEcuPort(Command.Cmd);
                                     m_ResentActivated = false;
@@ -696,7 +696,7 @@ namespace PeldaRo{
 						if (!m_AnswerQueueLocked)
 						{
                             m_AnswerQueueLocked = true;
-							anEcuAnswer = m_AnswerQueue.Dequeue();
+							lock (m_AnswerQueue) anEcuAnswer = m_AnswerQueue.Dequeue();
 							m_AnswerQueueLocked = false;
 							break;
 						}
@@ -830,7 +830,7 @@ namespace PeldaRo{
 					if (!m_CommandQueueLocked)
 					{
 						m_CommandQueueLocked = true;
-						m_CommandQueue.Enqueue(NewCommand);
+						lock (m_CommandQueue) m_CommandQueue.Enqueue(NewCommand);
 						m_CommandQueueLocked = false;
 						break;
 					}
