@@ -142,6 +142,8 @@ namespace PeldaRo
             this.m_CbShowFuelTrims = new CheckBox();
             this.m_CbShowLambdaValues = new CheckBox();
             this.m_CbShowKnockValues = new CheckBox();
+            foreach (CheckBox lCheckBox in new CheckBox[] { this.m_CbShowNrOfMeasurements, this.m_CbShowFuelTrims, this.m_CbShowLambdaValues, this.m_CbShowKnockValues })
+                lCheckBox.AutoSize = true;
             FlowLayoutPanel lMeasurementOptions = new FlowLayoutPanel();
             lMeasurementOptions.Dock = DockStyle.Fill;
             lMeasurementOptions.Controls.AddRange(new Control[] { this.m_BtProcessMeasurements, this.m_CbShowNrOfMeasurements,
@@ -170,6 +172,11 @@ namespace PeldaRo
             lPowerButtons.Dock = DockStyle.Fill;
             lPowerButtons.Controls.AddRange(new Control[] { this.m_BtLoadPowerMeasurement, this.m_BtProcessEgrInputData });
             this.m_TabPowerMeasurement = NewTabPage(1, this.m_ZgPowerMeasurement, lPowerButtons, this.m_TbPreRunConditions, this.m_TbPreRunRefConditions);
+            // The graph takes the height that the buttons and the two texts leave.
+            TableLayoutPanel lPowerLayout = (TableLayoutPanel)this.m_TabPowerMeasurement.Controls[0];
+            lPowerLayout.RowStyles[1] = new RowStyle(SizeType.Absolute, 35F);
+            lPowerLayout.RowStyles[2] = new RowStyle(SizeType.Absolute, 80F);
+            lPowerLayout.RowStyles[3] = new RowStyle(SizeType.Absolute, 80F);
 
             // Data logging
             this.m_TbLoggingValues = NewTextBox(true);
@@ -197,11 +204,17 @@ namespace PeldaRo
             this.m_ProgressBar.Size = new System.Drawing.Size(200, 16);
             this.m_LbStatus.MinimumSize = new System.Drawing.Size(400, 18);
             this.m_RbLogging.MinimumSize = new System.Drawing.Size(250, 18);
+            // The logging state is sized to its text; Mono does not size a control in a tool strip
+            // itself, and centres it in its host unless told otherwise.
+            this.m_RbLogging.AutoSize = true;
+            this.m_RbLogging.TextChanged += delegate { this.m_RbLogging.Size = this.m_RbLogging.PreferredSize; };
             this.m_RbLogging.AutoCheck = false;
             this.m_RbConnected.MinimumSize = new System.Drawing.Size(150, 18);
             this.m_RbConnected.AutoCheck = false;
+            ToolStripControlHost lLoggingHost = new ToolStripControlHost(this.m_RbLogging);
+            lLoggingHost.ControlAlign = System.Drawing.ContentAlignment.MiddleLeft;
             this.m_StatusStrip.Items.AddRange(new ToolStripItem[] { this.m_ProgressBar, new ToolStripControlHost(this.m_LbStatus),
-                new ToolStripControlHost(this.m_RbLogging), new ToolStripControlHost(this.m_RbConnected) });
+                lLoggingHost, new ToolStripControlHost(this.m_RbConnected) });
 
             this.m_ProgressTimer.Interval = 100;
 

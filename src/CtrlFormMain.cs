@@ -422,35 +422,59 @@ namespace PeldaRo
         }
 
         /// <summary>
-        /// The plainest input dialog: a text box with OK and Cancel. False when cancelled or not a
-        /// whole number.
+        /// The plainest input dialog: a text box with OK and Cancel. False when cancelled; a text
+        /// that is not a number shows the invalid-input message and gives false too.
         /// </summary>
-        private bool AskValue(string aQuestion, ref int aValue)
+        private bool AskValue(string aQuestion, ref double aValue)
         {
             using (Form lForm = new Form())
             {
                 TextBox lTextBox = new TextBox();
                 Button lOk = new Button();
+                Button lCancel = new Button();
                 lForm.Text = aQuestion;
-                lForm.ClientSize = new System.Drawing.Size(300, 60);
+                lForm.ClientSize = new System.Drawing.Size(300, 70);
                 lTextBox.SetBounds(10, 10, 200, 20);
                 lOk.SetBounds(220, 8, 70, 24);
                 lOk.Text = "OK";
                 lOk.DialogResult = DialogResult.OK;
-                lForm.Controls.AddRange(new Control[] { lTextBox, lOk });
+                lCancel.SetBounds(220, 38, 70, 24);
+                lCancel.Text = m_Str.BtCancel;
+                lCancel.DialogResult = DialogResult.Cancel;
+                lForm.Controls.AddRange(new Control[] { lTextBox, lOk, lCancel });
                 lForm.AcceptButton = lOk;
-                return lForm.ShowDialog(this) == DialogResult.OK && int.TryParse(lTextBox.Text, out aValue);
+                lForm.CancelButton = lCancel;
+                if (lForm.ShowDialog(this) != DialogResult.OK)
+                    return false;
+                if (double.TryParse(lTextBox.Text, out aValue))
+                    return true;
+                MessageBox.Show(m_Str.DialogInvalidInput, m_Str.MsgTitleWarning, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return false;
             }
         }
 
+        /// <summary>
+        /// The value is asked in the unit the grid shows; a value to set is turned into the raw
+        /// value with the display factor and offset of the selection's first cell.
+        /// </summary>
         private void EditSelection(Model.SelectionMode aMode, string aQuestion)
         {
-            int lValue = 0;
+            double lValue = 0;
+            Model.LastSelection lSelection = m_Model.m_LastSelection;
 
-            if (m_Model.m_LastSelection.SelectedGrid == null)
+            if (lSelection.SelectedGrid == null)
                 MessageBox.Show(m_Str.DialogNoDataSelected, m_Str.MsgTitleInfo, MessageBoxButtons.OK, MessageBoxIcon.Information);
             else if (aMode == Model.SelectionMode.SM_ROLLBACK || AskValue(aQuestion, ref lValue))
-                m_Model.ModifySelectedTableCells(m_Model.m_LastSelection, lValue, aMode);
+            {
+                if (aMode == Model.SelectionMode.SM_ABSOLUTE)
+                {
+                    SourceGrid.Position lFirst = lSelection.SelectedGrid.Selection.GetSelectionRegion().GetCellsPositions()[0];
+                    int lRow = lFirst.Row - lSelection.SelectedGrid.FixedRows;
+                    int lCol = lFirst.Column - lSelection.SelectedGrid.FixedColumns;
+                    lValue = lValue / lSelection.m_ViewBase.m_DisplayValueFactor[lRow, lCol] - lSelection.m_ViewBase.m_DisplayOffset[lRow, lCol];
+                }
+                m_Model.ModifySelectedTableCells(lSelection, (int)Math.Round(lValue), aMode);
+            }
         }
 
         /// <summary>
@@ -510,7 +534,11 @@ namespace PeldaRo
             using (OpenFileDialog lDialog = new OpenFileDialog())
             {
                 lDialog.Filter = "*.smp|*.smp";
-                if (lDialog.ShowDialog(this) == DialogResult.OK && !m_Model.ReadFromFile(lDialog.FileName))
+                if (lDialog.ShowDialog(this) != DialogResult.OK) return;
+
+                bool lLoaded = m_Model.ReadFromFile(lDialog.FileName);
+                ShowModel(true);
+                if (!lLoaded)
                     MessageBox.Show(m_Str.DialogFileNotCompatible, m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
@@ -654,8 +682,7 @@ namespace PeldaRo
             {
                 m_Model.RemovePowerReference();
                 m_Model.CheckToClearPowerMeassurements(false);
-                m_ViewPowerMeasurement.ClearContainters();
-                m_ZgPowerMeasurement.Invalidate();
+                m_ViewPowerMeasurement.SyncViewWithModel();
             }
         }
 

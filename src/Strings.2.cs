@@ -17,6 +17,7 @@
 
 			if (Ned)
 			{
+				BtCancel = "Annuleren";
 				NrOfErrors = "Aantal foutcodes";
 				IntakeTemp = "Inlaatluchttemperatuur";
 				BatteryVoltage = "Accuspanning";
@@ -286,6 +287,7 @@
 			}
 			else
 			{
+				BtCancel = "Cancel";
 				NrOfErrors = "Number of error codes";
 				IntakeTemp = "Intake air temperature";
 				BatteryVoltage = "Battery voltage";

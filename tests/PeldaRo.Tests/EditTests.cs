@@ -65,6 +65,19 @@ namespace PeldaRo.Tests
                         Assert.Equal(lExpected, lRam.m_TableData[r, c]);
                     }
 
+                // Set to a value in the unit the grid shows (factor 0.354), then to a text that is no number.
+                Ui.Answer = DialogResult.OK;
+                Ui.Input = "30.1";
+                lWindow.Click("m_MenuItemEditSelection");
+                Assert.Equal(85, lRam.m_TableData[1, 2]);
+                Assert.Equal(85, lRam.m_TableData[2, 3]);
+                Assert.Equal((30.1).ToString("N1"), lView.m_GridRef[3, 4].Value);
+                Ui.Input = "abc";
+                lWindow.Click("m_MenuItemEditSelection");
+                Assert.Contains(Ui.GetMessages(), m => m.Contains(new Strings().DialogInvalidInput));
+                Assert.Equal(85, lRam.m_TableData[2, 3]);
+                Ui.Answer = DialogResult.Yes;
+
                 Ui.Run(() => lWindow.Model.ModifySelectedTableCells(lSelection, 1000, Model.SelectionMode.SM_ABSOLUTE));
                 Assert.Equal(lRam.m_MaxValidValue, lRam.m_TableData[2, 3]);
 

@@ -53,6 +53,26 @@ namespace PeldaRo.Tests
         }
 
         [Fact]
+        public void OpeningAMapThatDiffersFromFlashShowsTheDifferingCellsGreen()
+        {
+            string lFile = TempFile("changed");
+            using (MainWindow lWindow = MainWindow.WithTestMap())
+            {
+                lWindow.Field<ViewBase>("m_ViewFuelLambda1").m_ConnectedTableRam.m_TableData[2, 3] += 100;
+                Ui.Run(() => lWindow.Model.WriteToFile(lFile, true));
+            }
+            using (MainWindow lWindow = new MainWindow())
+            {
+                Ui.Answer = DialogResult.OK;
+                Ui.Input = lFile;
+                lWindow.Click("m_MenuItemOpenMap");
+                SourceGrid.Grid lGrid = lWindow.Field<ViewBase>("m_ViewFuelLambda1").m_GridRef;
+                Assert.Equal(System.Drawing.Color.FromArgb(20, 150, 20), lGrid[3, 4].View.ForeColor);
+                Assert.Equal(System.Drawing.Color.Black, lGrid[3, 5].View.ForeColor);
+            }
+        }
+
+        [Fact]
         public void MapWithAWrongRowChecksumIsRefusedAndLeftUnlocked()
         {
             string lFile = TempFile("damaged");

@@ -64,6 +64,9 @@ namespace PeldaRo.Tests
                 Assert.Empty(lWindow.Model.m_PowerTableArray);
                 Assert.Empty(Curves(lWindow));
                 Assert.Empty(lWindow.Field<ZedGraphControl>("m_ZgPowerMeasurement").GraphPane.CurveList);
+                Assert.Equal("", lWindow.Field<TextBox>("m_TbPreRunConditions").Text);
+                Assert.False(lWindow.Field<Button>("m_BtLoadPowerMeasurement").Enabled);
+                Assert.False(lWindow.Field<Button>("m_BtProcessEgrInputData").Enabled);
             }
         }
 

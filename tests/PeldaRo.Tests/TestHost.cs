@@ -21,6 +21,8 @@ namespace PeldaRo.Tests
         public static readonly List<string> Messages = new List<string>();
         /// <summary>The answer given to every message box and dialog.</summary>
         public static DialogResult Answer = DialogResult.Yes;
+        /// <summary>The text typed into a dialog before it is confirmed with OK (or Open).</summary>
+        public static string Input = "";
 
         public static void Run(Action anAction)
         {
@@ -100,7 +102,7 @@ namespace PeldaRo.Tests
         {
             foreach (Control lControl in aParent.Controls)
             {
-                if (lControl is Button && lControl.Text == "OK") return (Button)lControl;
+                if (lControl is Button && (lControl.Text == "OK" || lControl.Text == "Open")) return (Button)lControl;
                 Button lButton = FindOkButton(lControl);
                 if (lButton != null) return lButton;
             }
@@ -133,6 +135,10 @@ namespace PeldaRo.Tests
                     Button lOk = FindOkButton(lForm);
                     if (Answer == DialogResult.OK && lOk != null)
                     {
+                        // A file dialog takes the name in its editable combo box.
+                        foreach (Control lControl in lForm.Controls)
+                            if (lControl is TextBox || (lControl is ComboBox && ((ComboBox)lControl).DropDownStyle != ComboBoxStyle.DropDownList))
+                                lControl.Text = Input;
                         lOk.PerformClick();
                         continue;
                     }
