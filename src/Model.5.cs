@@ -6,11 +6,6 @@ namespace PeldaRo
 {
     partial class Model
     {
-        /// <summary>
-        /// Steps of the polled state machines below. Each method is called repeatedly while
-        /// SubState holds its position, and every exit path sets SubState back to INIT so the next
-        /// operation starts clean.
-        /// </summary>
         #region Flash CAN table headers functions
 
         /// <summary>

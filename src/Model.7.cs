@@ -288,6 +288,11 @@ namespace PeldaRo
             SS_DATA_MODIFIED_BY_USER,
             SS_DATA_SAVED_TO_FILE
         }
+        /// <summary>
+        /// Steps of the polled state machines in the Model. Each method is called repeatedly while
+        /// SubState holds its position, and every exit path sets SubState back to INIT so the next
+        /// operation starts clean.
+        /// </summary>
         enum SUB_STATE
         {
             INIT,

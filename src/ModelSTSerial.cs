@@ -606,8 +606,7 @@ namespace PeldaRo
                                 else if (words.Length > 0)
                                 {
                                     // Each table header line is matched against every table id
-                                    // below TT_MOD_VERY_OLD. Index 0 and ids from TT_MOD_VERY_OLD
-                                    // upward are never loaded from a file.
+                                    // below TT_LAST. Index 0 is never loaded from a file.
                                     for (Int32 i = 1; i < (Int32)TableId.TT_LAST; i++)
                                     {
                                         if (m_TableArray[i] != null)

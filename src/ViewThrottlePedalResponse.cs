@@ -25,15 +25,15 @@ namespace PeldaRo
 
         Util      m_Util = new Util();
 
-        /// <summary>
-        /// The two lists are indexed by ThrottlePedalGraphArrAssignment. The entries for the
-        /// original and new curves must exist before SyncViewWithModel runs.
-        /// </summary>
         enum ThrottlePedalGraphArrAssignment
         {
             EV_ORIGINAL,
             EV_NEW
         }
+        /// <summary>
+        /// The two lists are indexed by ThrottlePedalGraphArrAssignment. The entries for the
+        /// original and new curves must exist before SyncViewWithModel runs.
+        /// </summary>
         List<PointPairList> m_PointPairListArr = new List<PointPairList>();
         List<LineItem>        m_LineItemArr      = new List<LineItem>();
 
