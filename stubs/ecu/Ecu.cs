@@ -128,8 +128,7 @@ namespace EcuStandIn
 
         /// <summary>
         /// Adds every table the map lacked: a FLASH or RAM copy from its partner when that one is
-        /// there, else an empty table of the default shape. Adds two stored error codes when the
-        /// map had none.
+        /// there, else an empty table of the default shape.
         /// </summary>
         public void CompleteMemory()
         {
@@ -152,34 +151,6 @@ namespace EcuStandIn
                 }
                 Tables[id] = t;
             }
-            if (ErrorCodes.Count == 0)
-            {
-                ErrorCodes.Add(MakeErrorCode(0x01, 0x71, 1500, 45, 88));   // P0171
-                ErrorCodes.Add(MakeErrorCode(0x03, 0x00, 3200, 92, 91));   // P0300
-            }
-        }
-
-        private static byte[] MakeErrorCode(byte hi, byte lo, int rpm, int mapKpa, int coolantC)
-        {
-            byte[] a = new byte[88];
-            a[0] = 0x52;
-            a[6] = hi;
-            a[7] = lo;
-            // Freeze frame, at the byte positions ViewFreezeFrame reads.
-            a[12] = 0x02;                           // fuel system state
-            a[19] = (byte)(mapKpa * 255 / 100);     // engine load
-            a[25] = (byte)(coolantC + 40);          // coolant temperature
-            a[31] = 0x84;                           // short term fuel trim
-            a[37] = 0x7C;                           // long term fuel trim
-            a[43] = (byte)mapKpa;                   // MAP
-            a[48] = (byte)((rpm * 4) >> 8);         // rpm
-            a[49] = (byte)(rpm * 4);
-            a[55] = (byte)(rpm / 50);               // vehicle speed
-            a[61] = (byte)(mapKpa * 2);             // throttle
-            a[73] = (byte)mapKpa;                   // slow MAP
-            a[79] = 147;                            // commanded AFR 14.7
-            a[84] = (byte)(mapKpa * 2);             // throttle pedal
-            return a;
         }
 
         /// <summary>True when any RAM table differs from its FLASH copy.</summary>
@@ -515,6 +486,7 @@ namespace EcuStandIn
                 case 0x52:  // alternative MIL mode
                     if (paramCount < 1 || param > 4) return Status(0x52, param, 0x01);
                     MilMode = param;
+                    m_Dirty = true;
                     return Status(0x52, param, 0x00);
 
                 case 0x53:
@@ -621,23 +593,29 @@ namespace EcuStandIn
         /// <summary>
         /// The internal logger: in closed loop logging (mode 1) and ignition and knock logging
         /// (mode 3) every live row counts one sample in table 240 at the cell of its fuel lambda 1
-        /// axes, and adds the cell's short term fuel trim (mode 1) or knock input (mode 3) to
-        /// table 241 and its lambda voltage to 242, each a total over the last 255 samples.
+        /// axes and adds its readings to the slots, each a total over the last 255 samples: in
+        /// mode 1 the short term fuel trim (241), lambda voltage (242) and knock input (243), in
+        /// mode 3 the ignition advance (241), knock input (242) and EGR input (243).
         /// </summary>
         private void LogSample(byte[] liveRow)
         {
-            EcuTable count, slot1, slot2;
-            if ((LoggingMode != 1 && LoggingMode != 3) ||
-                !Tables.TryGetValue(240, out count) || !Tables.TryGetValue(241, out slot1) || !Tables.TryGetValue(242, out slot2))
+            EcuTable count;
+            if ((LoggingMode != 1 && LoggingMode != 3) || !Tables.TryGetValue(240, out count))
                 return;
             int row = Math.Min(liveRow[35] / 16, count.Rows - 1);
             int col = Math.Min(liveRow[34] / 16, count.Cols - 1);
             long n = count.Get(row, col);
-            int sample = LoggingMode == 1
-                ? 128 + ((row * 3 + col) % 9) - 4           // a trim of -3 % to +3 % per cell
-                : (row >= 12 ? 16 : 8);                     // knock input, higher at high load
-            Accumulate(slot1, row, col, n, sample);
-            Accumulate(slot2, row, col, n, liveRow[14]);
+            // The knock sensor voltage (20 mV a count) in the logger's knock input counts of 5/57.5 V.
+            int knock = (int)Math.Round(liveRow[66] / 50.0 * 57.5 / 5);
+            int[] samples = LoggingMode == 1
+                ? new int[] { liveRow[16], liveRow[14], knock }
+                : new int[] { liveRow[13], knock, liveRow[12] };
+            for (int i = 0; i < samples.Length; i++)
+            {
+                EcuTable slot;
+                if (Tables.TryGetValue(241 + i, out slot))
+                    Accumulate(slot, row, col, n, samples[i]);
+            }
             count.Set(row, col, Math.Min(n + 1, MaxCell(count)));
             m_Dirty = true;
         }

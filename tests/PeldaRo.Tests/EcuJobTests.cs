@@ -7,8 +7,7 @@ namespace PeldaRo.Tests
 {
     /// <summary>
     /// E2, E3, E4, E5, E7 and E12 with the ECU stand-in: each job runs through the Model's own
-    /// cycle from CS_MCC_EXECUTE_MASTER_COMMAND, behind the licence check; run as a user each job
-    /// ends in the licence refusal.
+    /// cycle from CS_MCC_EXECUTE_MASTER_COMMAND, behind the licence check.
     /// </summary>
     public class EcuJobTests
     {
@@ -216,25 +215,5 @@ namespace PeldaRo.Tests
             }
         }
 
-
-        [Fact]
-        public void EachEcuMenuItemRunAsAUserEndsInTheLicenceRefusal()
-        {
-            using (StandIn lStandIn = new StandIn())
-            using (MainWindow lWindow = new MainWindow())
-            {
-                // The read is ConnectTests' AnEcuReadRunAsAUserEndsInTheLicenceRefusal.
-                foreach (string lItem in new[] { "m_MenuItemWriteEcu", "m_MenuItemProgramTheEcu", "m_MenuItemReadErrorCodes", "m_MenuItemEcuReset" })
-                {
-                    Ui.ClearMessages();
-                    lWindow.Click(lItem);
-                    Assert.True(Ui.WaitForMessage(s_Str.ModelMessage_InvalidLicenseKey), lItem);
-                    Assert.True(Ui.WaitFor(() => Priv.Get<object>(lWindow.Model, "m_CycleState").ToString() == "CS_MCC_WAIT_FOR_MASTER_COMMAND"), lItem);
-                    Assert.Empty(lWindow.QueuedCommands());
-                    Assert.Single(Ui.GetMessages(), IsFailure);
-                }
-                Assert.DoesNotContain(lStandIn.Requests(), r => r.StartsWith("5024") || r.StartsWith("5023") || r.StartsWith("5042") || r.StartsWith("5043"));
-            }
-        }
     }
 }

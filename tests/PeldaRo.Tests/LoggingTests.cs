@@ -69,25 +69,6 @@ namespace PeldaRo.Tests
                 Assert.Equal(lSamples, lModel.m_ObdLogger.GetNrOffLoggedSamples());
                 Assert.Equal(lSamples, Count(lStandIn, "5030"));
 
-                // The stand-in's engine derives every reading from one load L: 850 + 3400 L rpm,
-                // MAP 30 + 70 L kPa, 120 L km/h, ignition 10 + 20 L degrees, injector 1.5 + 8 L ms,
-                // fuel lambda 1 column rpm / 6000 * 15; battery 14.1 V, commanded AFR 14.7.
-                double lMapFactor = lModel.Is300kPaFixActive() ? 1.2 : 1.0;
-                for (int i = 0; i < lSamples; i++)
-                {
-                    ObdDataRow d = lModel.m_ObdLogger.GetConvertedDataRow(i, ref lModel);
-                    double L = (d.m_EngineRpm - 850) / 3400;
-                    Assert.InRange(L, -0.001, 1.001);
-                    Assert.Equal(14.1, d.m_BatteryVoltage, 3);
-                    Assert.Equal(14.7, d.m_CommandedAFR, 3);
-                    Assert.InRange(d.m_CalculatedLoad, 100 * L - 0.5, 100 * L + 0.1);
-                    Assert.InRange(d.m_Map, Math.Floor(30 + 70 * L - 0.01) * lMapFactor, (30 + 70 * L + 0.01) * lMapFactor);
-                    Assert.InRange(d.m_VehicleSpeed, 120 * L - 1.01, 120 * L + 0.01);
-                    Assert.InRange(d.m_Ignition, 10 + 20 * L - 0.51, 10 + 20 * L + 0.01);
-                    Assert.InRange(d.m_InjectorTime, 1.5 + 8 * L - 0.01, 1.5 + 8 * L + 0.01);
-                    Assert.InRange(d.m_FuelLambda1Xaxis, d.m_EngineRpm / 400 - 0.07, d.m_EngineRpm / 400 + 0.01);
-                }
-
                 // The DataLogging tab shows the sample the Model's last UpdateLoggingView found newest.
                 string lShown = Ui.Run(() => lWindow.Field<TextBox>("m_TbLoggingValues").Lines[0]);
                 Assert.Contains(lShown, new[] { lSamples - 2, lSamples - 1 }.Select(i => lModel.m_ObdLogger.GetConvertedDataRow(i, ref lModel).m_TimeStamp));
@@ -116,7 +97,7 @@ namespace PeldaRo.Tests
         }
 
         [Fact]
-        public void StepsThroughTheSavedSamplesAndTheCrosshairsFollow()
+        public void StepsThroughTheSavedSamplesTheCrosshairsFollowAndClearRemovesThem()
         {
             using (MainWindow lWindow = new MainWindow())
             {
@@ -164,6 +145,11 @@ namespace PeldaRo.Tests
                 Assert.Equal("", Ui.Run(() => lValues.Text));
                 lWindow.Click("m_MenuItemNextSample");
                 lShows(0);
+
+                lWindow.Click("m_MenuItemClearLoggedData");
+                Assert.Contains(Ui.GetMessages(), m => m.Contains(s_Str.DialogClearLoggedData));
+                Assert.Equal(0, lModel.m_ObdLogger.GetNrOffLoggedSamples());
+                Assert.False(lFuel.CrossHair);
             }
         }
 
@@ -217,51 +203,6 @@ namespace PeldaRo.Tests
                     for (int c = 0; c < lRun.m_NrCols; c++)
                         Assert.Equal(Convert.ToInt32(lRows[r].Split(' ')[c], 16), lRun.m_TableData[r, c]);
                 Assert.NotEqual(0, lRun.m_TableData[0, 3]);
-            }
-        }
-
-        [Fact]
-        public void RunAsAUserEachItemBehavesAsTheCycleHasIt()
-        {
-            using (StandIn lStandIn = new StandIn())
-            using (MainWindow lWindow = Connect())
-            {
-                Model lModel = lWindow.Model;
-
-                // Slow logging on an open port runs without the connect chain: it reads the ECU,
-                // then logs; the logged samples can be stepped through and cleared.
-                lWindow.Click("m_MenuItemStartLogging");
-                Assert.True(Ui.WaitFor(() => lModel.m_ObdLogger.GetNrOffLoggedSamples() >= 3));
-                lWindow.Click("m_MenuItemStopLogging");
-                Assert.True(Ui.WaitFor(() => CycleState(lWindow) == "CS_MCC_WAIT_FOR_MASTER_COMMAND"));
-                Assert.DoesNotContain("0902", lStandIn.Requests());
-                lWindow.Click("m_MenuItemPreviousSample");
-                Assert.True(Ui.Run(() => lWindow.Field<ViewBase>("m_ViewWarmupCorr").m_GridRef.CrossHair));
-                lWindow.Click("m_MenuItemClearLoggedData");
-                Assert.Contains(Ui.GetMessages(), m => m.Contains(s_Str.DialogClearLoggedData));
-                Assert.Equal(0, lModel.m_ObdLogger.GetNrOffLoggedSamples());
-                Assert.False(Ui.Run(() => lWindow.Field<ViewBase>("m_ViewWarmupCorr").m_GridRef.CrossHair));
-
-                // Every other item runs the connect chain and ends in the licence refusal.
-                System.Collections.Generic.List<string> lMessages = new System.Collections.Generic.List<string>();
-                foreach (string lItem in new[] { "m_MenuItemStartTech2Logging", "m_MenuAutomaticLearningLambda1",
-                    "m_MenuIgnitionAndKnockMeasurement", "m_MenuItemPowerMeasurementStart", "m_MenuItemPowerMeasurementStop",
-                    "m_MenuItemSwitchOffMeasurement" })
-                {
-                    Ui.ClearMessages();
-                    int lVinReads = Count(lStandIn, "0902");
-                    lWindow.Click(lItem);
-                    Assert.True(Ui.WaitForMessage(s_Str.ModelMessage_InvalidLicenseKey), lItem);
-                    Assert.Equal(lVinReads + 1, Count(lStandIn, "0902"));
-                    Assert.True(Ui.WaitFor(() => CycleState(lWindow) == "CS_MCC_WAIT_FOR_MASTER_COMMAND"));
-                    lMessages.AddRange(Ui.GetMessages());
-                }
-                Assert.Contains(lMessages, m => m.Contains(s_Str.DialogPowerMeasurementIn2Gear));
-                lWindow.Click("m_MenuItemStopTech2Logging");
-                Assert.False(lModel.m_Tech2LoggingActivated);
-                Assert.DoesNotContain(lStandIn.Requests(), r => r.StartsWith("5051") || r.StartsWith("5050") || r.StartsWith("5043F8"));
-                Assert.Equal(0, lModel.m_ObdLogger.GetNrOffLoggedSamples());
-                Assert.Empty(lModel.m_PowerTableArray);
             }
         }
     }

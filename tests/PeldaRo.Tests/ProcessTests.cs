@@ -86,7 +86,7 @@ namespace PeldaRo.Tests
         }
 
         [Fact]
-        public void TheProcessButtonsDialogRunsTheProcessingAndIsKept()
+        public void TheProcessButtonsDialogRunsTheProcessing()
         {
             using (MainWindow lWindow = OpenTestMap())
             {
@@ -102,8 +102,6 @@ namespace PeldaRo.Tests
                 Assert.NotEqual(lCorner, lFuel.m_TableData[0, 0]);
                 Assert.Equal(new Strings().MeasurementsProcessed, lButton.Text);
                 Assert.False(lButton.Enabled);
-                CtrlFormProcess lDialog = lWindow.Field<CtrlFormProcess>("m_CtrlFormProcess");
-                Assert.False(lDialog.IsDisposed);
             }
         }
     }

@@ -318,7 +318,7 @@ namespace PeldaRo.Tests
             string[] lLines = File.ReadAllLines(DumpFile);
             for (int i = 0; i < lLines.Length; i++)
             {
-                if (!lLines[i].StartsWith("TABLE_ID: ") || lLines.Length < i) continue;
+                if (!lLines[i].StartsWith("TABLE_ID: ")) continue;
                 List<string> lRows = new List<string>();
                 for (int j = i + 1; j < lLines.Length && lLines[j].Trim() != ""; j++) lRows.Add(lLines[j].Trim());
                 if (!lTables.ContainsKey(Convert.ToInt32(lLines[i].Substring(10), 16)))
