@@ -455,7 +455,8 @@ namespace PeldaRo
 
         /// <summary>
         /// The value is asked in the unit the grid shows; a value to set is turned into the raw
-        /// value with the display factor and offset of the selection's first cell.
+        /// value with the display factor and offset of the selection's first cell, a percentage is
+        /// rounded to a whole one.
         /// </summary>
         private void EditSelection(Model.SelectionMode aMode, string aQuestion)
         {
