@@ -418,7 +418,7 @@ namespace PeldaRo
                 return SaveFileWorker();
 
             m_Model.WriteToFile(m_Model.GetFileName(), true);
-            return true;
+            return !m_Model.DataChanged();
         }
 
         /// <summary>
@@ -827,7 +827,7 @@ namespace PeldaRo
                 m_Model.WriteToFile(lDialog.FileName, true);
                 Text = m_Model.GetFileName();
             }
-            return true;
+            return !m_Model.DataChanged();
         }
 
         #endregion

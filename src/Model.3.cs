@@ -508,7 +508,7 @@ namespace PeldaRo
                                 m_NrOfRetries ++;
                                 m_ObdPort.ResetInterface();
                                 SubState = SUB_STATE.INIT;
-                                retval = RetvalProcess.RP_SUCCEEDED;
+                                retval = RetvalProcess.RP_ERROR;
                             }
                         }
                         else if (m_TimeOutSw.ElapsedMilliseconds > 1000)
@@ -613,7 +613,7 @@ namespace PeldaRo
                                 m_NrOfRetries ++;
                                 m_ObdPort.ResetInterface();
                                 SubState = SUB_STATE.INIT;
-                                retval = RetvalProcess.RP_SUCCEEDED;
+                                retval = RetvalProcess.RP_ERROR;
                             }
                         }
                         else if (m_TimeOutSw.ElapsedMilliseconds > 2000)
@@ -698,7 +698,7 @@ namespace PeldaRo
                                 m_NrOfRetries ++;
                                 m_ObdPort.ResetInterface();
                                 SubState = SUB_STATE.INIT;
-                                retval = RetvalProcess.RP_SUCCEEDED;
+                                retval = RetvalProcess.RP_ERROR;
                             }
                         }
                         else if (m_TimeOutSw.ElapsedMilliseconds > 2000)
@@ -879,7 +879,7 @@ namespace PeldaRo
                                 m_NrOfRetries ++;
                                 m_ObdPort.ResetInterface();
                                 SubState = SUB_STATE.INIT;
-                                retval = RetvalProcess.RP_SUCCEEDED;
+                                retval = RetvalProcess.RP_ERROR;
                             }
                         }
                         else if (m_TimeOutSw.ElapsedMilliseconds > 2000)
@@ -953,7 +953,7 @@ namespace PeldaRo
                                 m_NrOfRetries ++;
                                 m_ObdPort.ResetInterface();
                                 SubState = SUB_STATE.INIT;
-                                retval = RetvalProcess.RP_SUCCEEDED;
+                                retval = RetvalProcess.RP_ERROR;
                             }
                         }
                         else if (m_TimeOutSw.ElapsedMilliseconds > 2000)
@@ -1025,7 +1025,7 @@ namespace PeldaRo
                                 m_NrOfRetries ++;
                                 m_ObdPort.ResetInterface();
                                 SubState = SUB_STATE.INIT;
-                                retval = RetvalProcess.RP_SUCCEEDED;
+                                retval = RetvalProcess.RP_ERROR;
                             }
                         }
                         else if (m_TimeOutSw.ElapsedMilliseconds > 2000)

@@ -80,9 +80,9 @@ namespace PeldaRo
                                 // tables in any order.
                                 if (!(m_TableArray[AnswerDescription.Answer[2]].FillTableFromObdMsg(ref AnswerDescription)))
                                 {
-                                    // A failed fill sets the error result, but the table
-                                    // completion check below still runs and can replace it with
-                                    // success when this was the last table.
+                                    // A failed fill sets the error result, and the table
+                                    // completion check below is skipped so it cannot replace it
+                                    // with success.
                                     SubState = SUB_STATE.INIT;
                                     Retval = RetvalProcess.RP_ERROR;
                                 }
@@ -91,6 +91,7 @@ namespace PeldaRo
                                 // tables that are correct.
                                 m_ProgressValue++;
 
+                                if (Retval != RetvalProcess.RP_ERROR)
                                 switch (Tables)
                                 {
                                     case REQUESTED_TABLES.FLASH:
@@ -479,13 +480,13 @@ namespace PeldaRo
 
         /// <summary>
         /// Compares table 22 with table 21 entry by entry and returns true at the first difference.
-        /// The loop bound comes from the total element count of table 22.
+        /// The loop bound is the column count of table 22.
         /// </summary>
         private bool CheckIfParametersChanged()
         {
             bool RetVal = false;
 
-            for (int idx = 0; idx < m_TableArray[22].m_TableData.Length; idx++)
+            for (int idx = 0; idx < m_TableArray[22].m_NrCols; idx++)
             {
                 // Only row 0 of each table is compared.
                 int NewChkMisfireRpm = m_TableArray[22].m_TableData[0, idx];

@@ -119,7 +119,7 @@ namespace PeldaRo
         /// Polled reader for stored fault codes. It requests one code per round trip, indexed by
         /// ErrorCounter, and loops REQUEST to PROCESS until the ECU reports an empty slot or PID
         /// 0x05. Every call returns RP_PROCESSING until it finishes. ErrorCounter survives between
-        /// calls and is cleared only on normal completion.
+        /// calls and is cleared when a read starts and on normal completion.
         /// </summary>
         RetvalProcess ReadErrorCodes()
         {
@@ -131,6 +131,7 @@ namespace PeldaRo
                 {
                     case SUB_STATE.INIT:
                         m_ErrorCodeDescription.Clear();
+                        ErrorCounter = 0;
                         SubState = SUB_STATE.REQUEST;
                         // INIT falls straight through so that the first call already sends the
                         // request and does not waste a poll cycle.
@@ -191,7 +192,7 @@ namespace PeldaRo
                                 m_NrOfRetries += 1;
                                 m_ObdPort.ResetInterface();
                                 SubState = SUB_STATE.INIT;
-                                retval = RetvalProcess.RP_SUCCEEDED;
+                                retval = RetvalProcess.RP_ERROR;
                             }
                         }
                         else
@@ -287,7 +288,7 @@ namespace PeldaRo
                                 m_NrOfRetries += 1;
                                 m_ObdPort.ResetInterface();
                                 SubState = SUB_STATE.INIT;
-                                retval = RetvalProcess.RP_SUCCEEDED;
+                                retval = RetvalProcess.RP_ERROR;
                             }
                         }
                         else
@@ -382,7 +383,7 @@ namespace PeldaRo
                                 m_NrOfRetries += 1;
                                 m_ObdPort.ResetInterface();
                                 SubState = SUB_STATE.INIT;
-                                retval = RetvalProcess.RP_SUCCEEDED;
+                                retval = RetvalProcess.RP_ERROR;
                             }
                         }
                         else
@@ -464,7 +465,7 @@ namespace PeldaRo
                                 m_NrOfRetries += 1;
                                 m_ObdPort.ResetInterface();
                                 SubState = SUB_STATE.INIT;
-                                retval = RetvalProcess.RP_SUCCEEDED;
+                                retval = RetvalProcess.RP_ERROR;
                             }
                         }
                         else
@@ -546,7 +547,7 @@ namespace PeldaRo
                                 m_NrOfRetries += 1;
                                 m_ObdPort.ResetInterface();
                                 SubState = SUB_STATE.INIT;
-                                retval = RetvalProcess.RP_SUCCEEDED;
+                                retval = RetvalProcess.RP_ERROR;
                             }
                         }
                         else
@@ -653,7 +654,7 @@ namespace PeldaRo
                                 m_NrOfRetries += 1;
                                 m_ObdPort.ResetInterface();
                                 SubState = SUB_STATE.INIT;
-                                retval = RetvalProcess.RP_SUCCEEDED;
+                                retval = RetvalProcess.RP_ERROR;
                             }
                         }
                         else
@@ -772,7 +773,7 @@ namespace PeldaRo
                                 m_NrOfRetries += 1;
                                 m_ObdPort.ResetInterface();
                                 SubState = SUB_STATE.INIT;
-                                retval = RetvalProcess.RP_SUCCEEDED;
+                                retval = RetvalProcess.RP_ERROR;
                             }
                         }
                         else
@@ -885,7 +886,7 @@ namespace PeldaRo
                                 m_NrOfRetries += 1;
                                 m_ObdPort.ResetInterface();
                                 SubState = SUB_STATE.INIT;
-                                retval = RetvalProcess.RP_SUCCEEDED;
+                                retval = RetvalProcess.RP_ERROR;
                             }
                         }
                         else

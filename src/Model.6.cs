@@ -35,14 +35,17 @@ namespace PeldaRo
 
         /// <summary>
         /// Writes the whole session as text, one section after another. The order of sections and
-        /// of lines within a section is the file layout. The save state is set to saved even when
-        /// an exception was caught part-way through.
+        /// of lines within a section is the file layout. The save state is set to saved only when
+        /// no exception was caught.
         /// </summary>
         public void WriteToFile(string aFileName, bool CloseFile)
         {
+            bool lSaved = false;
+            // Any writer already held in m_StreamWriter is dropped without being closed here, so a
+            // file that cannot be opened leaves no earlier, closed writer to flush.
+            m_StreamWriter = null;
             try
             {
-                // Any writer already held in m_StreamWriter is replaced without being closed here.
                 m_StreamWriter = new StreamWriter(aFileName); ;
 
                 //Add warning to file
@@ -184,6 +187,7 @@ namespace PeldaRo
                     m_StreamWriter.WriteLine(this.m_ObdLogger.GetRawTimestampedObdSample(i));
                 }
                 m_StreamWriter.WriteLine("");
+                lSaved = true;
             }
             catch (System.Exception ex)
             {
@@ -199,7 +203,8 @@ namespace PeldaRo
                     m_StreamWriter.Close();
             }
             
-            this.SetSaveState(SAVE_STATE.SS_DATA_SAVED_TO_FILE);
+            if (lSaved)
+                this.SetSaveState(SAVE_STATE.SS_DATA_SAVED_TO_FILE);
         }
 
         public void SetNoteText(String aNoteText)
@@ -535,7 +540,7 @@ namespace PeldaRo
                 if (!aSelectedTable.ProcessingSelection)
                 {
                     // This flag makes a second call return false while this one is still running.
-                    // It is cleared only on the normal path at the end of the loop.
+                    // It is cleared at the end of the loop, or when an exception is caught.
                     aSelectedTable.ProcessingSelection = true;
                     PositionCollection Selection = aSelectedTable.SelectedGrid.Selection.GetSelectionRegion().GetCellsPositions();
 
@@ -635,6 +640,7 @@ namespace PeldaRo
             }
             catch (System.Exception ex)
             {
+                aSelectedTable.ProcessingSelection = false;
                 m_CtrlMainForm.MessageBoxWrapper("Model: ModifyAllTableCellsPercentage " + ex.Message, "Exception", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             }
             return ReturnBool;
@@ -794,7 +800,9 @@ namespace PeldaRo
                                 Int32 NewFuelMapValueMapLo = (Int32)Math.Round(CurrentFuelMapValue * PressFactor);
                                 LimitToTableMinMaxAndUpdateTable(NewFuelMapValueMapLo, TableId.TT_FUEL_LAMBDA_1_RAM, i - 1, j);
                             }
-                            if (i + 1 < MAX_ROWS && (m_TableArray[(Int32)TableId.TT_FUEL_LAMBDA_1_RAM].m_CellWriteState[i + 1, j] == DataTable.CellWriteState.WTE_WRITTEN_TO_ECU))
+                            // Row 0 has no pressure to scale from, just as the factor down above
+                            // never scales into row 0.
+                            if (i > 0 && i + 1 < MAX_ROWS && (m_TableArray[(Int32)TableId.TT_FUEL_LAMBDA_1_RAM].m_CellWriteState[i + 1, j] == DataTable.CellWriteState.WTE_WRITTEN_TO_ECU))
                             {
                                 //Factor up
                                 double PressFactorNew = GetMapRangeFactor() * i;

@@ -417,7 +417,7 @@ namespace PeldaRo
                             {
                                 // A cell the user already edited keeps that mark, combined with
                                 // the app mark, so both edits stay visible.
-                                if (aTable.m_CellViewState[Row, col] == DataTable.CellViewState.CS_USER_MODIFIED)
+                                if (aTable.m_CellViewState[Row, col] == DataTable.CellViewState.CS_USER_MODIFIED || aTable.m_CellViewState[Row, col] == DataTable.CellViewState.CS_APP_AND_USER_MODIFIED)
                                     aTable.UpdateAndLabelTableValue(Row, col, (int)Math.Round(y[col, Row]), DataTable.CellViewState.CS_APP_AND_USER_MODIFIED);
                                 else
                                     aTable.UpdateAndLabelTableValue(Row, col, (int)Math.Round(y[col, Row]), DataTable.CellViewState.CS_APP_MODIFIED);

@@ -131,6 +131,7 @@ namespace PeldaRo
         public double m_EgrOutLowRef;
         public double m_EgrOutHighRef;
         public double m_EgrInDelayRef;
+        public bool m_EgrMeasurementsProcessedRef;
 
         public bool m_TC08Enabled;
         public bool m_TC08_EnableCJC;

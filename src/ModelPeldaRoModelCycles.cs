@@ -1894,11 +1894,11 @@ namespace PeldaRo
                             switch (WriteLabelledCellsToEcu())
                             {
                                 case RetvalProcess.RP_SUCCEEDED:
-                                    // After a write made as a standalone command, the flow goes to
-                                    // the logging loop check. A write taken from the queue inside
-                                    // the logging loop leaves m_ActualCommand on the logging
-                                    // command, so it goes idle instead.
-                                    if (m_ActualCommand.m_Command == CycleCommand.CYCLE_COMMAND.CC_WRITE_LABELLED_CELLS_TO_ECU)
+                                    // After a write made as a standalone command, the flow goes
+                                    // idle. A write taken from the queue inside the logging loop
+                                    // leaves m_ActualCommand on the logging command, so it goes
+                                    // back to the logging loop check instead.
+                                    if (m_ActualCommand.m_Command != CycleCommand.CYCLE_COMMAND.CC_WRITE_LABELLED_CELLS_TO_ECU)
                                     {
                                         m_CycleState = CYCLE_STATE.CS_SOL_CHECK_FOR_OTHER_COMMANDS;
                                     }

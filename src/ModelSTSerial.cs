@@ -324,7 +324,7 @@ namespace PeldaRo
                                     case 33: m_EgrOutLowRef = Convert.ToDouble(m_Util.ScaleDn(words[1], FLASH_WAIT_DELAY, "F2")); break;                         
                                     case 34: m_EgrOutHighRef = Convert.ToDouble(m_Util.ScaleDn(words[1], FLASH_WAIT_DELAY, "F2")); break;                       
                                     case 35: m_EgrInDelayRef = Convert.ToDouble(m_Util.ScaleDn(words[1], 1, "F0")); break;                        
-                                    case 36: m_EgrMeasurementsProcessed = Convert.ToBoolean(words[1]); break;              
+                                    case 36: m_EgrMeasurementsProcessedRef = Convert.ToBoolean(words[1]); break;              
                                 }
                             }
                             break;
@@ -417,7 +417,8 @@ namespace PeldaRo
 
         /// <summary>
         /// Returns false without reading anything unless the name ends in "smp". An early false
-        /// return from the version checks skips the final view refresh and save-state update.
+        /// return from the version checks skips the final view refresh and save-state update, but
+        /// not the reader's close, the cell marks and the crosshair reset.
         /// </summary>
         public Boolean ReadFromFile(String aFileName)
         {
@@ -689,13 +690,16 @@ namespace PeldaRo
                 m_CtrlMainForm.MessageBoxWrapper("Model: ReadFromFile " + e.Message, "Exception", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Retval = false;
             }
+            // A file refused part-way through returns from inside the try; this still runs then.
+            finally
+            {
+                if (m_StreamReader != null)
+                    m_StreamReader.Close();
 
-            if (m_StreamReader != null)
-                m_StreamReader.Close();
-
-            // Cell marks are set after the reader is closed.
-            InitTablesCellState();
-            m_CtrlMainForm.DisableCrossHairs();
+                // Cell marks are set after the reader is closed.
+                InitTablesCellState();
+                m_CtrlMainForm.DisableCrossHairs();
+            }
 
 
 

@@ -25,9 +25,9 @@ namespace PeldaRo{
 		private ExSerialPort m_ObdPort = new ExSerialPort("PeldaRo");
 
 		private Queue<CommandDescription> m_CommandQueue = new Queue<CommandDescription>();
-		private bool m_CommandQueueLocked = false;
+		private volatile bool m_CommandQueueLocked = false;
 		private Queue<AnswerDescription> m_AnswerQueue = new Queue<AnswerDescription>();
-		private bool m_AnswerQueueLocked = false;
+		private volatile bool m_AnswerQueueLocked = false;
 
         private const int MaxExceptions = 5;
 
@@ -146,7 +146,7 @@ namespace PeldaRo{
 			}catch (System.Exception e){
                 // A failed write idles the worker and drops all queued commands.
                 IdleObdCommThread();
-                m_CommandQueue.Clear();
+                lock (m_CommandQueue) m_CommandQueue.Clear();
 				m_CtrlMainForm.MessageBoxWrapper("WriteToEcuPort:" + e.Message, m_Str.MsgTitleInfo, MessageBoxButtons.OK, MessageBoxIcon.Information);
 				Result = false;
 			}
@@ -166,7 +166,9 @@ namespace PeldaRo{
                 m_StopObdCommThread = false;
                 m_IdleObdCommThread = false;
 				m_Stopwatch.Reset();
-				m_CommandQueue.Clear();
+				lock (m_CommandQueue) m_CommandQueue.Clear();
+				// An answer still queued belongs to a command sent before this init.
+				lock (m_AnswerQueue) m_AnswerQueue.Clear();
 				// The port is closed and disposed before being reconfigured and reopened below.
 				CloseObdPort();
 
@@ -189,8 +191,11 @@ namespace PeldaRo{
 					m_ObdPort.RtsEnable = false;
 					m_ObdPort.DtrEnable = true;
 					m_Stopwatch.Start();
-					// Busy-waits for aDelayMs before opening the port; a delay of 0 skips it.
-					while (m_Stopwatch.ElapsedMilliseconds < aDelayMs)
+					// Busy-waits for aDelayMs before opening the port; a delay of 0 skips it. The
+					// wait has a stopwatch of its own, since the worker thread keeps resetting
+					// m_Stopwatch while an answer is queued.
+					Stopwatch lDelaySw = Stopwatch.StartNew();
+					while (lDelaySw.ElapsedMilliseconds < aDelayMs)
 					{
 						//Wait some stable com mode/state
 					}
@@ -304,8 +309,7 @@ namespace PeldaRo{
 
 		public bool ReconnectObdInterface()
 		{
-			InitObdInterface(0, true);
-			return true;
+			return InitObdInterface(0, true);
 		}
 
 		public bool IsPortOpen()
@@ -378,7 +382,7 @@ namespace PeldaRo{
 			{
                 // On timeout the queue is cleared and the port closed, so the next
                 // WriteCommandToEcu reinitialises the interface.
-                m_CommandQueue.Clear();
+                lock (m_CommandQueue) m_CommandQueue.Clear();
                 CloseObdPort();
 				if (aShowMsg)
 				{
@@ -654,7 +658,7 @@ namespace PeldaRo{
 							}
 							else
 							{
-								m_CommandQueue.Clear();
+								lock (m_CommandQueue) m_CommandQueue.Clear();
 								m_ObdState = OBD_INTERNAL_STATE.OIS_CHECK_FOR_COMMANDS;
 							}
 						}
@@ -823,8 +827,8 @@ namespace PeldaRo{
 				NewCommand.AnswerLength = AnswerLength;
 				NewCommand.AnswerNrOfLines = AnswerNrOfLines;
 
-				// The lock flag is a plain bool spun on, not a real lock; the enqueue only
-				// proceeds once the worker thread has cleared it.
+				// The flag is spun on until the worker thread has cleared it; the queue itself is
+				// only touched under its lock.
 				for (; ; )
 				{
 					if (!m_CommandQueueLocked)

@@ -180,6 +180,8 @@ namespace PeldaRo
                 // Cleared first so the logging thread stops reading while the unit is being
                 // reopened or reconfigured.
                 m_TC08Initialised = false; // start as false until all inits are succesful
+                // A unit still open from an earlier init is closed before it is opened again.
+                ClosePicoTechUnit();
                 // Set up device
                 m_Handle = UsbTc08OpenUnit();
 

@@ -22,9 +22,10 @@ namespace PeldaRo
             {
                 Application.Run(new CtrlFormMain(Args));
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
-
+                MessageBox.Show("Program: Main " + ex.Message, "Exception", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Environment.ExitCode = 1;
             }
         }
     }

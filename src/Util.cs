@@ -440,7 +440,7 @@ namespace PeldaRo
                 // ^ 02 = 03 and becomes "010203".
                 for (int i = 0; i < tmpStr.Length; i += nrOfSamples)
                 {
-                    HexToDec = Convert.ToInt32(
+                    HexToDec = Convert.ToInt64(
                         tmpStr.Substring(i, nrOfSamples), 16);
                     
                     if (i == 0)
@@ -1097,7 +1097,7 @@ namespace PeldaRo
             double k2 = 0.00008417286;
 
             //Advanced Motorcycle Tuning: Biondo p.172
-            double M = Math.Pow(Math.Pow(BaroPressMb, k1) + (k2 * GeopAltitude), 1 / k1);
+            double M = Math.Pow(Math.Pow(BaroPressMb, k1) - (k2 * GeopAltitude), 1 / k1);
 
             return M;
         }

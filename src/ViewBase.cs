@@ -418,7 +418,12 @@ namespace PeldaRo
                     // look edited.
                     string strMem = ScaleFromTableToGridValue(lRow, lCol);
                     string strBuf = m_GridRef[GridRow, GridCol].Value.ToString();
-                    if (strBuf != strMem)
+                    double lParsed;
+                    // Text that is no number, such as the placeholder the validator lets through,
+                    // changes nothing: the cell shows its table value again.
+                    if (strBuf != strMem && !double.TryParse(strBuf, out lParsed))
+                        UpdateGridCellFromConnectedTable(GridRow, GridCol);
+                    else if (strBuf != strMem)
                     {
                         int lNewValueInt = ScaleFromGridToTableValue(GridRow, GridCol , m_GridRef[GridRow, GridCol].Value.ToString(), m_DisplayOffset[lRow, lCol], m_DisplayValueFactor[lRow, lCol]);
                         
@@ -449,8 +454,8 @@ namespace PeldaRo
 
             try
             {
-                // Text that will not parse leaves the result at 0, so such a cell is stored as raw
-                // 0.
+                // Text that will not parse leaves the result at 0; SyncTableAndEcuFromGrid passes
+                // only text that parses.
                 Result = (int)Math.Round(Convert.ToDouble(GridValue) / DisplayValueFactor - DisplayOffset);
             }
             catch

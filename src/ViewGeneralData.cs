@@ -276,7 +276,7 @@ namespace PeldaRo
                 m_FuelTrim15.Text = m_Util.ConvertInt2FuelTrimPercentage(m_Model.m_FuelTrimLongTermArray[15]).ToString("N1") + " %";
                 m_FuelTrim16.Text = m_Util.ConvertInt2FuelTrimPercentage(m_Model.m_FuelTrimLongTermArray[16]).ToString("N1") + " %";
                 m_FuelTrim17.Text = m_Util.ConvertInt2FuelTrimPercentage(m_Model.m_FuelTrimLongTermArray[17]).ToString("N1") + " %";
-                m_FuelTrim19.Text = m_Util.ConvertInt2FuelTrimPercentage(m_Model.m_FuelTrimLongTermArray[19]).ToString("N1") + " %";
+                m_FuelTrim19.Text = m_Util.ConvertInt2FuelTrimPercentage(m_Model.m_FuelTrimLongTermArray[18]).ToString("N1") + " %";
                 m_FuelTrim19b.Text = m_Util.ConvertInt2FuelTrimPercentage(m_Model.m_FuelTrimLongTermArray[19]).ToString("N1") + " %";
                 m_FuelTrim22.Text = m_Util.ConvertInt2FuelTrimPercentage(m_Model.m_FuelTrimLongTermArray[20]).ToString("N1") + " %";
             }

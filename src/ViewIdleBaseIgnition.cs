@@ -48,7 +48,8 @@ namespace PeldaRo
                 // The base grid must exist before headers are written into it below.
                 base.InitGridControll();
                 // A missing or empty setting converts to false, selecting the scaled units.
-                bool UseEcuUnits = Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["UseEcuUnits"]);
+                bool UseEcuUnits;
+                bool.TryParse(System.Configuration.ConfigurationManager.AppSettings["UseEcuUnits"], out UseEcuUnits);
                 for (int row = 0; row < m_ConnectedTableRam.m_NrRows; row++)
                 {
                     for (int col = 0; col < m_ConnectedTableRam.m_NrCols; col++)

@@ -126,8 +126,9 @@ namespace PeldaRo
 						m_ShowValuesSlot1.Text = m_Str.ShowFuelTrimCorrection;
 						m_ShowValuesSlot2.Text = m_Str.ShowKnockInput;
 						m_ShowValuesSlot3.Text = m_Str.ShowLambdaValues;
-						// Hiding the slot 3 checkbox does not clear it, and the cell loop below
+						// The slot 3 checkbox is cleared as it is hidden, since the cell loop below
 						// still reads its Checked state in this mode.
+						m_ShowValuesSlot3.Checked = false;
 						m_ShowValuesSlot3.Visible = false;
 						break;
 

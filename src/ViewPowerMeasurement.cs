@@ -146,7 +146,8 @@ namespace PeldaRo
 	            int index;
 
 	            //Get the nearest object to where we double-clicked
-	            m_PowerMeasureGraph.GraphPane.FindNearestObject(mousePt, m_PowerMeasureGraph.CreateGraphics(), out nearestObject, out index );
+	            using (Graphics lGraphics = m_PowerMeasureGraph.CreateGraphics())
+	                m_PowerMeasureGraph.GraphPane.FindNearestObject(mousePt, lGraphics, out nearestObject, out index );
                 
 	            //If we found something, zoom to it
 	            if (nearestObject != null)

@@ -130,7 +130,7 @@ namespace PeldaRo
                 if (m_Model.m_NrOfRetries == 0 && m_Model.m_NrOfInvalidSamples == 0) m_RadioButtonConnected.Text = m_Str.ConnectedState;
                 else
                 {
-                    m_RadioButtonConnected.Text = m_Str.ConnectedState + "(" + m_Model.m_NrOfInvalidSamples + m_Model.m_NrOfRetries + ")";
+                    m_RadioButtonConnected.Text = m_Str.ConnectedState + "(" + m_Model.m_NrOfInvalidSamples + " / " + m_Model.m_NrOfRetries + ")";
                     if (m_Model.m_NrOfRetries > 10 || m_Model.m_NrOfInvalidSamples > 10)
                     {
                         m_RadioButtonConnected.BackColor = Color.Red;

@@ -294,13 +294,13 @@ namespace PeldaRo
 
                             case 1:
                             case 3:
-                                // For types 1, 3 and 4, the reference curve is the linear preset
-                                // and not the original one.
-                                m_PointPairListArr[(int)ThrottlePedalGraphArrAssignment.EV_ORIGINAL].Add(x, Math.Round(m_Util.m_Preset65mmTbLinear[x] * m_DisplayValueFactor[0, 0], 2));
+                                // For every type the reference curve is that type's original
+                                // preset.
+                                m_PointPairListArr[(int)ThrottlePedalGraphArrAssignment.EV_ORIGINAL].Add(x, Math.Round(m_Util.m_Preset65mmTbOrginal[x] * m_DisplayValueFactor[0, 0], 2));
                                 break;
 
                             case 4:
-                                m_PointPairListArr[(int)ThrottlePedalGraphArrAssignment.EV_ORIGINAL].Add(x, Math.Round(m_Util.m_Preset68mmTbLinear[x] * m_DisplayValueFactor[0, 0], 2));
+                                m_PointPairListArr[(int)ThrottlePedalGraphArrAssignment.EV_ORIGINAL].Add(x, Math.Round(m_Util.m_Preset68mmTbOrginal[x] * m_DisplayValueFactor[0, 0], 2));
                                 break;
 
                             case 5:

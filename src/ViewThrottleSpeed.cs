@@ -60,32 +60,33 @@ namespace PeldaRo
             {
                 float cross_hair_column_display = 0.0F;
 
-                // Converts engine speed into a fractional grid column. At or below 1000 rpm it
-                // stays on column 2. 1500 rpm gives 1.5 + 1 = 2.5, 2500 rpm gives 2.5 + 2 = 4.5,
-                // 4000 rpm gives 4 + 3 = 7.0, and above 5000 rpm it stays on column 10.
+                // Converts engine speed into a fractional grid column, the columns lying 500 rpm
+                // apart. At or below 1000 rpm it stays on column 2. 1500 rpm gives 1 + 2 = 3.0,
+                // 2500 rpm gives 1 + 4 = 5.0, 4000 rpm gives 2 + 6 = 8.0, and above 5000 rpm it
+                // stays on column 10.
                 if (engine_rpm <= 1000.0F)
                 {
                     cross_hair_column_display = 2.0F;
                 }
                 else if (engine_rpm <= 2000.0F)
                 {
-                    cross_hair_column_display = (engine_rpm / 1000.0F);
-                    cross_hair_column_display += 1.0F;
+                    cross_hair_column_display = ((engine_rpm - 1000.0F) / 500.0F);
+                    cross_hair_column_display += 2.0F;
                 }
                 else if (engine_rpm <= 3000.0F)
                 {
-                    cross_hair_column_display = (engine_rpm / 1000.0F);
-                    cross_hair_column_display += 2.0F;
+                    cross_hair_column_display = ((engine_rpm - 2000.0F) / 500.0F);
+                    cross_hair_column_display += 4.0F;
                 }
                 else if (engine_rpm <= 4000.0F)
                 {
-                    cross_hair_column_display = (engine_rpm / 1000.0F);
-                    cross_hair_column_display += 3.0F;
+                    cross_hair_column_display = ((engine_rpm - 3000.0F) / 500.0F);
+                    cross_hair_column_display += 6.0F;
                 }
                 else if (engine_rpm <= 5000.0F)
                 {
-                    cross_hair_column_display = (engine_rpm / 1000.0F);
-                    cross_hair_column_display += 4.0F;
+                    cross_hair_column_display = ((engine_rpm - 4000.0F) / 500.0F);
+                    cross_hair_column_display += 8.0F;
                 }
                 else // (engine_rpm > 5000.0F)
                 {

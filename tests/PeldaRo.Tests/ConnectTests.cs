@@ -27,6 +27,12 @@ namespace PeldaRo.Tests
                     lWindow.Click("m_MenuItemEcuConnect");
                     Assert.Contains(Ui.GetMessages(), m => m.Contains(lStr.DialogSuccessfulConnected));
                     Assert.True(lWindow.Field<RadioButton>("m_RbConnected").Checked);
+
+                    // The invalid samples and the retries are told apart.
+                    lWindow.Model.m_NrOfInvalidSamples = 3;
+                    lWindow.Model.m_NrOfRetries = 5;
+                    Ui.Run(() => Priv.Call(lWindow.Field<object>("m_ViewProgress"), "SyncViewWithModel"));
+                    Assert.EndsWith("(3 / 5)", lWindow.Field<RadioButton>("m_RbConnected").Text);
                 }
             }
         }

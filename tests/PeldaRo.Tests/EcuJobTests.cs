@@ -78,11 +78,11 @@ namespace PeldaRo.Tests
             }
         }
 
-        /// <summary>The requests the stand-in received from the first one starting with aStart on.</summary>
+        /// <summary>The requests the stand-in received from the last one starting with aStart on.</summary>
         private static List<string> RequestsFrom(StandIn aStandIn, string aStart)
         {
             List<string> lRequests = new List<string>(aStandIn.Requests());
-            int lFirst = lRequests.FindIndex(r => r.StartsWith(aStart));
+            int lFirst = lRequests.FindLastIndex(r => r.StartsWith(aStart));
             return lRequests.GetRange(lFirst, lRequests.Count - lFirst);
         }
 
@@ -156,7 +156,17 @@ namespace PeldaRo.Tests
             using (StandIn lStandIn = new StandIn())
             using (MainWindow lWindow = new MainWindow())
             {
-                RunJob(lWindow, m => m.GetErrorCodesFromEcu());
+                // A late answer to an earlier request is no code list: the read fails.
+                RunJob(lWindow, m =>
+                {
+                    Priv.Call(m.m_ObdPort, "EnqueueObdAnswer", new ObdComm.AnswerDescription { AnswerMode = 0x41, AnswerPID = 0x01 });
+                    m.GetErrorCodesFromEcu();
+                });
+                Assert.Contains(Ui.GetMessages(), m => m.Contains(s_Str.DialogProblemReadingErrorCodes));
+
+                // A read broken off after its first code does not make the next one skip it.
+                Ui.ClearMessages();
+                RunJob(lWindow, m => { Priv.Set(m, "ErrorCounter", 1); m.GetErrorCodesFromEcu(); });
                 AssertNoFailure();
 
                 Assert.Equal(new[] { "120000", "120100", "120200", "0101" }, RequestsFrom(lStandIn, "120000").ToArray());

@@ -38,6 +38,13 @@ namespace PeldaRo.Tests
                 MainWindow.TypeIntoCell(lView, 5, 5, "+5");
                 Assert.True(Ui.WaitForMessage(lStr.DialogInvalidInput));
                 Assert.Equal(lBefore, lRam.m_TableData[4, 4]);
+
+                // The placeholder passes the check but is no value: the cell keeps its own.
+                DataTable.CellViewState lState = lRam.m_CellViewState[4, 4];
+                MainWindow.TypeIntoCell(lView, 5, 5, ViewBase.CELL_INIT_VALUE);
+                Assert.Equal(lBefore, lRam.m_TableData[4, 4]);
+                Assert.Equal(lState, lRam.m_CellViewState[4, 4]);
+                Assert.NotEqual(ViewBase.CELL_INIT_VALUE, lView.m_GridRef[5, 5].Value);
             }
         }
 
@@ -55,7 +62,13 @@ namespace PeldaRo.Tests
                 Model.LastSelection lSelection = lWindow.Model.m_LastSelection;
                 Assert.Same(lView.m_GridRef, lSelection.SelectedGrid);
 
-                Ui.Run(() => lWindow.Model.ModifySelectedTableCells(lSelection, 10, Model.SelectionMode.SM_PERCENTAGE));
+                // A selection that reaches into the header fails, and does not block the next one.
+                Ui.Run(() => lView.m_GridRef.Selection.SelectRange(new SourceGrid.Range(0, 3, 1, 3), true));
+                Assert.False(Ui.Run(() => lWindow.Model.ModifySelectedTableCells(lSelection, 10, Model.SelectionMode.SM_PERCENTAGE)));
+                Assert.Contains(Ui.GetMessages(), m => m.StartsWith("Exception|"));
+                Ui.Run(() => lView.m_GridRef.Selection.SelectRange(new SourceGrid.Range(2, 3, 3, 4), true));
+
+                Assert.True(Ui.Run(() => lWindow.Model.ModifySelectedTableCells(lSelection, 10, Model.SelectionMode.SM_PERCENTAGE)));
                 for (int r = 0; r < lRam.m_NrRows; r++)
                     for (int c = 0; c < lRam.m_NrCols; c++)
                     {

@@ -62,6 +62,12 @@ namespace PeldaRo.Tests
                 Model lModel = lWindow.Model;
                 lWindow.Click("m_MenuItemStartLogging");
                 Assert.True(Ui.WaitFor(() => lModel.m_ObdLogger.GetNrOffLoggedSamples() >= 20, 60000));
+
+                // A cell typed meanwhile is written, and the logging goes on.
+                MainWindow.TypeIntoCell(lWindow.Field<ViewBase>("m_ViewFuelLambda1"), 3, 4, "1234");
+                Assert.True(Ui.WaitFor(() => Count(lStandIn, "5024") == 1));
+                int lLogged = Count(lStandIn, "5030");
+                Assert.True(Ui.WaitFor(() => Count(lStandIn, "5030") > lLogged + 5));
                 lWindow.Click("m_MenuItemStopLogging");
                 Assert.True(Ui.WaitFor(() => CycleState(lWindow) == "CS_MCC_WAIT_FOR_MASTER_COMMAND"));
                 int lSamples = lModel.m_ObdLogger.GetNrOffLoggedSamples();
@@ -150,6 +156,11 @@ namespace PeldaRo.Tests
                 Assert.Contains(Ui.GetMessages(), m => m.Contains(s_Str.DialogClearLoggedData));
                 Assert.Equal(0, lModel.m_ObdLogger.GetNrOffLoggedSamples());
                 Assert.False(lFuel.CrossHair);
+
+                // The throttle speed columns lie 500 rpm apart: 2500 rpm is column 5.
+                ViewThrottleSpeed lThrottle = lWindow.Field<ViewThrottleSpeed>("m_ViewThrottleSpeed");
+                Ui.Run(() => lThrottle.PositionCrossHair(true, 1, 2500));
+                Assert.Equal(1 + 5, lThrottle.m_GridRef.CrossHairColumn);
             }
         }
 

@@ -30,6 +30,7 @@ namespace PeldaRo.Tests
                 Assert.Contains("P0123", lWindow.Field<TextBox>("m_TbErrorCodes").Text);
                 Assert.Contains("P0300", lWindow.Field<TextBox>("m_TbErrorCodes").Text);
                 Assert.Equal("-3.1 %", lWindow.Field<TextBox>("m_TbFuelTrim00").Text);
+                Assert.Equal(new Util().ConvertInt2FuelTrimPercentage(lModel.m_FuelTrimLongTermArray[18]).ToString("N1") + " %", lWindow.Field<TextBox>("m_TbFuelTrim19").Text);
                 Assert.Equal("P0123", lWindow.Field<SourceGrid.Grid>("m_GridFreezeFrame")[0, 1].Value);
                 Assert.StartsWith("Test map", lWindow.Field<TextBox>("m_TbNote").Text);
 
@@ -81,11 +82,34 @@ namespace PeldaRo.Tests
             lLines[lRow] = "FF" + lLines[lRow].Substring(2);
             File.WriteAllLines(lFile, lLines);
 
-            using (MainWindow lWindow = new MainWindow())
+            using (MainWindow lWindow = MainWindow.WithTestMap())
             {
+                lWindow.Click("m_MenuItemNextSample");
+                SourceGrid.Grid lFuel = lWindow.Field<ViewBase>("m_ViewFuelLambda1").m_GridRef;
+                Assert.True(lFuel.CrossHair);
+
                 Assert.False(Ui.Run(() => lWindow.Model.ReadFromFile(lFile)));
                 using (FileStream lStream = new FileStream(lFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
                 Assert.Null(Priv.Get<StreamReader>(lWindow.Model, "m_StreamReader").BaseStream);
+                // The refused map emptied the log: no crosshair stays on a sample.
+                Assert.False(lFuel.CrossHair);
+            }
+        }
+
+        [Fact]
+        public void ASaveThatFailsKeepsTheChangesAndTheWindow()
+        {
+            using (MainWindow lWindow = MainWindow.WithTestMap())
+            {
+                Ui.Run(() => lWindow.Model.WriteToFile(TempFile("first"), true));
+                lWindow.Model.SetFileName(Path.Combine(TempFile("first"), "map.smp"));
+                lWindow.Model.SetNoteText("changed");
+
+                // Exit, Yes to saving: the save fails, so nothing is lost and the window stays.
+                lWindow.Click("m_MenuItemExitPorgram");
+                Assert.Contains(Ui.GetMessages(), m => m.StartsWith("Exception|Model: WriteToFile"));
+                Assert.True(lWindow.Model.DataChanged());
+                Assert.True(Ui.Run(() => lWindow.Form.Visible));
             }
         }
 

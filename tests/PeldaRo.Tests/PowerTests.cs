@@ -79,6 +79,16 @@ namespace PeldaRo.Tests
                 lWindow.ParkCycle();
                 DataTable lFuel = lWindow.Model.m_TableArray[(int)Model.TableId.TT_FUEL_LAMBDA_1_RAM];
                 int[,] lBefore = (int[,])lFuel.m_TableData.Clone();
+
+                // The run also passed row 0 below a cell written to the ECU: row 0's zero pressure
+                // gives no factor for that cell.
+                Model.FUEL_COR_CLASS.FUEL_CORR[,] lRun = lWindow.Model.m_FuelCorClass.m_FuelCorrArr;
+                int lCell = 0;
+                while (lRun[lCell / 37, lCell % 37].m_TotalCounts == 0) lCell++;
+                int lCol = lCell % 37;
+                Assert.True(lCell / 37 > 2);
+                lRun[0, lCol] = lRun[lCell / 37, lCol];
+                lFuel.m_CellWriteState[1, lCol] = DataTable.CellWriteState.WTE_WRITTEN_TO_ECU;
                 Model.FUEL_COR_CLASS.FUEL_CORR[,] lPassed = (Model.FUEL_COR_CLASS.FUEL_CORR[,])lWindow.Model.m_FuelCorClass.m_FuelCorrArr.Clone();
 
                 Button lButton = lWindow.Field<Button>("m_BtProcessEgrInputData");
@@ -105,6 +115,7 @@ namespace PeldaRo.Tests
                             Assert.Equal(lBefore[r, c], lFuel.m_TableData[r, c]);
                     }
                 Assert.True(lCorrected > 5);
+                Assert.Equal(lBefore[1, lCol], lFuel.m_TableData[1, lCol]);
                 Assert.False(lButton.Enabled);
                 Assert.Contains("CC_WRITE_LABELLED_CELLS_TO_ECU", lWindow.QueuedCommands());
             }

@@ -1,3 +1,6 @@
+using System;
+using System.Configuration;
+using System.IO;
 using System.Threading;
 using Xunit;
 
@@ -26,6 +29,29 @@ namespace PeldaRo.Tests
                 }
                 Assert.Equal(21, lWindow.Field<SourceGrid.Grid>("m_GridInternalLogging").RowsCount);
                 Assert.Empty(Ui.GetMessages());
+            }
+        }
+
+        [Fact]
+        public void AnEmptyUseEcuUnitsSettingShowsTheScaledUnits()
+        {
+            // The setting is emptied in the config file, as a user edits it.
+            string lConfig = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+            string lText = File.ReadAllText(lConfig);
+            Assert.Contains("key=\"UseEcuUnits\" value=\"False\"", lText);
+            File.WriteAllText(lConfig, lText.Replace("key=\"UseEcuUnits\" value=\"False\"", "key=\"UseEcuUnits\" value=\"\""));
+            try
+            {
+                using (MainWindow lWindow = new MainWindow())
+                {
+                    Assert.Equal(0.3, lWindow.Field<ViewBase>("m_ViewIdleBaseIgnition").m_DisplayValueFactor[0, 0]);
+                    Assert.Empty(Ui.GetMessages());
+                }
+            }
+            finally
+            {
+                File.WriteAllText(lConfig, lText);
+                ConfigurationManager.RefreshSection("appSettings");
             }
         }
 

@@ -10,6 +10,7 @@ namespace PeldaRo.Tests
         [Theory]
         [InlineData(0, "01 A2 33 FF ")]
         [InlineData(1, "0102 A2B3 FFFF 8000 ")]
+        [InlineData(2, "80000000 0000A2B3 ")]
         public void ChecksumCheckAcceptsAWrittenRowAndRefusesAChangedOne(int aSize, string aRow)
         {
             Util lUtil = new Util();
@@ -21,6 +22,13 @@ namespace PeldaRo.Tests
 
             lWords[1] = lWords[1].Substring(0, lWords[1].Length - 1) + (lWords[1].EndsWith("0") ? "1" : "0");
             Assert.False(lUtil.ChecksumCheck(ref lWords));
+        }
+
+        [Fact]
+        public void TheAirIsThinnerHigherUp()
+        {
+            Util lUtil = new Util();
+            Assert.True(lUtil.WeatherCorrection(20, 1013, 50, 1000).AirDensity < lUtil.WeatherCorrection(20, 1013, 50, 0).AirDensity);
         }
 
         [Fact]
