@@ -1,7 +1,7 @@
 ﻿namespace PeldaRo
 {
 	/// <summary>
-	/// Second part of Strings: fills the display texts for the selected language.
+	/// Strings: fills the display texts for the selected language.
 	/// </summary>
 	partial class Strings
 	{
