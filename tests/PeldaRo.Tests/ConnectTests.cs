@@ -6,8 +6,8 @@ using Xunit;
 namespace PeldaRo.Tests
 {
     /// <summary>
-    /// E1, E6 and the licence: connecting to the ECU stand-in, a typed console command, and an
-    /// ECU job run as a user.
+    /// Connecting to the ECU stand-in, a typed console command, and an ECU job run as a user,
+    /// which the licence check refuses.
     /// </summary>
     public class ConnectTests
     {

@@ -6,7 +6,8 @@ using Xunit;
 namespace PeldaRo.Tests
 {
     /// <summary>
-    /// E2, E3, E4, E5, E7 and E12 with the ECU stand-in: each job runs through the Model's own
+    /// The ECU jobs (read, write, program, cell write, error codes, header repair) with the ECU
+    /// stand-in: each job runs through the Model's own
     /// cycle from CS_MCC_EXECUTE_MASTER_COMMAND, behind the licence check.
     /// </summary>
     public class EcuJobTests

@@ -5,7 +5,7 @@ using Xunit;
 namespace PeldaRo.Tests
 {
     /// <summary>
-    /// J5, J6, J7, J10: editing table cells in the grids, a selection, smoothing and the throttle
+    /// Editing table cells in the grids, a selection, smoothing and the throttle
     /// presets.
     /// </summary>
     public class EditTests

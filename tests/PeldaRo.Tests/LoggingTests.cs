@@ -7,7 +7,7 @@ using Xunit;
 namespace PeldaRo.Tests
 {
     /// <summary>
-    /// E8, E9, E10, E11 and J11: slow OBD logging, Tech2 logging, the ECU's internal logging
+    /// Slow OBD logging, Tech2 logging, the ECU's internal logging
     /// modes, fetching a power run, and stepping through logged samples.
     /// </summary>
     public class LoggingTests

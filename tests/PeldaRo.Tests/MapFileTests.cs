@@ -8,7 +8,7 @@ using Xunit;
 namespace PeldaRo.Tests
 {
     /// <summary>
-    /// J2, J3, J12: opening and saving a .smp map and what the General tab shows of it.
+    /// Opening and saving a .smp map and what the General tab shows of it.
     /// </summary>
     public class MapFileTests
     {

@@ -7,7 +7,7 @@ using ZedGraph;
 namespace PeldaRo.Tests
 {
     /// <summary>
-    /// J9: power and torque curves from the map's power run, a reference run, and EGR processing.
+    /// Power and torque curves from the map's power run, a reference run, and EGR processing.
     /// </summary>
     public class PowerTests
     {

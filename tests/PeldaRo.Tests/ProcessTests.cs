@@ -5,7 +5,7 @@ using Xunit;
 namespace PeldaRo.Tests
 {
     /// <summary>
-    /// J8: processing the ECU's logged measurements into the fuel and ignition tables. The test
+    /// Processing the ECU's logged measurements into the fuel and ignition tables. The test
     /// map logged 20 samples with a +3.9 % trim in rows 4-9, columns 5-14, and knock in column 10.
     /// </summary>
     public class ProcessTests

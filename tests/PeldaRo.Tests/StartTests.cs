@@ -7,7 +7,7 @@ using Xunit;
 namespace PeldaRo.Tests
 {
     /// <summary>
-    /// J1: the window starts with every view joined to the Model, and closing it ends the threads.
+    /// The window starts with every view joined to the Model, and closing it ends the threads.
     /// </summary>
     public class StartTests
     {
