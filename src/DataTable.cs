@@ -274,7 +274,7 @@ namespace PeldaRo
         {
             // The header offset is sent as four hex digits and the value as two, so only the low
             // byte of the value fits its field.
-            string lObdCmd = "5024" + m_TableIdx.ToString("X2"); ;
+            string lObdCmd = "5024" + m_TableIdx.ToString("X2");
             lObdCmd += aHeaderOffset.ToString("X4");
             lObdCmd += aHeaderValue.ToString("X2");
 

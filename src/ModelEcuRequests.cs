@@ -18,7 +18,7 @@ namespace PeldaRo
             // reset worked.
             bool retval = true;
             m_ObdPort.ResetInterface();
-            this.m_NrOfRetries ++;
+            m_NrOfRetries ++;
             if (ShowMessage)
             {
                 m_CtrlMainForm.MessageBoxWrapper(m_Str.MsgErrorCommunicationErrorBody, m_Str.MsgErrorCommunicationErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Hand);

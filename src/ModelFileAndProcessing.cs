@@ -46,7 +46,7 @@ namespace PeldaRo
             m_StreamWriter = null;
             try
             {
-                m_StreamWriter = new StreamWriter(aFileName); ;
+                m_StreamWriter = new StreamWriter(aFileName);
 
                 //Add warning to file
                 if (m_VinNr == "")
@@ -649,7 +649,7 @@ namespace PeldaRo
         /*Process internally logged Fuel data, called multiple times though, because one processing cycle is never enough
          * Because the table cells are marked modified, when they are modfied by LabelTableCell after reaching a max and a processing
          * cycle is executed again, the processing towards the max can start again*/
-        public Boolean ProcessInternLoggedFuelData(Model.TableId aTableId)
+        public Boolean ProcessInternLoggedFuelData(TableId aTableId)
         {
             Boolean ReturnBool = false;
             try
@@ -822,13 +822,13 @@ namespace PeldaRo
                                 // Neighbours in the rpm direction receive an unscaled copy of this
                                 // cell's value.
                                 Int32 NewFuelMapValueMapLo = (Int32)Math.Round(CurrentFuelMapValue);
-                                this.LimitToTableMinMaxAndUpdateTable(NewFuelMapValueMapLo, Model.TableId.TT_FUEL_LAMBDA_1_RAM, i, j - 1);
+                                LimitToTableMinMaxAndUpdateTable(NewFuelMapValueMapLo, TableId.TT_FUEL_LAMBDA_1_RAM, i, j - 1);
                             }
                             if (i < MAX_ROWS && (j + 1) < MAX_COLS && (m_TableArray[(Int32)TableId.TT_FUEL_LAMBDA_1_RAM].m_CellWriteState[i, j + 1] == DataTable.CellWriteState.WTE_WRITTEN_TO_ECU))
                             {
                                 double CurrentFuelMapValue = m_TableArray[(Int32)TableId.TT_FUEL_LAMBDA_1_RAM].m_TableData[i, j];
                                 Int32 NewFuelMapValueMapLo = (Int32)Math.Round(CurrentFuelMapValue);
-                                this.LimitToTableMinMaxAndUpdateTable(NewFuelMapValueMapLo, Model.TableId.TT_FUEL_LAMBDA_1_RAM, i, j + 1);
+                                LimitToTableMinMaxAndUpdateTable(NewFuelMapValueMapLo, TableId.TT_FUEL_LAMBDA_1_RAM, i, j + 1);
                             }
                         }
                     }

@@ -487,7 +487,7 @@ namespace PeldaRo
                         break;
 #endregion
 
-#region COMMAND_TYPE.COMMAND_GET_ERROR_CODES
+#region CYCLE_STATE.CS_EIP_GET_ERROR_CODES
                     case CYCLE_STATE.CS_EIP_GET_ERROR_CODES:
                         switch (ReadErrorCodes())
                         {
@@ -719,7 +719,7 @@ namespace PeldaRo
                         break;
 #endregion
 
-#region COMMAND_TYPE.COMMAND_GET_ERROR_CODES
+#region CYCLE_STATE.CS_PIE_GET_ERROR_CODES
                     // When the user declines at the error-codes question, or no codes were found,
                     // the default is Yes, so flashing goes ahead.
                     case CYCLE_STATE.CS_PIE_GET_ERROR_CODES:
@@ -1208,7 +1208,7 @@ namespace PeldaRo
                         break;
 #endregion
 
-#region CYCLE_STATE.CS_ILMIK_SET_ALTERNATIVE_MIL_MODE_TO_IGNITION_AND_KNOCKt
+#region CYCLE_STATE.CS_ILMIK_SET_ALTERNATIVE_MIL_MODE_TO_IGNITION_AND_KNOCK
                     case CYCLE_STATE.CS_ILMIK_SET_ALTERNATIVE_MIL_MODE_TO_IGNITION_AND_KNOCK:
                         switch (SetAlternativeMilMode(INTERNAL_LOGGING_MODE.ILM_IGNITION_AND_KNOCK_LOGGING))
                         {
@@ -1564,7 +1564,7 @@ namespace PeldaRo
                         break;
 #endregion
 
-#region COMMAND_TYPE.COMMAND_GET_SLOW_OBD_SAMPLE
+#region CYCLE_STATE.CS_SOL_GET_SLOW_OBD_LOG_SAMPLE
                     // Only this step handles RP_TC08_TIMEOUT, which is reported with its own
                     // communication message.
                     case CYCLE_STATE.CS_SOL_GET_SLOW_OBD_LOG_SAMPLE:
@@ -1600,7 +1600,7 @@ namespace PeldaRo
                         break;
 #endregion
                     
-#region COMMAND_TYPE.COMMAND_STOP_SLOW_OBD
+#region CYCLE_STATE.CS_SOL_STOP_SLOW_OBD_LOGGING
                     // Stopping goes through the queue like any other command. A stop request that
                     // arrives inside the logging loop is therefore dropped by the default case
                     // there.
@@ -1907,7 +1907,7 @@ namespace PeldaRo
                                     break;
 
                                 case RetvalProcess.RP_ERROR:
-                                    m_CtrlMainForm.MessageBoxWrapper(this.m_Str.DialogProblemUpdatingCell, m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                    m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemUpdatingCell, m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                     m_CycleState = CYCLE_STATE.CS_RESET_ALL;
                                     break;
 
@@ -1954,7 +1954,7 @@ namespace PeldaRo
                         break;
 #endregion
 
-#region COMMAND_TYPE.COMMAND_GET_MODEL_LOG_SAMPLE
+#region CYCLE_STATE.CS_T2L_GET_TECH2_SAMPLE
                     case CYCLE_STATE.CS_T2L_GET_TECH2_SAMPLE:
                         switch (GetTech2SampleFromEcu())
                         {

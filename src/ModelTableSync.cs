@@ -527,67 +527,67 @@ namespace PeldaRo
             {
 
                 // FUEL_LAMBDA_1
-                CellsLabeled = LabelDiffCellsForWritingWorker((byte)TableId.TT_FUEL_LAMBDA_1_FLASH, (byte)TableId.TT_FUEL_LAMBDA_1_RAM); ;
+                CellsLabeled = LabelDiffCellsForWritingWorker((byte)TableId.TT_FUEL_LAMBDA_1_FLASH, (byte)TableId.TT_FUEL_LAMBDA_1_RAM);
 
                 // AFR_COOLANT_TEMP_CORR
-                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_AFR_COOLANT_TEMP_CORR_FLASH, (byte)TableId.TT_AFR_COOLANT_TEMP_CORR_RAM); ;
+                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_AFR_COOLANT_TEMP_CORR_FLASH, (byte)TableId.TT_AFR_COOLANT_TEMP_CORR_RAM);
 
                 // IGNITION_CORRECTION
-                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_IGNITION_CORRECTION_FLASH, (byte)TableId.TT_IGNITION_CORRECTION_RAM); ;
+                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_IGNITION_CORRECTION_FLASH, (byte)TableId.TT_IGNITION_CORRECTION_RAM);
 
                 //IGN_CTRL_IDLE
-                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_IGN_CTRL_IDLE_FLASH, (byte)TableId.TT_IGN_CTRL_IDLE_RAM); ;
+                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_IGN_CTRL_IDLE_FLASH, (byte)TableId.TT_IGN_CTRL_IDLE_RAM);
 
                 // IGN_MAP_AIRTEMP
-                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_IGN_MAP_AIRTEMP_FLASH, (byte)TableId.TT_IGN_MAP_AIRTEMP_RAM); ;
+                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_IGN_MAP_AIRTEMP_FLASH, (byte)TableId.TT_IGN_MAP_AIRTEMP_RAM);
 
                 // FUEL_AFR
-                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_FUEL_AFR_FLASH, (byte)TableId.TT_FUEL_AFR_RAM); ;
+                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_FUEL_AFR_FLASH, (byte)TableId.TT_FUEL_AFR_RAM);
 
                 // IDLE_RPM
-                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_IDLE_RPM_FLASH, (byte)TableId.TT_IDLE_RPM_RAM); ;
+                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_IDLE_RPM_FLASH, (byte)TableId.TT_IDLE_RPM_RAM);
 
                 // IDLE_FUEL
-                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_IDLE_FUEL_FLASH, (byte)TableId.TT_IDLE_FUEL_RAM); ;
+                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_IDLE_FUEL_FLASH, (byte)TableId.TT_IDLE_FUEL_RAM);
 
                 // THROTTLE_SPEED
-                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_THROTTLE_SPEED_FLASH, (byte)TableId.TT_THROTTLE_SPEED_RAM); ;
+                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_THROTTLE_SPEED_FLASH, (byte)TableId.TT_THROTTLE_SPEED_RAM);
 
                 // GENERIC_PARAMETERS
-                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_GENERIC_PARAMETERS_FLASH, (byte)TableId.TT_GENERIC_PARAMETERS_RAM); ;
+                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_GENERIC_PARAMETERS_FLASH, (byte)TableId.TT_GENERIC_PARAMETERS_RAM);
 
                 // IGN_BASE_IDLE
-                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_IGN_BASE_IDLE_FLASH, (byte)TableId.TT_IGN_BASE_IDLE_RAM); ;
+                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_IGN_BASE_IDLE_FLASH, (byte)TableId.TT_IGN_BASE_IDLE_RAM);
 
                 // AFR_AIR_TEMP_CORR
-                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_AFR_AIR_TEMP_CORR_FLASH, (byte)TableId.TT_AFR_AIR_TEMP_CORR_RAM); ;
+                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_AFR_AIR_TEMP_CORR_FLASH, (byte)TableId.TT_AFR_AIR_TEMP_CORR_RAM);
 
                 // TRANSIENT_THROTTLE_DELTA
-                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_TRANSIENT_THROTTLE_DELTA_FLASH, (byte)TableId.TT_TRANSIENT_THROTTLE_DELTA_RAM); ;
+                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_TRANSIENT_THROTTLE_DELTA_FLASH, (byte)TableId.TT_TRANSIENT_THROTTLE_DELTA_RAM);
 
                 // TRANSIENT_MAP_DELTA
-                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_TRANSIENT_MAP_DELTA_FLASH, (byte)TableId.TT_TRANSIENT_MAP_DELTA_RAM); ;
+                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_TRANSIENT_MAP_DELTA_FLASH, (byte)TableId.TT_TRANSIENT_MAP_DELTA_RAM);
 
                 // TRANSIENT_THROTTLE_POS
-                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_TRANSIENT_THROTTLE_POS_FLASH, (byte)TableId.TT_TRANSIENT_THROTTLE_POS_RAM); ;
+                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_TRANSIENT_THROTTLE_POS_FLASH, (byte)TableId.TT_TRANSIENT_THROTTLE_POS_RAM);
 
                 // TRANSIENT_MAP_DURATION
-                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_TRANSIENT_MAP_DURATION_FLASH, (byte)TableId.TT_TRANSIENT_MAP_DURATION_RAM); ;
+                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_TRANSIENT_MAP_DURATION_FLASH, (byte)TableId.TT_TRANSIENT_MAP_DURATION_RAM);
 
                 // THROTTLE_PEDAL_RESPONSE
-                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_THROTTLE_PEDAL_RESPONSE_FLASH, (byte)TableId.TT_THROTTLE_PEDAL_RESPONSE_RAM); ;
+                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_THROTTLE_PEDAL_RESPONSE_FLASH, (byte)TableId.TT_THROTTLE_PEDAL_RESPONSE_RAM);
 
                 // INJECTOR_DEAD_TIME
-                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_INJECTOR_DEAD_TIME_FLASH, (byte)TableId.TT_INJECTOR_DEAD_TIME_RAM); ;
+                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_INJECTOR_DEAD_TIME_FLASH, (byte)TableId.TT_INJECTOR_DEAD_TIME_RAM);
 
                 // WARMUP_CORRECTION
-                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_WARMUP_CORRECTION_FLASH, (byte)TableId.TT_WARMUP_CORRECTION_RAM); ;
+                CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_WARMUP_CORRECTION_FLASH, (byte)TableId.TT_WARMUP_CORRECTION_RAM);
 
                 // The short pulse adder table is compared only under the same config guard as the
                 // reads.
                 if( m_EcuTableConfigNr >= 0x05 )
                     // SHORT_PULS_ADDER
-                    CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_SHORT_PULS_ADDER_FLASH, (byte)TableId.TT_SHORT_PULS_ADDER_RAM); ;
+                    CellsLabeled += LabelDiffCellsForWritingWorker((byte)TableId.TT_SHORT_PULS_ADDER_FLASH, (byte)TableId.TT_SHORT_PULS_ADDER_RAM);
             }
             catch (Exception Ex)
             {

@@ -8,8 +8,7 @@ namespace PeldaRo
     partial class Model
     {
 
-        #region INNER CLASSES		
-		#region Inner classes
+        #region INNER CLASSES
 
         #region CycleCommand
         class CycleCommand
@@ -65,7 +64,6 @@ namespace PeldaRo
             }
         }
         #endregion
-        #endregion INNER CLASSES
 
         public class LastSelection
         {
@@ -76,7 +74,7 @@ namespace PeldaRo
 
             public bool ProcessingSelection = false;
         };
-        #endregion
+        #endregion INNER CLASSES
 
         #region ENUMERATORS
         enum CYCLE_STATE

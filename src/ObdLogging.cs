@@ -273,7 +273,7 @@ namespace PeldaRo
                     d.m_TankVentilation             = (int)m_Util.ConvertByte2ObdPercentage(Convert.ToByte(LogItemArr[25], 16));
                     // The commanded AFR needs the fuel trim index and fuel system state, so those
                     // two fields must be assigned before this line.
-                    d.m_CommandedAFR                = m_Util.ConvertByte2ObdCommandedAfrWithFtiInfo(Convert.ToByte(LogItemArr[26], 16), d.m_FuelTrimIndex, d.m_FuelSytemState); ;
+                    d.m_CommandedAFR                = m_Util.ConvertByte2ObdCommandedAfrWithFtiInfo(Convert.ToByte(LogItemArr[26], 16), d.m_FuelTrimIndex, d.m_FuelSytemState);
                     d.m_KnockTotal                  = m_Util.ConvertByte2KnockRetardDegrees(Convert.ToByte(LogItemArr[27], 16));
                     d.m_CommandedIdlingRpm          = m_Util.ConvertByte2ObdCommandedIdleRpm(Convert.ToByte(LogItemArr[28], 16));
                     d.m_NrOffMisfires               = Convert.ToByte(LogItemArr[29], 16);

@@ -1087,7 +1087,7 @@ namespace PeldaRo
 
             // This converts height above the surface to a geopotential height. For example, 1000 m
             // gives about 999.84.
-            return (EarthRadiusM * AltitudeM) / (EarthRadiusM + AltitudeM);;
+            return (EarthRadiusM * AltitudeM) / (EarthRadiusM + AltitudeM);
         }
 
         private double CalcActualPressure(double BaroPressMb, double GeopAltitude)

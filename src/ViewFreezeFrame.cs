@@ -199,7 +199,7 @@ namespace PeldaRo
   		{
     		   // Data cells are built as Header cells, which keeps them out of editing. The
     		   // assigned view then replaces the default header look with the data colours.
-    		   m_GridRef[m_GridRef.FixedRows + (int)FREEZE_FRAME_PAR.FFP_FUEL_SYSTEM_STATE, ErrorIdx + m_GridRef.FixedColumns] = new SourceGrid.Cells.Header(GetFreezeFrameFuelState(ErrorIdx).ToString("F0") + "");
+    		   m_GridRef[m_GridRef.FixedRows + (int)FREEZE_FRAME_PAR.FFP_FUEL_SYSTEM_STATE, ErrorIdx + m_GridRef.FixedColumns] = new SourceGrid.Cells.Header(GetFreezeFrameFuelState(ErrorIdx).ToString("F0"));
     		   m_GridRef[m_GridRef.FixedRows + (int)FREEZE_FRAME_PAR.FFP_FUEL_SYSTEM_STATE, ErrorIdx + m_GridRef.FixedColumns].View = DataView;
     		   
     		   m_GridRef[m_GridRef.FixedRows + (int)FREEZE_FRAME_PAR.FFP_CALC_ENGINELOAD, ErrorIdx + m_GridRef.FixedColumns] = new SourceGrid.Cells.Header(GetFreezeFrameEngineLoad(ErrorIdx).ToString("F1") + " " + "%");
@@ -226,7 +226,7 @@ namespace PeldaRo
     		   m_GridRef[m_GridRef.FixedRows + (int)FREEZE_FRAME_PAR.FFP_THROTTLE_FLY_POS, ErrorIdx + m_GridRef.FixedColumns] = new SourceGrid.Cells.Header(GetFreezeFrameThrottleFlyPos(ErrorIdx).ToString("F1") + " " + "%");
     		   m_GridRef[m_GridRef.FixedRows + (int)FREEZE_FRAME_PAR.FFP_THROTTLE_FLY_POS, ErrorIdx + m_GridRef.FixedColumns].View = DataView;
     		   
-    		   m_GridRef[m_GridRef.FixedRows + (int)FREEZE_FRAME_PAR.FFP_COMMANDED_AFR, ErrorIdx + m_GridRef.FixedColumns] = new SourceGrid.Cells.Header(GetFreezeFrameCommandedAFR(ErrorIdx).ToString("F1") + "");
+    		   m_GridRef[m_GridRef.FixedRows + (int)FREEZE_FRAME_PAR.FFP_COMMANDED_AFR, ErrorIdx + m_GridRef.FixedColumns] = new SourceGrid.Cells.Header(GetFreezeFrameCommandedAFR(ErrorIdx).ToString("F1"));
     		   m_GridRef[m_GridRef.FixedRows + (int)FREEZE_FRAME_PAR.FFP_COMMANDED_AFR, ErrorIdx + m_GridRef.FixedColumns].View = DataView;
   			}
      	   // Runs after every cell has text so the column widths fit the longest value.

@@ -210,7 +210,7 @@ namespace PeldaRo
 									}
 									// Only the sample count and slot 1 are checked before slot 3,
 									// because slot 3 comes second in this mode's text.
-									break;;
+									break;
 
 								case Model.INTERNAL_LOGGING_MODE.ILM_IGNITION_AND_KNOCK_LOGGING:
 									// Show Ignition advance.
@@ -241,7 +241,7 @@ namespace PeldaRo
 										// EGR uses two decimals where the other values use one.
 										cell_value += EgrVoltageOrAfr.ToString("N2");
 									}
-									break;;
+									break;
 
 								default:
 									break;

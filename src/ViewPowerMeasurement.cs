@@ -11,7 +11,7 @@ namespace PeldaRo
     {
         private Strings m_Str;
 
-        private Util m_Util = new PeldaRo.Util();
+        private Util m_Util = new Util();
         private ZedGraphControl m_PowerMeasureGraph;
         private TextBox m_PreRunConditions;
         private TextBox m_PreRunRefConditions;

@@ -10,7 +10,7 @@ namespace PeldaRo
         /// handler must read them in that order.
         /// </summary>
         public delegate void PassControl( CheckBox sender1, CheckBox sender2, CheckBox sender3 );
-        public CtrlFormProcess.PassControl passControl;
+        public PassControl passControl;
 
         private Util m_Util     = new Util();
         private Strings m_Str;
