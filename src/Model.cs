@@ -444,7 +444,7 @@ namespace PeldaRo
         public double GetMapRangeFactor()
         {
             int MapRange = m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].m_TableData[0, IDX_MAP_RANGE];
-            return (((double)MapRange) * BUG_FIX_MapRangeCorrFactor());
+            return (MapRange * BUG_FIX_MapRangeCorrFactor());
         }
 
 

@@ -795,7 +795,7 @@ namespace PeldaRo
                                 double PressFactorOld = GetMapRangeFactor() * (i - 1);
                                 // Example for row 4: the lower neighbour gets 3/4 of this cell's
                                 // value.
-                                double PressFactor = (double)PressFactorOld / PressFactorNew;
+                                double PressFactor = PressFactorOld / PressFactorNew;
                                 double CurrentFuelMapValue = m_TableArray[(Int32)TableId.TT_FUEL_LAMBDA_1_RAM].m_TableData[i, j];
                                 Int32 NewFuelMapValueMapLo = (Int32)Math.Round(CurrentFuelMapValue * PressFactor);
                                 LimitToTableMinMaxAndUpdateTable(NewFuelMapValueMapLo, TableId.TT_FUEL_LAMBDA_1_RAM, i - 1, j);
@@ -809,7 +809,7 @@ namespace PeldaRo
                                 double PressFactorOld = GetMapRangeFactor() * (i + 1);
                                 // Example for row 4: the upper neighbour gets 5/4 of this cell's
                                 // value.
-                                double PressFactor = (double)PressFactorOld / PressFactorNew;
+                                double PressFactor = PressFactorOld / PressFactorNew;
                                 double CurrentFuelMapValue = m_TableArray[(Int32)TableId.TT_FUEL_LAMBDA_1_RAM].m_TableData[i, j];
                                 Int32 NewFuelMapValueMapUp = (Int32)Math.Round(CurrentFuelMapValue * PressFactor);
                                 LimitToTableMinMaxAndUpdateTable(NewFuelMapValueMapUp, TableId.TT_FUEL_LAMBDA_1_RAM, i + 1, j);
@@ -867,7 +867,7 @@ namespace PeldaRo
         public Boolean SmoothenTable(TableId aTableId)
         {
             // Fixed smoothing parameters are passed here: 0.2, 0.5 and 3.
-            Boolean ReturnBool = SmoothenTable(ref m_TableArray[(int)aTableId], (float)0.2, (float)0.5, 3);
+            Boolean ReturnBool = SmoothenTable(ref m_TableArray[(int)aTableId], 0.2f, 0.5f, 3);
             if (ReturnBool == true)
             {
                 // A successful smooth sets this state rather than the promoted save state used

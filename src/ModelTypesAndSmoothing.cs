@@ -326,8 +326,8 @@ namespace PeldaRo
             {
                 if (aTable.GetTableState() == DataTable.TableState.TS_FILLED)
                 {
-                    int NrOfRows = (int)aTable.m_NrRows;
-                    int NrOfCols = (int)aTable.m_NrCols;
+                    int NrOfRows = aTable.m_NrRows;
+                    int NrOfCols = aTable.m_NrCols;
                     // f keeps the untouched input for every iteration, so each pass is pulled back
                     // toward the original data and not only toward its own last result.
                     double[,] f = new double[NrOfCols, NrOfRows];

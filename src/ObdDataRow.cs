@@ -132,7 +132,7 @@ namespace PeldaRo
                 // The field is passed by ref, so any cleanup is kept in m_TimeStamp and later
                 // calls parse the cleaned text.
                 m_Util.CleanupString(ref m_TimeStamp, new char[] { '.', ',' });
-                Time = (double)Convert.ToDouble(m_TimeStamp) / 1000;
+                Time = Convert.ToDouble(m_TimeStamp) / 1000;
             }
             catch (Exception excep)
             {

@@ -31,7 +31,7 @@ namespace PeldaRo
         {
             m_CellController = new CellController(this);
             m_TextBoxEditor.Control.MaxLength = 6;
-            ((SourceGrid.Cells.Editors.TextBox)m_TextBoxEditor).Control.Validating += new CancelEventHandler(CellEditTextBox_Validating);
+            m_TextBoxEditor.Control.Validating += new CancelEventHandler(CellEditTextBox_Validating);
             
         }
         #endregion
@@ -112,7 +112,7 @@ namespace PeldaRo
         public int m_CurrentCol = 0;
         public int m_TableFontSize = 10;
         public int m_MinValue = 0;
-        public int m_MaxValue = (int)ushort.MaxValue;
+        public int m_MaxValue = ushort.MaxValue;
         public int m_DisplayNrOfDecimals = 0;
         public double[,] m_DisplayValueFactor;
         public int[,] m_DisplayOffset;
@@ -483,8 +483,8 @@ namespace PeldaRo
             int lBufferRow = GridRow - m_GridRef.FixedRows;
             int lBufferCol = GridCol - m_GridRef.FixedColumns;
 
-            int lRamValue = (int)m_ConnectedTableRam.m_TableData[lBufferRow, lBufferCol];
-            int lFlashValue = (int)m_ConnectedTableFlash.m_TableData[lBufferRow, lBufferCol];
+            int lRamValue = m_ConnectedTableRam.m_TableData[lBufferRow, lBufferCol];
+            int lFlashValue = m_ConnectedTableFlash.m_TableData[lBufferRow, lBufferCol];
 
             // A RAM value that differs from flash but is still marked unmodified is promoted to
             // user-modified, so it is coloured and gets a tooltip.

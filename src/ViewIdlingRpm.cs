@@ -46,8 +46,8 @@ namespace PeldaRo
             {
                 // Coolant temperature maps to a column in 10 degree steps starting at -20, so 20
                 // degrees gives column 4; the result is clamped to columns 0 to 16.
-                float col = (float)Math.Min(((aCoolantTemp + 20) / 10), 16);
-                col = (float)Math.Max(col, 0);
+                float col = Math.Min(((aCoolantTemp + 20) / 10), 16);
+                col = Math.Max(col, 0);
                 m_GridRef.CrossHair = visible;
                 m_GridRef.CrossHairColumn = col + m_GridRef.FixedColumns;
                 // The row argument is ignored; the crosshair always sits on grid row 1.

@@ -507,7 +507,7 @@ namespace PeldaRo
 
                 // A bin is filled only when there was at least one rising pair and the bin lies at
                 // least 150 rpm below the highest raw rpm of the run.
-                if ((lSumRpm > 0) && (lSumCnt > 0) && ((double)iRpm <= (lMaxRpm - 150)))
+                if ((lSumRpm > 0) && (lSumCnt > 0) && (iRpm <= (lMaxRpm - 150)))
                 {
                     // This stretches the rpm scale around 2750, which stays the same. 3750 becomes
                     // 3805 and 1750 becomes 1695.
