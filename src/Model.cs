@@ -455,9 +455,7 @@ namespace PeldaRo
 
         public string GetErrorCode(int ErrorIdx)
         {
-            string ret = "";
-            ret += "P" + m_ErrorCodeDescription[ErrorIdx].Substring(18, 2) + m_ErrorCodeDescription[ErrorIdx].Substring(21, 2);
-            return ret;
+            return "P" + m_ErrorCodeDescription[ErrorIdx].Substring(18, 2) + m_ErrorCodeDescription[ErrorIdx].Substring(21, 2);
         }
 
         private int GetErrorCodeFromSlot(int aSlot)

@@ -694,8 +694,7 @@ namespace PeldaRo
         /// </summary>
         private RetvalProcess FlashVinSector(ref int aRefErrorNr)
         {
-            RetvalProcess retval = RetvalProcess.RP_PROCESSING;
-            return retval;
+            return RetvalProcess.RP_PROCESSING;
         }
         #endregion
 

@@ -209,70 +209,60 @@ namespace PeldaRo{
                     WriteToEcuPort("atws");//Reset ELM Interface
 					if(!FindPrompt(false))
 					{
-						Exception e = new Exception(m_Str.MsgErrorCouldNotConnectToObdInterface);
-						throw e;
+						throw new Exception(m_Str.MsgErrorCouldNotConnectToObdInterface);
 					}
 
                     WriteToEcuPort("atsp5");
 					if(!FindPrompt(false))
 					{
-						Exception e = new Exception(m_Str.MsgErrorInterfaceNotCompatible);
-						throw e;
+						throw new Exception(m_Str.MsgErrorInterfaceNotCompatible);
 					}
    
                     WriteToEcuPort("ath0");
 					if(!FindPrompt(false))
 					{
-						Exception e = new Exception(m_Str.MsgErrorInterfaceNotCompatible);
-						throw e;
+						throw new Exception(m_Str.MsgErrorInterfaceNotCompatible);
 					}
 
                     WriteToEcuPort("ate0");
 					if(!FindPrompt(false))
 					{
-						Exception e = new Exception(m_Str.MsgErrorInterfaceNotCompatible);
-						throw e;
+						throw new Exception(m_Str.MsgErrorInterfaceNotCompatible);
 					}
 
                     WriteToEcuPort("atl1");//Enable linefeed
 					if(!FindPrompt(false))
 					{
-						Exception e = new Exception(m_Str.MsgErrorInterfaceNotCompatible);
-						throw e;
+						throw new Exception(m_Str.MsgErrorInterfaceNotCompatible);
 					}
 
                     WriteToEcuPort("atal");
 					if(!FindPrompt(false))
 					{
-						Exception e = new Exception(m_Str.MsgErrorInterfaceNotCompatible);
-						throw e;
+						throw new Exception(m_Str.MsgErrorInterfaceNotCompatible);
 					}
 
                     WriteToEcuPort("atpps");
 					if(!FindPrompt(false))
 					{
-						Exception e = new Exception(m_Str.MsgErrorInterfaceNotCompatible);
-						throw e;
+						throw new Exception(m_Str.MsgErrorInterfaceNotCompatible);
 					}
 
                     WriteToEcuPort("0101");
 					if(!FindPrompt(false))
 					{
-						Exception e = new Exception(m_Str.MsgErrorInterfaceNotCompatible);
-						throw e;
+						throw new Exception(m_Str.MsgErrorInterfaceNotCompatible);
 					}
                     WriteToEcuPort("1A90");
                     if (!FindPrompt(false))
                     {
-                        Exception e = new Exception(m_Str.MsgErrorInterfaceNotCompatible);
-                        throw e;
+                        throw new Exception(m_Str.MsgErrorInterfaceNotCompatible);
                     }
                     // A reply under 40 characters to the last init command is taken to mean the
                     // adapter answered but the car did not.
                     if (m_AtAnswerLength < 40)
                     {
-                        Exception e = new Exception(m_Str.MsgWarningNoConnetionWithCar);
-                        throw e;
+                        throw new Exception(m_Str.MsgWarningNoConnetionWithCar);
                     }
 
 					//Determine if ELMv13 is being used
@@ -282,8 +272,7 @@ namespace PeldaRo{
 						WriteToEcuPort("01051");
 						if(!FindPrompt(false))
 						{
-							Exception e = new Exception(m_Str.MsgErrorFastModeNotSupported);
-							throw e;
+							throw new Exception(m_Str.MsgErrorFastModeNotSupported);
 						}
 					}
                     ExceptionCounter = 0;

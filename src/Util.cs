@@ -178,12 +178,10 @@ namespace PeldaRo
         public string ScaleUpAndRound(string aStrVal, int aScaleVal)
         {
             string result;
-            double tmpVal;
 
             try
             {
-                tmpVal = (Convert.ToDouble(aStrVal) * aScaleVal);
-                result = tmpVal.ToString("F0"); //Standard Windows rounding of numbers: e.g. (1.25) -> (1)  &   (1.5) -> (2)
+                result = (Convert.ToDouble(aStrVal) * aScaleVal).ToString("F0"); //Standard Windows rounding of numbers: e.g. (1.25) -> (1)  &   (1.5) -> (2)
             }
             catch (Exception)
             {
@@ -199,12 +197,10 @@ namespace PeldaRo
         public string ScaleDn(string aStrVal, int aScaleVal, string aFormat)
         {
             string result;
-            double tmpVal;
 
             try
             {
-                tmpVal = (Convert.ToDouble(aStrVal) / aScaleVal);
-                result = tmpVal.ToString(aFormat);
+                result = (Convert.ToDouble(aStrVal) / aScaleVal).ToString(aFormat);
             }
             catch (Exception)
             {
@@ -483,7 +479,7 @@ namespace PeldaRo
             // Readings up to 20 are treated as no sensor and report the fixed OEM 3.8 bar. Above
             // that, each count is 0.1 bar.
             if (anEcuFuelPressure <= NO_FUEL_PRESSURE_LIMIT)
-                return (anEcuFuelPressure = OEM_FUEL_PRESSURE);
+                return OEM_FUEL_PRESSURE;
             
             return (anEcuFuelPressure / 10);
         }
@@ -1097,9 +1093,7 @@ namespace PeldaRo
             double k2 = 0.00008417286;
 
             //Advanced Motorcycle Tuning: Biondo p.172
-            double M = Math.Pow(Math.Pow(BaroPressMb, k1) - (k2 * GeopAltitude), 1 / k1);
-
-            return M;
+            return Math.Pow(Math.Pow(BaroPressMb, k1) - (k2 * GeopAltitude), 1 / k1);
         }
 
         private double CalcVaporPressure(double TempDewPointC)
