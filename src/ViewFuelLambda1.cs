@@ -22,8 +22,8 @@ namespace PeldaRo
             m_GridRef = aGrid;
             // Only this view sets a counter table; it ties the grid to the sample-count table.
             m_CounterTableId = Model.TableId.TT_INTERNAL_SAMPLES_COUNT;
-            m_ConnectedTableRam = m_Model.m_TableArray[2];
-            m_ConnectedTableFlash = m_Model.m_TableArray[1];
+            m_ConnectedTableRam = m_Model.m_TableArray[(int)Model.TableId.TT_FUEL_LAMBDA_1_RAM];
+            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableId.TT_FUEL_LAMBDA_1_FLASH];
             m_TableFontSize = 8;
             // Both per-cell arrays take rows from the RAM table and columns from the flash table,
             // so the two must have matching sizes or the loops below can index out of range.

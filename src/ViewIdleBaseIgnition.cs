@@ -18,8 +18,8 @@ namespace PeldaRo
         {
             m_Model = aModel;
             m_GridRef = anIdleBaseIgnGrid;
-            m_ConnectedTableRam = m_Model.m_TableArray[24];
-            m_ConnectedTableFlash = m_Model.m_TableArray[23];
+            m_ConnectedTableRam = m_Model.m_TableArray[(int)Model.TableId.TT_IGN_BASE_IDLE_RAM];
+            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableId.TT_IGN_BASE_IDLE_FLASH];
             m_DisplayValueFactor = new double[m_ConnectedTableRam.m_NrRows, m_ConnectedTableFlash.m_NrCols];
             m_DisplayOffset = new int[m_ConnectedTableRam.m_NrRows, m_ConnectedTableFlash.m_NrCols];
             // These constructor values are placeholders; InitGridControll overwrites every factor,

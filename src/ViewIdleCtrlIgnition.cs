@@ -17,8 +17,8 @@ namespace PeldaRo
         {
             m_Model = aModel;
             m_GridRef = anIdleCtrlIgnGrid;
-            m_ConnectedTableRam = m_Model.m_TableArray[8];
-            m_ConnectedTableFlash = m_Model.m_TableArray[7];
+            m_ConnectedTableRam = m_Model.m_TableArray[(int)Model.TableId.TT_IGN_CTRL_IDLE_RAM];
+            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableId.TT_IGN_CTRL_IDLE_FLASH];
             m_DisplayValueFactor = new double[m_ConnectedTableRam.m_NrRows, m_ConnectedTableFlash.m_NrCols];
             m_DisplayOffset = new int[m_ConnectedTableRam.m_NrRows, m_ConnectedTableFlash.m_NrCols];
             for (int row = 0; row < m_ConnectedTableRam.m_NrRows; row++)

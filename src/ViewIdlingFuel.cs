@@ -19,8 +19,8 @@ namespace PeldaRo
         {
             m_Model = aModel;
             m_GridRef = aFuelGrid;
-            m_ConnectedTableRam = m_Model.m_TableArray[16];
-            m_ConnectedTableFlash = m_Model.m_TableArray[15];
+            m_ConnectedTableRam = m_Model.m_TableArray[(int)Model.TableId.TT_IDLE_FUEL_RAM];
+            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableId.TT_IDLE_FUEL_FLASH];
             m_DisplayValueFactor = new double[m_ConnectedTableRam.m_NrRows, m_ConnectedTableFlash.m_NrCols];
             // One decimal is shown even though the factor is 1, so values always end in .0 unless
             // the base scales them.

@@ -20,8 +20,8 @@ namespace PeldaRo
             m_Model = aModel;
             m_GridRef = aRpmGrid;
             // RAM copy sits one index above its flash copy, as in every view here.
-            m_ConnectedTableRam = m_Model.m_TableArray[14];
-            m_ConnectedTableFlash = m_Model.m_TableArray[13];
+            m_ConnectedTableRam = m_Model.m_TableArray[(int)Model.TableId.TT_IDLE_RPM_RAM];
+            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableId.TT_IDLE_RPM_FLASH];
             m_DisplayValueFactor = new double[m_ConnectedTableRam.m_NrRows, m_ConnectedTableFlash.m_NrCols];
             m_DisplayOffset = new int[m_ConnectedTableRam.m_NrRows, m_ConnectedTableFlash.m_NrCols];
             for (int row = 0; row < m_ConnectedTableRam.m_NrRows; row++)

@@ -18,8 +18,8 @@ namespace PeldaRo
         {
             m_Model = aModel;
             m_GridRef = aGrid;
-            m_ConnectedTableRam = m_Model.m_TableArray[10];
-            m_ConnectedTableFlash = m_Model.m_TableArray[9];
+            m_ConnectedTableRam = m_Model.m_TableArray[(int)Model.TableId.TT_IGN_MAP_AIRTEMP_RAM];
+            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableId.TT_IGN_MAP_AIRTEMP_FLASH];
             m_TableFontSize = 14;
             m_DisplayValueFactor = new double[m_ConnectedTableRam.m_NrRows, m_ConnectedTableFlash.m_NrCols];
             m_DisplayNrOfDecimals = 1;

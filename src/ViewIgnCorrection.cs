@@ -25,8 +25,8 @@ namespace PeldaRo
         {
             m_Model = aModel;
             m_GridRef = aGrid;
-            m_ConnectedTableRam = m_Model.m_TableArray[6];
-            m_ConnectedTableFlash = m_Model.m_TableArray[5];
+            m_ConnectedTableRam = m_Model.m_TableArray[(int)Model.TableId.TT_IGNITION_CORRECTION_RAM];
+            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableId.TT_IGNITION_CORRECTION_FLASH];
             m_TableFontSize = 8;
             m_DisplayValueFactor = new double[m_ConnectedTableRam.m_NrRows, m_ConnectedTableFlash.m_NrCols];
             m_DisplayOffset = new int[m_ConnectedTableRam.m_NrRows, m_ConnectedTableFlash.m_NrCols];

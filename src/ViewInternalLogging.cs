@@ -253,13 +253,13 @@ namespace PeldaRo
 						}
 
 						// Set background color.
-						int ThresholdValue = 10;
+						int ThresholdValue = Model.MIN_SAMPLE_NR_FOR_FUEL_PROCESSING;
 						// Ignition logging needs fewer samples before the first colour band. For
 						// example, a count of 7 is coloured in this mode but stays plain in closed
 						// loop mode.
 						if (m_ModelRef.m_InternalLoggingMode == Model.INTERNAL_LOGGING_MODE.ILM_IGNITION_AND_KNOCK_LOGGING)
 						{
-							ThresholdValue = 5;
+							ThresholdValue = Model.MIN_SAMPLE_NR_FOR_KNOCK_PROCESSING;
 						}
 
 						// The bands are checked from highest to lowest so each cell gets only the

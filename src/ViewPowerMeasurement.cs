@@ -216,9 +216,9 @@ namespace PeldaRo
             m_EmbeddedPowerMeasurementContainer.Clear();
             m_ReferencePowerMeasurementContainer.Clear();
             // 20 rows by 37 columns, the same bounds FillFuelCorrArr writes to.
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < Model.FUEL_COR_CLASS.NR_OF_ROWS; i++)
             {
-                for (int j = 0; j < 37; j++)
+                for (int j = 0; j < Model.FUEL_COR_CLASS.NR_OF_COLS; j++)
                 {
                     m_Model.m_FuelCorClass.m_FuelCorrArr[i, j].m_TotalCounts = 0;
                     m_Model.m_FuelCorClass.m_FuelCorrArr[i, j].m_TotalEgrIn = 0;
@@ -686,7 +686,7 @@ namespace PeldaRo
 
                 // The bounds match the 20 × 37 grid that ClearContainters resets. Values outside
                 // the grid are dropped silently.
-                if ((x >= 0) && (x < 37) && (y >= 0) && (y < 20))
+                if ((x >= 0) && (x < Model.FUEL_COR_CLASS.NR_OF_COLS) && (y >= 0) && (y < Model.FUEL_COR_CLASS.NR_OF_ROWS))
                 {
                     // Bereich am Anfang Ende abschneiden..
                     if (aResultRpmList[i].m_RpmMappedRpm < delta_rpm - fSkipLastFewSec)

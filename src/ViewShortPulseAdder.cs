@@ -9,8 +9,8 @@ using SourceGrid.Cells;
 namespace PeldaRo
 {
     /// <summary>
-    /// Short pulse adder view; raw values scaled by 160/31.25, which is 5.12, and shown as
-    /// integers.
+    /// Short pulse adder view; raw values scaled by Util.SHORT_PULS_FACTOR (160/31.25, which is
+    /// 5.12), and shown as integers.
     /// </summary>
     class ViewShortPulseAdder : ViewBase
     {
@@ -20,8 +20,8 @@ namespace PeldaRo
         {
             m_Model = aModel;
             m_GridRef = aGrid;
-            m_ConnectedTableRam = m_Model.m_TableArray[42];
-            m_ConnectedTableFlash = m_Model.m_TableArray[41];
+            m_ConnectedTableRam = m_Model.m_TableArray[(int)Model.TableId.TT_SHORT_PULS_ADDER_RAM];
+            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableId.TT_SHORT_PULS_ADDER_FLASH];
             m_TableFontSize = 10;
             m_DisplayValueFactor = new double[m_ConnectedTableRam.m_NrRows, m_ConnectedTableFlash.m_NrCols];
             m_DisplayNrOfDecimals = 0;
@@ -29,7 +29,7 @@ namespace PeldaRo
             for (int row = 0; row < m_ConnectedTableRam.m_NrRows; row++)
             {
                 for (int col = 0; col < m_ConnectedTableRam.m_NrCols; col++)
-                    m_DisplayValueFactor[row, col] = 160 / 31.25;
+                    m_DisplayValueFactor[row, col] = Util.SHORT_PULS_FACTOR;
             }
         }
         

@@ -21,8 +21,8 @@ namespace PeldaRo
         {
             m_Model = aModel;
             m_GridRef = aGrid;
-            m_ConnectedTableRam = m_Model.m_TableArray[40];
-            m_ConnectedTableFlash = m_Model.m_TableArray[39];
+            m_ConnectedTableRam = m_Model.m_TableArray[(int)Model.TableId.TT_WARMUP_CORRECTION_RAM];
+            m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableId.TT_WARMUP_CORRECTION_FLASH];
             m_TableFontSize = 10;
             m_DisplayValueFactor = new double[m_ConnectedTableRam.m_NrRows, m_ConnectedTableFlash.m_NrCols];
             m_DisplayNrOfDecimals = 0;

@@ -84,10 +84,10 @@ namespace PeldaRo.Tests
                 // gives no factor for that cell.
                 Model.FUEL_COR_CLASS.FUEL_CORR[,] lRun = lWindow.Model.m_FuelCorClass.m_FuelCorrArr;
                 int lCell = 0;
-                while (lRun[lCell / 37, lCell % 37].m_TotalCounts == 0) lCell++;
-                int lCol = lCell % 37;
-                Assert.True(lCell / 37 > 2);
-                lRun[0, lCol] = lRun[lCell / 37, lCol];
+                while (lRun[lCell / Model.FUEL_COR_CLASS.NR_OF_COLS, lCell % Model.FUEL_COR_CLASS.NR_OF_COLS].m_TotalCounts == 0) lCell++;
+                int lCol = lCell % Model.FUEL_COR_CLASS.NR_OF_COLS;
+                Assert.True(lCell / Model.FUEL_COR_CLASS.NR_OF_COLS > 2);
+                lRun[0, lCol] = lRun[lCell / Model.FUEL_COR_CLASS.NR_OF_COLS, lCol];
                 lFuel.m_CellWriteState[1, lCol] = DataTable.CellWriteState.WTE_WRITTEN_TO_ECU;
                 Model.FUEL_COR_CLASS.FUEL_CORR[,] lPassed = (Model.FUEL_COR_CLASS.FUEL_CORR[,])lWindow.Model.m_FuelCorClass.m_FuelCorrArr.Clone();
 
