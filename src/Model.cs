@@ -461,7 +461,7 @@ namespace PeldaRo
         private int GetErrorCodeFromSlot(int aSlot)
         {
             int ret = 0;
-            if ((aSlot > 0) && (aSlot <= 8))
+            if ((aSlot > 0) && (aSlot <= MAX_ERRORS_IN_HISTORY))
             {
                 aSlot -= 1; // aSlot ist 1 bis 8!
                 ret = (m_TableArray[(int)TableId.TT_ERROR_HISTORY_EXTREMES_RAM].m_TableData[ERROR_HISTORY_EXTREMES_ROW, 2 + aSlot * 2] * 256)
@@ -602,35 +602,35 @@ namespace PeldaRo
         {
             m_TC08Enabled = false; // Nur im Debugfall, damit PicoTech deaktiviert wird !!
 
-            m_TC08_EnableCJC = System.Convert.ToBoolean(ConfigurationManager.AppSettings["TC08_EnableCJC"]);
-            m_TC08_EnableChannel01 = System.Convert.ToBoolean(ConfigurationManager.AppSettings["TC08_EnableChannel01"]);
-            m_TC08_EnableChannel02 = System.Convert.ToBoolean(ConfigurationManager.AppSettings["TC08_EnableChannel02"]);
-            m_TC08_EnableChannel03 = System.Convert.ToBoolean(ConfigurationManager.AppSettings["TC08_EnableChannel03"]);
-            m_TC08_EnableChannel04 = System.Convert.ToBoolean(ConfigurationManager.AppSettings["TC08_EnableChannel04"]);
-            m_TC08_EnableChannel05 = System.Convert.ToBoolean(ConfigurationManager.AppSettings["TC08_EnableChannel05"]);
-            m_TC08_EnableChannel06 = System.Convert.ToBoolean(ConfigurationManager.AppSettings["TC08_EnableChannel06"]);
-            m_TC08_EnableChannel07 = System.Convert.ToBoolean(ConfigurationManager.AppSettings["TC08_EnableChannel07"]);
-            m_TC08_EnableChannel08 = System.Convert.ToBoolean(ConfigurationManager.AppSettings["TC08_EnableChannel08"]);
+            m_TC08_EnableCJC = System.Convert.ToBoolean(ConfigurationManager.AppSettings[Util.PICOTECH_TC08_ENABLE_CJC]);
+            m_TC08_EnableChannel01 = System.Convert.ToBoolean(ConfigurationManager.AppSettings[Util.PICOTECH_TC08_ENABLE_01]);
+            m_TC08_EnableChannel02 = System.Convert.ToBoolean(ConfigurationManager.AppSettings[Util.PICOTECH_TC08_ENABLE_02]);
+            m_TC08_EnableChannel03 = System.Convert.ToBoolean(ConfigurationManager.AppSettings[Util.PICOTECH_TC08_ENABLE_03]);
+            m_TC08_EnableChannel04 = System.Convert.ToBoolean(ConfigurationManager.AppSettings[Util.PICOTECH_TC08_ENABLE_04]);
+            m_TC08_EnableChannel05 = System.Convert.ToBoolean(ConfigurationManager.AppSettings[Util.PICOTECH_TC08_ENABLE_05]);
+            m_TC08_EnableChannel06 = System.Convert.ToBoolean(ConfigurationManager.AppSettings[Util.PICOTECH_TC08_ENABLE_06]);
+            m_TC08_EnableChannel07 = System.Convert.ToBoolean(ConfigurationManager.AppSettings[Util.PICOTECH_TC08_ENABLE_07]);
+            m_TC08_EnableChannel08 = System.Convert.ToBoolean(ConfigurationManager.AppSettings[Util.PICOTECH_TC08_ENABLE_08]);
 
-            m_TC08_DiscriptionCJC = ConfigurationManager.AppSettings["TC08_DiscriptionCJC"];
-            m_TC08_DiscriptionChannel01 = ConfigurationManager.AppSettings["TC08_DiscriptionChannel01"];
-            m_TC08_DiscriptionChannel02 = ConfigurationManager.AppSettings["TC08_DiscriptionChannel02"];
-            m_TC08_DiscriptionChannel03 = ConfigurationManager.AppSettings["TC08_DiscriptionChannel03"];
-            m_TC08_DiscriptionChannel04 = ConfigurationManager.AppSettings["TC08_DiscriptionChannel04"];
-            m_TC08_DiscriptionChannel05 = ConfigurationManager.AppSettings["TC08_DiscriptionChannel05"];
-            m_TC08_DiscriptionChannel06 = ConfigurationManager.AppSettings["TC08_DiscriptionChannel06"];
-            m_TC08_DiscriptionChannel07 = ConfigurationManager.AppSettings["TC08_DiscriptionChannel07"];
-            m_TC08_DiscriptionChannel08 = ConfigurationManager.AppSettings["TC08_DiscriptionChannel08"];
+            m_TC08_DiscriptionCJC = ConfigurationManager.AppSettings[Util.PICOTECH_TC08_DISCRIPTION_CJC];
+            m_TC08_DiscriptionChannel01 = ConfigurationManager.AppSettings[Util.PICOTECH_TC08_DISCRIPTION_01];
+            m_TC08_DiscriptionChannel02 = ConfigurationManager.AppSettings[Util.PICOTECH_TC08_DISCRIPTION_02];
+            m_TC08_DiscriptionChannel03 = ConfigurationManager.AppSettings[Util.PICOTECH_TC08_DISCRIPTION_03];
+            m_TC08_DiscriptionChannel04 = ConfigurationManager.AppSettings[Util.PICOTECH_TC08_DISCRIPTION_04];
+            m_TC08_DiscriptionChannel05 = ConfigurationManager.AppSettings[Util.PICOTECH_TC08_DISCRIPTION_05];
+            m_TC08_DiscriptionChannel06 = ConfigurationManager.AppSettings[Util.PICOTECH_TC08_DISCRIPTION_06];
+            m_TC08_DiscriptionChannel07 = ConfigurationManager.AppSettings[Util.PICOTECH_TC08_DISCRIPTION_07];
+            m_TC08_DiscriptionChannel08 = ConfigurationManager.AppSettings[Util.PICOTECH_TC08_DISCRIPTION_08];
 
             if (IncludingEgrFormula)
             {
-                m_EgrUnit = ConfigurationManager.AppSettings["EgrOutUnit"];
-                m_EgrInLow = System.Convert.ToDouble(m_Util.ScaleDn(ConfigurationManager.AppSettings["EgrInLow"], FLASH_WAIT_DELAY, "F2"));
-                m_EgrInHigh = System.Convert.ToDouble(m_Util.ScaleDn(ConfigurationManager.AppSettings["EgrInHigh"], FLASH_WAIT_DELAY, "F2"));
-                m_EgrOutLow = System.Convert.ToDouble(m_Util.ScaleDn(ConfigurationManager.AppSettings["EgrOutLow"], FLASH_WAIT_DELAY, "F2"));
-                m_EgrOutHigh = System.Convert.ToDouble(m_Util.ScaleDn(ConfigurationManager.AppSettings["EgrOutHigh"], FLASH_WAIT_DELAY, "F2"));
-                m_EgrInDelay = System.Convert.ToDouble(m_Util.ScaleDn(ConfigurationManager.AppSettings["EgrInDelay"], 1, "F0"));
-                m_EgrMeasurementsProcessed = System.Convert.ToBoolean(ConfigurationManager.AppSettings["EgrMeasurementsProcessed"]);
+                m_EgrUnit = ConfigurationManager.AppSettings[Util.EGR_OUTPUT_UNIT];
+                m_EgrInLow = System.Convert.ToDouble(m_Util.ScaleDn(ConfigurationManager.AppSettings[Util.EGR_INPUT_LOW], 1000, "F2"));
+                m_EgrInHigh = System.Convert.ToDouble(m_Util.ScaleDn(ConfigurationManager.AppSettings[Util.EGR_INPUT_HIGH], 1000, "F2"));
+                m_EgrOutLow = System.Convert.ToDouble(m_Util.ScaleDn(ConfigurationManager.AppSettings[Util.EGR_OUTPUT_LOW], 1000, "F2"));
+                m_EgrOutHigh = System.Convert.ToDouble(m_Util.ScaleDn(ConfigurationManager.AppSettings[Util.EGR_OUTPUT_HIGH], 1000, "F2"));
+                m_EgrInDelay = System.Convert.ToDouble(m_Util.ScaleDn(ConfigurationManager.AppSettings[Util.EGR_INPUT_DELAY], 1, "F0"));
+                m_EgrMeasurementsProcessed = System.Convert.ToBoolean(ConfigurationManager.AppSettings[Util.EGR_MEASUREMENTS_PROCESSED]);
             }
         }
 

@@ -199,7 +199,7 @@ namespace PeldaRo
                         {
                             // The timeout check comes before the closing flag. If both are true,
                             // the result is RP_OBD_TIMEOUT.
-                            if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                            if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT)
                             {
                                 m_ProgressText = "";
                                 SubState = SUB_STATE.INIT;
@@ -293,7 +293,7 @@ namespace PeldaRo
                         }
                         else
                         {
-                            if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                            if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT)
                             {
                                 m_ProgressText = "";
                                 SubState = SUB_STATE.INIT;
@@ -388,7 +388,7 @@ namespace PeldaRo
                         }
                         else
                         {
-                            if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                            if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT)
                             {
                                 m_ProgressText = "";
                                 SubState = SUB_STATE.INIT;
@@ -470,7 +470,7 @@ namespace PeldaRo
                         }
                         else
                         {
-                            if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                            if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT)
                             {
                                 m_ProgressText = "";
                                 SubState = SUB_STATE.INIT;
@@ -552,7 +552,7 @@ namespace PeldaRo
                         }
                         else
                         {
-                            if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                            if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT)
                             {
                                 m_ProgressText = "";
                                 SubState = SUB_STATE.INIT;
@@ -659,7 +659,7 @@ namespace PeldaRo
                         }
                         else
                         {
-                            if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                            if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT)
                             {
                                 m_ProgressText = "";
                                 SubState = SUB_STATE.INIT;
@@ -777,7 +777,7 @@ namespace PeldaRo
                         }
                         else
                         {
-                            if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                            if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT)
                             {
                                 m_ProgressText = "";
                                 SubState = SUB_STATE.INIT;
@@ -890,7 +890,7 @@ namespace PeldaRo
                         }
                         else
                         {
-                            if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                            if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT)
                             {
                                 m_ProgressText = "";
                                 SubState = SUB_STATE.INIT;

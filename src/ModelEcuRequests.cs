@@ -499,7 +499,7 @@ namespace PeldaRo
                                 // Byte 4 of the answer is passed back as the ECU's error number.
                                 // No length check is made first, so a short answer ends up in the
                                 // exception path.
-                                aRefErrorNr = (int)AnswerData.Answer[4];
+                                aRefErrorNr = AnswerData.Answer[ERROR_IDX];
                                 SubState = SUB_STATE.INIT;
                                 retval = RetvalProcess.RP_SUCCEEDED;
                             }
@@ -616,7 +616,7 @@ namespace PeldaRo
                                 retval = RetvalProcess.RP_ERROR;
                             }
                         }
-                        else if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                        else if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT)
                         {
                             m_ProgressText = "";
                             SubState = SUB_STATE.INIT;
@@ -701,7 +701,7 @@ namespace PeldaRo
                                 retval = RetvalProcess.RP_ERROR;
                             }
                         }
-                        else if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                        else if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT)
                         {
                             m_ProgressText = "";
                             SubState = SUB_STATE.INIT;
@@ -775,7 +775,7 @@ namespace PeldaRo
                                 retval = RetvalProcess.RP_SUCCEEDED;
                             }
                         }
-                        else if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                        else if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT)
                         {
                             m_ProgressText = "";
                             SubState = SUB_STATE.INIT;
@@ -882,7 +882,7 @@ namespace PeldaRo
                                 retval = RetvalProcess.RP_ERROR;
                             }
                         }
-                        else if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                        else if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT)
                         {
                             m_ProgressText = "";
                             SubState = SUB_STATE.INIT;
@@ -956,7 +956,7 @@ namespace PeldaRo
                                 retval = RetvalProcess.RP_ERROR;
                             }
                         }
-                        else if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                        else if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT)
                         {
                             m_ProgressText = "";
                             SubState = SUB_STATE.INIT;
@@ -1028,7 +1028,7 @@ namespace PeldaRo
                                 retval = RetvalProcess.RP_ERROR;
                             }
                         }
-                        else if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                        else if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT)
                         {
                             m_ProgressText = "";
                             SubState = SUB_STATE.INIT;
@@ -1102,7 +1102,7 @@ namespace PeldaRo
                                 retval = RetvalProcess.RP_ERROR;
                             }
                         }
-                        else if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                        else if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT)
                         {
                             m_ProgressText = "";
                             SubState = SUB_STATE.INIT;

@@ -145,7 +145,7 @@ namespace PeldaRo
                                 Debug.Assert(false);
                             }
                         }
-                        else if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                        else if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT)
                         {
                             m_ProgressText = "";
                             SubState = SUB_STATE.INIT;
@@ -336,7 +336,7 @@ namespace PeldaRo
                             SubState = SUB_STATE.INIT;
                             Retval = RetvalProcess.RP_APP_CLOSING;
                         }
-                        else if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                        else if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT_LOGGING)
                         {
                             m_NrOfRetries++;
 
@@ -479,18 +479,18 @@ namespace PeldaRo
         }
 
         /// <summary>
-        /// Compares table 22 with table 21 entry by entry and returns true at the first difference.
-        /// The loop bound is the column count of table 22.
+        /// Compares the generic parameters RAM table with the FLASH table entry by entry and returns
+        /// true at the first difference. The loop bound is the column count of the RAM table.
         /// </summary>
         private bool CheckIfParametersChanged()
         {
             bool RetVal = false;
 
-            for (int idx = 0; idx < m_TableArray[22].m_NrCols; idx++)
+            for (int idx = 0; idx < m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].m_NrCols; idx++)
             {
                 // Only row 0 of each table is compared.
-                int NewChkMisfireRpm = m_TableArray[22].m_TableData[0, idx];
-                int OldChkMisfireRpm = m_TableArray[21].m_TableData[0, idx];
+                int NewChkMisfireRpm = m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].m_TableData[0, idx];
+                int OldChkMisfireRpm = m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_FLASH].m_TableData[0, idx];
 
                 if (NewChkMisfireRpm != OldChkMisfireRpm)
                 {
@@ -574,7 +574,7 @@ namespace PeldaRo
                             SubState = SUB_STATE.INIT;
                             Retval = RetvalProcess.RP_APP_CLOSING;
                         }
-                        else if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                        else if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT_LOGGING)
                         {
                             m_NrOfRetries++;
                             
@@ -647,7 +647,7 @@ namespace PeldaRo
                                 Retval = RetvalProcess.RP_SUCCEEDED;
                             }
                         }
-                        else if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                        else if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT)
                         {
                             m_ProgressText = "";
                             SubState = SUB_STATE.INIT;
@@ -833,7 +833,7 @@ namespace PeldaRo
                                 Retval = RetvalProcess.RP_SUCCEEDED;
                             }
                         }
-                        else if (m_TimeOutSw.ElapsedMilliseconds > 2000)
+                        else if (m_TimeOutSw.ElapsedMilliseconds > OBD_TIMEOUT)
                         {
                             m_ProgressText = "";
                             SubState = SUB_STATE.INIT;

@@ -142,7 +142,7 @@ namespace PeldaRo
                 m_StreamWriter.WriteLine(TABLE_SECTION);
                 // Only table indices 1 to 248 are saved, and only filled tables. Index 0 is never
                 // written.
-                for (Int32 i = 1; i < 249; i++)
+                for (Int32 i = 1; i < (Int32)TableId.TT_LAST; i++)
                 {
                     if (this.m_TableArray[i] != null) //this is not really valid here since there are currently no missing tables in the array
                     {
@@ -658,16 +658,16 @@ namespace PeldaRo
                 if (GetFileName() == "")
                     m_CtrlMainForm.SaveFileWorker();
 
-                for (int i = 0; i < m_TableArray[240].m_NrRows; i++)
+                for (int i = 0; i < m_TableArray[(Int32)TableId.TT_INTERNAL_SAMPLES_COUNT].m_NrRows; i++)
                 {
-                    for (int j = 0; j < m_TableArray[240].m_NrCols; j++)
+                    for (int j = 0; j < m_TableArray[(Int32)TableId.TT_INTERNAL_SAMPLES_COUNT].m_NrCols; j++)
                     {
                         // Only cells with enough samples in table 240 are corrected. Example:
                         // lambda 1000 with a trim of +3% becomes 1030.
-                        if (m_TableArray[240].m_TableData[i, j] >= MIN_SAMPLE_NR_FOR_FUEL_PROCESSING)
+                        if (m_TableArray[(Int32)TableId.TT_INTERNAL_SAMPLES_COUNT].m_TableData[i, j] >= MIN_SAMPLE_NR_FOR_FUEL_PROCESSING)
                         {
                             double CurrentFuelcontrolTableValue = m_TableArray[(Int32)TableId.TT_FUEL_LAMBDA_1_RAM].m_TableData[i, j];
-                            Int32 MeasurementCounter = m_TableArray[240].m_TableData[i, j];
+                            Int32 MeasurementCounter = m_TableArray[(Int32)TableId.TT_INTERNAL_SAMPLES_COUNT].m_TableData[i, j];
                             double CalcFuelTrim = m_Util.CalcFuelTrim(MeasurementCounter, m_TableArray[(Int32)aTableId].m_TableData[i, j]);
                             Int32 NewTableValue = (Int32)Math.Round(CurrentFuelcontrolTableValue + CurrentFuelcontrolTableValue * CalcFuelTrim / 100);
 
@@ -680,11 +680,11 @@ namespace PeldaRo
                 // One trim value, from entry 19, scales every idle fuel cell. This happens whether
                 // or not any main cell qualified, and it does not change the return value.
                 double CalcFuelTrimBl = m_Util.ConvertInt2FuelTrimPercentage(m_FuelTrimLongTermArray[19]);
-                for (int i = 0; i < m_TableArray[16].m_NrRows; i++)
+                for (int i = 0; i < m_TableArray[(Int32)TableId.TT_IDLE_FUEL_RAM].m_NrRows; i++)
                 {
-                    for (int j = 0; j < m_TableArray[16].m_NrCols; j++)
+                    for (int j = 0; j < m_TableArray[(Int32)TableId.TT_IDLE_FUEL_RAM].m_NrCols; j++)
                     {
-                        double CurrentIdleTableValue = m_TableArray[16].m_TableData[i, j];
+                        double CurrentIdleTableValue = m_TableArray[(Int32)TableId.TT_IDLE_FUEL_RAM].m_TableData[i, j];
                         Int32 NewIdleTableValue = (Int32)Math.Round(CurrentIdleTableValue + CurrentIdleTableValue * CalcFuelTrimBl / 100);
 
                         LimitToTableMinMaxAndUpdateTable(NewIdleTableValue, TableId.TT_IDLE_FUEL_RAM, i, j);
@@ -704,16 +704,16 @@ namespace PeldaRo
             Boolean ReturnBool = false;
             try
             {
-                for (int i = 0; i < m_TableArray[240].m_NrRows; i++)
+                for (int i = 0; i < m_TableArray[(Int32)TableId.TT_INTERNAL_SAMPLES_COUNT].m_NrRows; i++)
                 {
-                    for (int j = 0; j < m_TableArray[240].m_NrCols; j++)
+                    for (int j = 0; j < m_TableArray[(Int32)TableId.TT_INTERNAL_SAMPLES_COUNT].m_NrCols; j++)
                     {
-                        // Cells enter at half the sample threshold, but the table is changed only
-                        // above the full threshold (line 633).
-                        if (m_TableArray[240].m_TableData[i, j] >= MIN_SAMPLE_NR_FOR_FUEL_PROCESSING / 2)
+                        // Cells enter at the knock sample threshold, but the table is changed only
+                        // above the fuel sample threshold (below).
+                        if (m_TableArray[(Int32)TableId.TT_INTERNAL_SAMPLES_COUNT].m_TableData[i, j] >= MIN_SAMPLE_NR_FOR_KNOCK_PROCESSING)
                         {
-                            Int32 CurrentIgnTableValue = m_TableArray[6].m_TableData[i, j];
-                            Int32 MeasurementCounter = m_TableArray[240].m_TableData[i, j];
+                            Int32 CurrentIgnTableValue = m_TableArray[(Int32)TableId.TT_IGNITION_CORRECTION_RAM].m_TableData[i, j];
+                            Int32 MeasurementCounter = m_TableArray[(Int32)TableId.TT_INTERNAL_SAMPLES_COUNT].m_TableData[i, j];
                             // One is subtracted from the mean knock input, so only means above 1
                             // lead to a correction.
                             Double IgnKnockCorrDegr = m_Util.CalcMeanKnockInputDegrees(MeasurementCounter, m_TableArray[(Int32)aTableSlot].m_TableData[i, j]) - 1;
@@ -747,8 +747,8 @@ namespace PeldaRo
             Boolean ReturnBool = false;
             try
             {
-                const Int32 MAX_ROWS = 20;
-                const Int32 MAX_COLS = 37;
+                const Int32 MAX_ROWS = FUEL_COR_CLASS.NR_OF_ROWS;
+                const Int32 MAX_COLS = FUEL_COR_CLASS.NR_OF_COLS;
                 for (int i = 0; i < MAX_ROWS; i++)
                 {
                     for (int j = 0; j < MAX_COLS; j++)

@@ -319,10 +319,10 @@ namespace PeldaRo
                                     case 9: m_AltitudeRef = 0D; break; // Future use
 
                                     case 30: m_EgrOutUnitRef = words[1]; break;
-                                    case 31: m_EgrInLowRef = Convert.ToDouble(m_Util.ScaleDn(words[1], FLASH_WAIT_DELAY, "F2")); break;
-                                    case 32: m_EgrInHighRef = Convert.ToDouble(m_Util.ScaleDn(words[1], FLASH_WAIT_DELAY, "F2")); break;
-                                    case 33: m_EgrOutLowRef = Convert.ToDouble(m_Util.ScaleDn(words[1], FLASH_WAIT_DELAY, "F2")); break;                         
-                                    case 34: m_EgrOutHighRef = Convert.ToDouble(m_Util.ScaleDn(words[1], FLASH_WAIT_DELAY, "F2")); break;                       
+                                    case 31: m_EgrInLowRef = Convert.ToDouble(m_Util.ScaleDn(words[1], 1000, "F2")); break;
+                                    case 32: m_EgrInHighRef = Convert.ToDouble(m_Util.ScaleDn(words[1], 1000, "F2")); break;
+                                    case 33: m_EgrOutLowRef = Convert.ToDouble(m_Util.ScaleDn(words[1], 1000, "F2")); break;                         
+                                    case 34: m_EgrOutHighRef = Convert.ToDouble(m_Util.ScaleDn(words[1], 1000, "F2")); break;                       
                                     case 35: m_EgrInDelayRef = Convert.ToDouble(m_Util.ScaleDn(words[1], 1, "F0")); break;                        
                                     case 36: m_EgrMeasurementsProcessedRef = Convert.ToBoolean(words[1]); break;              
                                 }
@@ -356,7 +356,7 @@ namespace PeldaRo
                                 // file.
                                 Int32 lTableNr = m_ReferencePowerTableArray.Count;
 
-                                if ("TABLE_ID: " == line.Substring(0, MIN_SAMPLE_NR_FOR_FUEL_PROCESSING))
+                                if ("TABLE_ID: " == line.Substring(0, 10))
                                 {
                                     // Each power table borrows its header and size from the
                                     // internal power measurement table, so that table must
@@ -458,7 +458,7 @@ namespace PeldaRo
                     m_SystemMonitors = "";                              // Only available in some ROM versions
                     // These defaults stay in place when an older file has no EGR lines, because
                     // those fields are only overwritten when their line is present.
-                    m_EgrUnit = "Volt";
+                    m_EgrUnit = Util.EGR_MODE_VOLTAGE;
                     m_EgrOutLow = 0.0;
                     m_EgrOutHigh = 5.0;
                     m_EgrInLow = 0.0;
@@ -587,10 +587,10 @@ namespace PeldaRo
                                         case 29: for (Int32 i = 1; i < words.Length; i++) m_SystemMonitors += words[i] + " "; break;
 
                                         case 30: if (words.Length > 1) m_EgrUnit = words[1]; break;
-                                        case 31: if (words.Length > 1) m_EgrInLow = Convert.ToDouble(m_Util.ScaleDn(words[1], FLASH_WAIT_DELAY, "F2")); break;
-                                        case 32: if (words.Length > 1) m_EgrInHigh = Convert.ToDouble(m_Util.ScaleDn(words[1], FLASH_WAIT_DELAY, "F2")); break;
-                                        case 33: if (words.Length > 1) m_EgrOutLow = Convert.ToDouble(m_Util.ScaleDn(words[1], FLASH_WAIT_DELAY, "F2")); break;                         // [Save Mode T] - EGR psi measurement
-                                        case 34: if (words.Length > 1) m_EgrOutHigh = Convert.ToDouble(m_Util.ScaleDn(words[1], FLASH_WAIT_DELAY, "F2")); break;                       // [Save Mode T] - EGR psi measurement
+                                        case 31: if (words.Length > 1) m_EgrInLow = Convert.ToDouble(m_Util.ScaleDn(words[1], 1000, "F2")); break;
+                                        case 32: if (words.Length > 1) m_EgrInHigh = Convert.ToDouble(m_Util.ScaleDn(words[1], 1000, "F2")); break;
+                                        case 33: if (words.Length > 1) m_EgrOutLow = Convert.ToDouble(m_Util.ScaleDn(words[1], 1000, "F2")); break;                         // [Save Mode T] - EGR psi measurement
+                                        case 34: if (words.Length > 1) m_EgrOutHigh = Convert.ToDouble(m_Util.ScaleDn(words[1], 1000, "F2")); break;                       // [Save Mode T] - EGR psi measurement
                                         case 35: if (words.Length > 1) m_EgrInDelay = Convert.ToDouble(m_Util.ScaleDn(words[1], 1, "F0")); break;                        // [Save Mode T] - EGR psi measurement
                                         case 36: if (words.Length > 1) m_EgrMeasurementsProcessed = Convert.ToBoolean(words[1]); break;              // [Save Mode T] - EGR psi measurement
                                     }
@@ -648,7 +648,7 @@ namespace PeldaRo
                                 {
                                     Int32 lTableNr = m_PowerTableArray.Count;
 
-                                    if ("TABLE_ID: " == line.Substring(0, MIN_SAMPLE_NR_FOR_FUEL_PROCESSING))
+                                    if ("TABLE_ID: " == line.Substring(0, 10))
                                     {
                                         Byte[] lTableHeader = m_TableArray[(Int32)TableId.TT_INTERNAL_POWER_MEASUREMENT].m_TableHeader;
                                         Int32 lNrRows = m_TableArray[(Int32)TableId.TT_INTERNAL_POWER_MEASUREMENT].m_NrRows;

@@ -438,7 +438,7 @@ namespace PeldaRo
                                 break;
 
                             case RetvalProcess.RP_ERROR:
-                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemReadingSensors + a.Answer[4], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemReadingSensors + a.Answer[ERROR_IDX], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 m_CycleState = CYCLE_STATE.CS_RESET_ALL;
                                 break;
 
@@ -471,7 +471,7 @@ namespace PeldaRo
                                 break;
 
                             case RetvalProcess.RP_ERROR:
-                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemReadingSoftwareVersion + a.Answer[4], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemReadingSoftwareVersion + a.Answer[ERROR_IDX], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 m_CycleState = CYCLE_STATE.CS_RESET_ALL;
                                 break;
 
@@ -496,7 +496,7 @@ namespace PeldaRo
                                 break;
 
                             case RetvalProcess.RP_ERROR:
-                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemReadingErrorCodes + a.Answer[4], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemReadingErrorCodes + a.Answer[ERROR_IDX], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 m_CycleState = CYCLE_STATE.CS_RESET_ALL;
                                 break;
 
@@ -557,7 +557,7 @@ namespace PeldaRo
                                 break;
 
                             case RetvalProcess.RP_ERROR:
-                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemReadingEcuStatus + a.Answer[4], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemReadingEcuStatus + a.Answer[ERROR_IDX], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 m_CycleState = CYCLE_STATE.CS_RESET_ALL;
                                 break;
 
@@ -582,7 +582,7 @@ namespace PeldaRo
                                 break;
 
                             case RetvalProcess.RP_ERROR:
-                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemSwitchingProgramMode + a.Answer[4], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemSwitchingProgramMode + a.Answer[ERROR_IDX], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 m_CycleState = CYCLE_STATE.CS_RESET_ALL;
                                 break;
 
@@ -703,7 +703,7 @@ namespace PeldaRo
                                 break;
 
                             case RetvalProcess.RP_ERROR:
-                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemSwitchingProgramMode + a.Answer[4], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemSwitchingProgramMode + a.Answer[ERROR_IDX], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 m_CycleState = CYCLE_STATE.CS_RESET_ALL;
                                 break;
 
@@ -740,7 +740,7 @@ namespace PeldaRo
                                 break;
 
                             case RetvalProcess.RP_ERROR:
-                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemReadingErrorCodes + a.Answer[4], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemReadingErrorCodes + a.Answer[ERROR_IDX], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 m_CycleState = CYCLE_STATE.CS_RESET_ALL;
                                 break;
 
@@ -873,7 +873,7 @@ namespace PeldaRo
                                 break;
 
                             case RetvalProcess.RP_ERROR:
-                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemReadingEcuStatus + a.Answer[4], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemReadingEcuStatus + a.Answer[ERROR_IDX], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 m_CycleState = CYCLE_STATE.CS_RESET_ALL;    
                                 break;
 
@@ -1011,7 +1011,7 @@ namespace PeldaRo
                                 break;
 
                             case RetvalProcess.RP_ERROR:
-                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemReadingEcuStatus + a.Answer[4], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemReadingEcuStatus + a.Answer[ERROR_IDX], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 m_CycleState = CYCLE_STATE.CS_RESET_ALL;
                                 break;
 
@@ -1369,7 +1369,7 @@ namespace PeldaRo
                                 break;
 
                             case RetvalProcess.RP_ERROR:
-                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemReadingEcuStatus + a.Answer[4], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemReadingEcuStatus + a.Answer[ERROR_IDX], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 m_CycleState = CYCLE_STATE.CS_RESET_ALL;
                                 break;
 
@@ -1394,7 +1394,7 @@ namespace PeldaRo
                                 break;
 
                             case RetvalProcess.RP_ERROR:
-                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemSwitchingProgramMode + a.Answer[4], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogProblemSwitchingProgramMode + a.Answer[ERROR_IDX], m_Str.MsgTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 m_CycleState = CYCLE_STATE.CS_RESET_ALL;
                                 break;
 
@@ -1617,7 +1617,7 @@ namespace PeldaRo
                     // flashed and checked in flash. Each check covers the same 2048-byte range
                     // that was written.
                     case CYCLE_STATE.CS_FNT_WRITE_TABLE_SECTOR_TO_RAM:
-                        switch (WriteDataToRam(m_RamTablesStartAddressRam, 0, 2048))
+                        switch (WriteDataToRam(m_RamTablesStartAddressRam, 0, m_RamTableSectorSize))
                         {
                             case RetvalProcess.RP_SUCCEEDED: 
                                 m_CycleState = CYCLE_STATE.CS_FNT_CHECK_TABLE_SECTOR_IN_RAM;
@@ -1642,7 +1642,7 @@ namespace PeldaRo
 
 #region CYCLE_STATE.CS_FNT_CHECK_TABLE_SECTOR_IN_RAM
                     case CYCLE_STATE.CS_FNT_CHECK_TABLE_SECTOR_IN_RAM:
-                        switch (CheckDataInECU(m_RamTablesStartAddressRam, 2048, 128)) 
+                        switch (CheckDataInECU(m_RamTablesStartAddressRam, m_RamTableSectorSize, 128)) 
                         {
                             case RetvalProcess.RP_SUCCEEDED: 
                                 m_CycleState = CYCLE_STATE.CS_FNT_FLASH_TABLE_SECTOR;
@@ -1706,7 +1706,7 @@ namespace PeldaRo
 
 #region CYCLE_STATE.CS_FNT_CHECK_TABLE_SECTOR_IN_FLASH
                     case CYCLE_STATE.CS_FNT_CHECK_TABLE_SECTOR_IN_FLASH:
-                        switch (CheckDataInECU(m_RamTablesStartAddressFlash, 2048, 128)) 
+                        switch (CheckDataInECU(m_RamTablesStartAddressFlash, m_RamTableSectorSize, 128)) 
                         {
                             case RetvalProcess.RP_SUCCEEDED: 
                                 m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogFlashingSuccessful, m_Str.MsgTitleInfo, MessageBoxButtons.OK, MessageBoxIcon.Information);                             

@@ -461,10 +461,10 @@ namespace PeldaRo
         
         public double ConvertPowerToTorque(double aPower, double aRpm)
         {
-            // 9549.3 is 60000 / 2π, which turns kW and rpm into Nm, and PK2KW converts PS to kW
+            // 60000 / 2π (9549.3) turns kW and rpm into Nm, and PK2KW converts PS to kW
             // first. For example, 100 PS at 5000 rpm is about 140.5 Nm. An rpm of 0 divides by
             // zero.
-            return ((aPower * 9549.296596425382 * PK2KW) / aRpm);
+            return ((aPower * (60000 / (2 * PIE)) * PK2KW) / aRpm);
         }
 
         public double ConvertStaticFlow(double anInjectorStaticFlow, double aFuelPressure1, double aFuelPressure2)
