@@ -489,10 +489,10 @@ namespace PeldaRo
             for (int idx = 0; idx < m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].m_NrCols; idx++)
             {
                 // Only row 0 of each table is compared.
-                int NewChkMisfireRpm = m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].m_TableData[0, idx];
-                int OldChkMisfireRpm = m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_FLASH].m_TableData[0, idx];
+                int NewParameterValue = m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_RAM].m_TableData[0, idx];
+                int OldParameterValue = m_TableArray[(int)TableId.TT_GENERIC_PARAMETERS_FLASH].m_TableData[0, idx];
 
-                if (NewChkMisfireRpm != OldChkMisfireRpm)
+                if (NewParameterValue != OldParameterValue)
                 {
                     RetVal = true;
                     break;

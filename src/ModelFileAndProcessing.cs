@@ -821,14 +821,14 @@ namespace PeldaRo
                                 double CurrentFuelMapValue = m_TableArray[(Int32)TableId.TT_FUEL_LAMBDA_1_RAM].m_TableData[i, j];
                                 // Neighbours in the rpm direction receive an unscaled copy of this
                                 // cell's value.
-                                Int32 NewFuelMapValueMapLo = (Int32)Math.Round(CurrentFuelMapValue);
-                                LimitToTableMinMaxAndUpdateTable(NewFuelMapValueMapLo, TableId.TT_FUEL_LAMBDA_1_RAM, i, j - 1);
+                                Int32 NewFuelMapValueRpmLo = (Int32)Math.Round(CurrentFuelMapValue);
+                                LimitToTableMinMaxAndUpdateTable(NewFuelMapValueRpmLo, TableId.TT_FUEL_LAMBDA_1_RAM, i, j - 1);
                             }
                             if (i < MAX_ROWS && (j + 1) < MAX_COLS && (m_TableArray[(Int32)TableId.TT_FUEL_LAMBDA_1_RAM].m_CellWriteState[i, j + 1] == DataTable.CellWriteState.WTE_WRITTEN_TO_ECU))
                             {
                                 double CurrentFuelMapValue = m_TableArray[(Int32)TableId.TT_FUEL_LAMBDA_1_RAM].m_TableData[i, j];
-                                Int32 NewFuelMapValueMapLo = (Int32)Math.Round(CurrentFuelMapValue);
-                                LimitToTableMinMaxAndUpdateTable(NewFuelMapValueMapLo, TableId.TT_FUEL_LAMBDA_1_RAM, i, j + 1);
+                                Int32 NewFuelMapValueRpmUp = (Int32)Math.Round(CurrentFuelMapValue);
+                                LimitToTableMinMaxAndUpdateTable(NewFuelMapValueRpmUp, TableId.TT_FUEL_LAMBDA_1_RAM, i, j + 1);
                             }
                         }
                     }

@@ -473,7 +473,7 @@ namespace PeldaRo
                             m_TableArray[i].InitTable();
                     }
 
-                    Int32 FuelTrimShortTermArrayCounter = 0;                // Protect against out of bounds error             
+                    Int32 FuelTrimLongTermArrayCounter = 0;                // Protect against out of bounds error             
                     while (!m_StreamReader.EndOfStream)                     // Sample to the end of the file.
                     {
                         string line = m_StreamReader.ReadLine();
@@ -629,11 +629,11 @@ namespace PeldaRo
                             case ReadFromFileState.RFF_READ_FUELTRIM_SECTION:
                                 if ((words.Length > 0) && (line == ERROR_CODES_SECTION)) ReadStateMachine = ReadFromFileState.RFF_READ_ERROR_CODES_SECTION;
                                 else if ((words.Length > 0) && (line == OBD_DATA_SECTION)) ReadStateMachine = ReadFromFileState.RFF_READ_OBD_LOGGED_DATA;
-                                else if ((FuelTrimShortTermArrayCounter < m_FuelTrimLongTermArray.Length) && (line != "")) m_FuelTrimLongTermArray[FuelTrimShortTermArrayCounter] = Convert.ToInt32(line, 16);
-                                else if (FuelTrimShortTermArrayCounter == m_FuelTrimLongTermArray.Length) m_FuelTrimRawAnswer = line;
+                                else if ((FuelTrimLongTermArrayCounter < m_FuelTrimLongTermArray.Length) && (line != "")) m_FuelTrimLongTermArray[FuelTrimLongTermArrayCounter] = Convert.ToInt32(line, 16);
+                                else if (FuelTrimLongTermArrayCounter == m_FuelTrimLongTermArray.Length) m_FuelTrimRawAnswer = line;
                                 // The counter also advances on empty lines, so a blank line takes
                                 // up an array slot and leaves that entry unchanged.
-                                FuelTrimShortTermArrayCounter++;
+                                FuelTrimLongTermArrayCounter++;
                                 break;
 
                             case ReadFromFileState.RFF_READ_ERROR_CODES_SECTION:

@@ -723,7 +723,7 @@ namespace PeldaRo
                     // When the user declines at the error-codes question, or no codes were found,
                     // the default is Yes, so flashing goes ahead.
                     case CYCLE_STATE.CS_PIE_GET_ERROR_CODES:
-                        DialogResult DialogResult = DialogResult.Yes;
+                        DialogResult Answer = DialogResult.Yes;
 
                         switch (ReadErrorCodes())
                         {
@@ -731,9 +731,9 @@ namespace PeldaRo
                                 m_CtrlMainForm.ModelHasChanged_AUM_ALL();
 
                                 if (m_ErrorCodeDescription.Count != 0)                                                                              
-                                    DialogResult = m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogErrorCodesFound, m_Str.MsgTitleQuestion, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+                                    Answer = m_CtrlMainForm.MessageBoxWrapper(m_Str.DialogErrorCodesFound, m_Str.MsgTitleQuestion, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
 
-                                if (DialogResult == DialogResult.Yes)
+                                if (Answer == DialogResult.Yes)
                                     m_CycleState = CYCLE_STATE.CS_PIE_REQUEST_FLASH_TABLES_FROM_ECU;
                                 else
                                     m_CycleState = CYCLE_STATE.CS_RESET_ALL; 

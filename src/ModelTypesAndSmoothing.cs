@@ -363,16 +363,16 @@ namespace PeldaRo
                         {
                             for (int col = 0; col < NrOfCols; col++)
                             {
-                                double DummySum = 0;
+                                double AdjacentSum = 0;
                                 // Edge cells have fewer neighbours, so the mean is taken over the
                                 // real count. For example, a corner with neighbours 100 and 110
                                 // gives 105, not 210/4.
-                                int NrOfAdjacentCells = CountAndSummAdjacentCells(ref y_Old, col, Row, NrOfRows, NrOfCols, ref DummySum);
+                                int NrOfAdjacentCells = CountAndSummAdjacentCells(ref y_Old, col, Row, NrOfRows, NrOfCols, ref AdjacentSum);
                                 // A 1x1 table has no neighbours, so the count is zero. The cell
                                 // keeps its value and the division is skipped.
                                 if (NrOfAdjacentCells != 0)
                                 {
-                                    y[col, Row] = (1.0 / NrOfAdjacentCells) * DummySum;
+                                    y[col, Row] = (1.0 / NrOfAdjacentCells) * AdjacentSum;
                                 }
 
                                 // v is how far the neighbour mean moved away from the blend of
@@ -386,17 +386,17 @@ namespace PeldaRo
                         {
                             for (int col = 0; col < NrOfCols; col++)
                             {
-                                double DummySum = 0;
+                                double AdjacentSum = 0;
                                 // This pass must read v only after every cell's v has been
                                 // computed in the loop above, which is why it is a separate loop.
-                                int NrOfAdjacentCells = CountAndSummAdjacentCells(ref v, col, Row, NrOfRows, NrOfCols, ref DummySum);
+                                int NrOfAdjacentCells = CountAndSummAdjacentCells(ref v, col, Row, NrOfRows, NrOfCols, ref AdjacentSum);
                                 if (NrOfAdjacentCells != 0)
                                 {
                                     // Subtracts a beta-weighted mix of the cell's own difference
                                     // and its neighbours' mean difference. With beta 1 the full
                                     // own difference is removed, so the cell ends at the blend
                                     // from the step above.
-                                    y[col, Row] = y[col, Row] - (beta * v[col, Row] + (1.0f - beta) * (1.0 / NrOfAdjacentCells) * DummySum);
+                                    y[col, Row] = y[col, Row] - (beta * v[col, Row] + (1.0f - beta) * (1.0 / NrOfAdjacentCells) * AdjacentSum);
                                 }
                             }
                         }
@@ -584,68 +584,68 @@ namespace PeldaRo
             double NrOfCells = 0;
             bool Left = false;
             bool Right = false;
-            int dRow = 0;
-            int dRow2 = 0;
-            int dcol = 0;
-            int dcol2 = 0;
-            int RowOffset = 0;
-            int RowOffset2 = 0;
-            int ColOffset = 0;
-            int ColOffset2 = 0;
+            int dLeftCol = 0;
+            int dLeftCol2 = 0;
+            int dRightCol = 0;
+            int dRightCol2 = 0;
+            int dLeftRow = 0;
+            int dLeftRow2 = 0;
+            int dRightRow = 0;
+            int dRightRow2 = 0;
 
             switch (aDirection)
             {
                 case ID_INTERPOLATION_DIRECTION.ID_HORIZONTAL:
                     {
-                        dRow = -1;
-                        dRow2 = -2;
-                        dcol = 1;
-                        dcol2 = 2;
-                        RowOffset = 0;
-                        RowOffset2 = 0;
-                        ColOffset = 0;
-                        ColOffset2 = 0;
+                        dLeftCol = -1;
+                        dLeftCol2 = -2;
+                        dRightCol = 1;
+                        dRightCol2 = 2;
+                        dLeftRow = 0;
+                        dLeftRow2 = 0;
+                        dRightRow = 0;
+                        dRightRow2 = 0;
                         break;
                     }
 
                 case ID_INTERPOLATION_DIRECTION.ID_DIAGONAL_LEFTTOP_RIGHTBOTTOM:
                     {
-                        dRow = -1;
-                        dRow2 = -2;
-                        dcol = 1;
-                        dcol2 = 2;
-                        RowOffset = -1;
-                        RowOffset2 = -2;
-                        ColOffset = 1;
-                        ColOffset2 = 2;
+                        dLeftCol = -1;
+                        dLeftCol2 = -2;
+                        dRightCol = 1;
+                        dRightCol2 = 2;
+                        dLeftRow = -1;
+                        dLeftRow2 = -2;
+                        dRightRow = 1;
+                        dRightRow2 = 2;
 
                         break;
                     }
 
                 case ID_INTERPOLATION_DIRECTION.ID_VERTICAL:
                     {
-                        dRow = 0;
-                        dRow2 = 0;
-                        dcol = 0;
-                        dcol2 = 0;
-                        RowOffset = -1;
-                        RowOffset2 = -2;
-                        ColOffset = 1;
-                        ColOffset2 = 2;
+                        dLeftCol = 0;
+                        dLeftCol2 = 0;
+                        dRightCol = 0;
+                        dRightCol2 = 0;
+                        dLeftRow = -1;
+                        dLeftRow2 = -2;
+                        dRightRow = 1;
+                        dRightRow2 = 2;
 
                         break;
                     }
 
                 case ID_INTERPOLATION_DIRECTION.ID_DIAGONAL_RIGHTTOP_LEFT_BOTTOM:
                     {
-                        dRow = 1;
-                        dRow2 = 2;
-                        dcol = -1;
-                        dcol2 = -2;
-                        RowOffset = -1;
-                        RowOffset2 = -2;
-                        ColOffset = 1;
-                        ColOffset2 = 2;
+                        dLeftCol = 1;
+                        dLeftCol2 = 2;
+                        dRightCol = -1;
+                        dRightCol2 = -2;
+                        dLeftRow = -1;
+                        dLeftRow2 = -2;
+                        dRightRow = 1;
+                        dRightRow2 = 2;
 
                         break;
                     }
@@ -659,17 +659,15 @@ namespace PeldaRo
 
             aValue = 0;
 
-            // The values in each call pair below are passed as (row offset, column offset). This
-            // is why the first argument comes from the Offset variables and the second from the d
-            // variables, even though the names suggest otherwise.
-            if (GetCellContentIfLearned(aDestinationTableId, aSampleCountRow, aSampleCountCol, RowOffset, dRow, ref CellValue))
+            // The values in each call pair below are passed as (row offset, column offset).
+            if (GetCellContentIfLearned(aDestinationTableId, aSampleCountRow, aSampleCountCol, dLeftRow, dLeftCol, ref CellValue))
             {
                 aValue = aValue + CellValue * 2;
                 NrOfCells = NrOfCells + 2;
                 Left = true;
             }
 
-            else if (GetCellContentIfLearned(aDestinationTableId, aSampleCountRow, aSampleCountCol, RowOffset2, dRow2, ref CellValue))
+            else if (GetCellContentIfLearned(aDestinationTableId, aSampleCountRow, aSampleCountCol, dLeftRow2, dLeftCol2, ref CellValue))
             {
                 aValue = aValue + CellValue;
                 NrOfCells = NrOfCells + 1;
@@ -682,13 +680,13 @@ namespace PeldaRo
             // never make a result, because both are needed.
             if (NrOfCells > 0)
             {
-                if (GetCellContentIfLearned(aDestinationTableId, aSampleCountRow, aSampleCountCol, ColOffset, dcol, ref CellValue))
+                if (GetCellContentIfLearned(aDestinationTableId, aSampleCountRow, aSampleCountCol, dRightRow, dRightCol, ref CellValue))
                 {
                     aValue = aValue + CellValue * 2;
                     NrOfCells = NrOfCells + 2;
                     Right = true;
                 }
-                else if (GetCellContentIfLearned(aDestinationTableId, aSampleCountRow, aSampleCountCol, ColOffset2, dcol2, ref CellValue))
+                else if (GetCellContentIfLearned(aDestinationTableId, aSampleCountRow, aSampleCountCol, dRightRow2, dRightCol2, ref CellValue))
                 {
                     aValue = aValue + CellValue;
                     NrOfCells = NrOfCells + 1;

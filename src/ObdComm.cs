@@ -353,14 +353,14 @@ namespace PeldaRo{
 					// ReadChar blocks up to ReadTimeout; '>' is the adapter prompt, '?' its error
 					// reply. The character count is kept so init can check how long the last reply
 					// was.
-					int Car = m_ObdPort.ReadChar();
+					int Character = m_ObdPort.ReadChar();
                     m_AtAnswerLength++;
-					if (Car == '>')
+					if (Character == '>')
 					{
 						Result = true;
 						break;
 					}
-					else if (Car == '?')
+					else if (Character == '?')
 					{
 						Result = false;
 						break;
