@@ -166,7 +166,7 @@ namespace PeldaRo
             bool retVal = true;
             // Each answer carries one row; byte 3 is the row number plus one, so row 0 arrives as
             // 1.
-            int lTable = ObdAnswer.Answer[3] - 1; //Table 0 is in html bin file index 1, table 1 is index 2, etc.
+            int lRow = ObdAnswer.Answer[3] - 1; //Table 0 is in html bin file index 1, table 1 is index 2, etc.
             int lExpectedLength = 0;
             int lValue = 0;
 
@@ -233,11 +233,11 @@ namespace PeldaRo
 
                     UpdateMinMax(lValue);
 
-                    m_TableData[lTable, i] = lValue;
-                    m_CellViewState[lTable, i] = CellViewState.CS_VALUE_NOT_MODIFIED;
+                    m_TableData[lRow, i] = lValue;
+                    m_CellViewState[lRow, i] = CellViewState.CS_VALUE_NOT_MODIFIED;
                     // Values read from the controller already match it, so they are marked written
                     // and unmodified.
-                    m_CellWriteState[lTable, i] = CellWriteState.WTE_WRITTEN_TO_ECU;
+                    m_CellWriteState[lRow, i] = CellWriteState.WTE_WRITTEN_TO_ECU;
                 }
             }
             else

@@ -405,18 +405,18 @@ namespace PeldaRo
             try
             {
                 string tmpStr = ObdCommand;
-                int nrOfSamples = 0;
+                int nrOfHexDigits = 0;
 
                 switch(aDataSize)
                 {
                     case DataSize.TDS_08_BITS:
-                        nrOfSamples = 2;
+                        nrOfHexDigits = 2;
                         break;
                     case DataSize.TDS_16_BITS:
-                        nrOfSamples = 4;
+                        nrOfHexDigits = 4;
                         break;
                     case DataSize.TDS_32_BITS:
-                        nrOfSamples = 8;
+                        nrOfHexDigits = 8;
                         break;
                     default:
                         Debug.Assert(false);
@@ -431,13 +431,13 @@ namespace PeldaRo
                 long CheckSum = 0;
                 
                 // The string is read in fixed-width hex groups and XOR-folded, so its length must
-                // be a multiple of nrOfSamples. Otherwise Substring throws and the method returns
+                // be a multiple of nrOfHexDigits. Otherwise Substring throws and the method returns
                 // false with ObdCommand unchanged. For example, with 8-bit data, "01 02" gives 01
                 // ^ 02 = 03 and becomes "010203".
-                for (int i = 0; i < tmpStr.Length; i += nrOfSamples)
+                for (int i = 0; i < tmpStr.Length; i += nrOfHexDigits)
                 {
                     HexToDec = Convert.ToInt64(
-                        tmpStr.Substring(i, nrOfSamples), 16);
+                        tmpStr.Substring(i, nrOfHexDigits), 16);
                     
                     if (i == 0)
                         CheckSum = HexToDec;
@@ -447,11 +447,11 @@ namespace PeldaRo
 
                 // With Cleanup the command is replaced by its stripped form plus the checksum.
                 // Without it the checksum is appended to the text as given. The checksum is always
-                // padded to nrOfSamples hex digits.
+                // padded to nrOfHexDigits hex digits.
                 if (Cleanup)
-                    ObdCommand = tmpStr + (CheckSum.ToString("X" + nrOfSamples));
+                    ObdCommand = tmpStr + (CheckSum.ToString("X" + nrOfHexDigits));
                 else                    
-                    ObdCommand += (CheckSum.ToString("X" + nrOfSamples));
+                    ObdCommand += (CheckSum.ToString("X" + nrOfHexDigits));
 
             }
             catch(Exception) { success = false; }
@@ -484,11 +484,11 @@ namespace PeldaRo
             return (anEcuFuelPressure / 10);
         }
 
-        public int ConvertPercentageToEcuCorr(double aByte)
+        public int ConvertPercentageToEcuCorr(double aPercentage)
         {
             // This is the inverse of the byte-to-percentage trim, with 128 as the centre. For
             // example, 7.8125 % gives 138.
-            return (int)Math.Round(aByte / 0.78125 + 128, 0);
+            return (int)Math.Round(aPercentage / 0.78125 + 128, 0);
         }
 
         public double ConvertWord2EngineRpm(byte aMSB, byte aLSB)

@@ -143,20 +143,20 @@ namespace PeldaRo
                 // invalid-input warning as text that does not parse.
                 if (lValueAsString.Contains("+")) throw new Exception();
 
-                int lGridRow = m_CurrentRow - m_GridRef.FixedRows;
-                int lGridCol = m_CurrentCol - m_GridRef.FixedColumns;
+                int lBufferRow = m_CurrentRow - m_GridRef.FixedRows;
+                int lBufferCol = m_CurrentCol - m_GridRef.FixedColumns;
 
                 // The entered text is divided by the cell's factor, then the offset is subtracted,
                 // which inverts the display formula (raw + offset) * factor. Example: "25.5" with
                 // factor 0.5 and offset 10 gives 51 - 10 = 41. The range check below is done on
                 // this raw value, not on the typed text.
-                int lValueAsInt = (int)System.Math.Round(Convert.ToDouble(((System.Windows.Forms.TextBox)sender).Text) / m_DisplayValueFactor[lGridRow, lGridCol] - m_DisplayOffset[lGridRow, lGridCol]);
+                int lValueAsInt = (int)System.Math.Round(Convert.ToDouble(((System.Windows.Forms.TextBox)sender).Text) / m_DisplayValueFactor[lBufferRow, lBufferCol] - m_DisplayOffset[lBufferRow, lBufferCol]);
                 if (lValueAsInt < m_MinValue || lValueAsInt > m_MaxValue)
                 {
                     // The bounds shown to the user are converted back to display units with the
                     // same offset and factor, so the message matches what can be typed. Example:
                     // min 0, max 200, offset 10, factor 0.5 shows "5 - 105".
-                    MessageBox.Show(m_Str.DialogValueConstrain + (m_MinValue + m_DisplayOffset[lGridRow, lGridCol]) * m_DisplayValueFactor[lGridRow, lGridCol] + " - " + (m_MaxValue + m_DisplayOffset[lGridRow, lGridCol]) * m_DisplayValueFactor[lGridRow, lGridCol], m_Str.MsgTitleWarning, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    MessageBox.Show(m_Str.DialogValueConstrain + (m_MinValue + m_DisplayOffset[lBufferRow, lBufferCol]) * m_DisplayValueFactor[lBufferRow, lBufferCol] + " - " + (m_MaxValue + m_DisplayOffset[lBufferRow, lBufferCol]) * m_DisplayValueFactor[lBufferRow, lBufferCol], m_Str.MsgTitleWarning, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     e.Cancel = true;
                 }
                 // This notice is shown once per view instance, and only for the grid with this

@@ -48,58 +48,58 @@ namespace PeldaRo
                 m_GridRefExtremes.RowsCount = m_GridRefExtremes.FixedRows + 16; // extremes nr of rows
                 m_GridRefExtremes.ColumnsCount = m_GridRefExtremes.FixedColumns + 1;
 
-                SourceGrid.Cells.Views.Cell clHeader2 = new SourceGrid.Cells.Views.Cell();
-                clHeader2.BackColor = Color.LightCyan;
-                clHeader2.TextAlignment = DevAge.Drawing.ContentAlignment.MiddleCenter;
+                SourceGrid.Cells.Views.Cell clTitle = new SourceGrid.Cells.Views.Cell();
+                clTitle.BackColor = Color.LightCyan;
+                clTitle.TextAlignment = DevAge.Drawing.ContentAlignment.MiddleCenter;
 
-                SourceGrid.Cells.Views.Cell clHeader = new SourceGrid.Cells.Views.Cell();
-                clHeader.BackColor = Color.LightYellow;                // Yellow background
-                clHeader.TextAlignment = DevAge.Drawing.ContentAlignment.MiddleCenter;
+                SourceGrid.Cells.Views.Cell clValue = new SourceGrid.Cells.Views.Cell();
+                clValue.BackColor = Color.LightYellow;                // Yellow background
+                clValue.TextAlignment = DevAge.Drawing.ContentAlignment.MiddleCenter;
 
                 // The fixed row count is zero, so row 0 is an ordinary row used as a title.
                 m_GridRefExtremes[0, 1] = new SourceGrid.Cells.Header (m_Str.Extremes);
                 m_GridRefExtremes[1, 0] = new SourceGrid.Cells.Header (m_Str.EngineRpm);
                 m_GridRefExtremes[1, 1] = new SourceGrid.Cells.Header (m_Model.GetExtremeEngineRpm());
-                m_GridRefExtremes[1, 1].View = clHeader;
+                m_GridRefExtremes[1, 1].View = clValue;
                 m_GridRefExtremes[2, 0] = new SourceGrid.Cells.Header (m_Str.VehicleSpeed);
                 m_GridRefExtremes[2, 1] = new SourceGrid.Cells.Header (m_Model.GetExtremeVehicleSpeed());
-                m_GridRefExtremes[2, 1].View = clHeader;
+                m_GridRefExtremes[2, 1].View = clValue;
                 m_GridRefExtremes[3, 0] = new SourceGrid.Cells.Header (m_Str.CoolantTemp);
                 m_GridRefExtremes[3, 1] = new SourceGrid.Cells.Header (m_Model.GetExtremeCoolantTemp().ToString("F1"));
-                m_GridRefExtremes[3, 1].View = clHeader;
+                m_GridRefExtremes[3, 1].View = clValue;
                 m_GridRefExtremes[4, 0] = new SourceGrid.Cells.Header (m_Str.IntakeTemp);
                 m_GridRefExtremes[4, 1] = new SourceGrid.Cells.Header (m_Model.GetExtremeIntakeTemp().ToString("F1"));
-                m_GridRefExtremes[4, 1].View = clHeader;
+                m_GridRefExtremes[4, 1].View = clValue;
                 m_GridRefExtremes[5, 0] = new SourceGrid.Cells.Header (m_Str.MapValue);
                 m_GridRefExtremes[5, 1] = new SourceGrid.Cells.Header (m_Model.GetExtremeMapValue().ToString("F1"));
-                m_GridRefExtremes[5, 1].View = clHeader;
+                m_GridRefExtremes[5, 1].View = clValue;
                 m_GridRefExtremes[6, 0] = new SourceGrid.Cells.Header (m_Str.KnockRetardCilinder1);
                 m_GridRefExtremes[6, 1] = new SourceGrid.Cells.Header (m_Model.GetExtremeKnockRetardCil1().ToString("F1"));
-                m_GridRefExtremes[6, 1].View = clHeader;
+                m_GridRefExtremes[6, 1].View = clValue;
                 m_GridRefExtremes[7, 0] = new SourceGrid.Cells.Header (m_Str.KnockRetardCilinder2);
                 m_GridRefExtremes[7, 1] = new SourceGrid.Cells.Header (m_Model.GetExtremeKnockRetardCil2().ToString("F1"));
-                m_GridRefExtremes[7, 1].View = clHeader;
+                m_GridRefExtremes[7, 1].View = clValue;
                 m_GridRefExtremes[8, 0] = new SourceGrid.Cells.Header (m_Str.KnockRetardCilinder3);
                 m_GridRefExtremes[8, 1] = new SourceGrid.Cells.Header (m_Model.GetExtremeKnockRetardCil3().ToString("F1"));
-                m_GridRefExtremes[8, 1].View = clHeader;
+                m_GridRefExtremes[8, 1].View = clValue;
                 m_GridRefExtremes[9, 0] = new SourceGrid.Cells.Header (m_Str.KnockRetardCilinder4);
                 m_GridRefExtremes[9, 1] = new SourceGrid.Cells.Header (m_Model.GetExtremeKnockRetardCil4().ToString("F1"));
-                m_GridRefExtremes[9, 1].View = clHeader;
+                m_GridRefExtremes[9, 1].View = clValue;
                 m_GridRefExtremes[10, 0] = new SourceGrid.Cells.Header(m_Str.NrOfMisFireCil1);
                 m_GridRefExtremes[10, 1] = new SourceGrid.Cells.Header(m_Model.GetExtremeNrOffMisfiresCil1().ToString("F1"));
-                m_GridRefExtremes[10, 1].View = clHeader;
+                m_GridRefExtremes[10, 1].View = clValue;
                 m_GridRefExtremes[11, 0] = new SourceGrid.Cells.Header(m_Str.NrOfMisFireCil2);
                 m_GridRefExtremes[11, 1] = new SourceGrid.Cells.Header(m_Model.GetExtremeNrOffMisfiresCil2().ToString("F1"));
-                m_GridRefExtremes[11, 1].View = clHeader;
+                m_GridRefExtremes[11, 1].View = clValue;
                 m_GridRefExtremes[12, 0] = new SourceGrid.Cells.Header(m_Str.NrOfMisFireCil3);
                 m_GridRefExtremes[12, 1] = new SourceGrid.Cells.Header(m_Model.GetExtremeNrOffMisfiresCil3().ToString("F1"));
-                m_GridRefExtremes[12, 1].View = clHeader;
+                m_GridRefExtremes[12, 1].View = clValue;
                 m_GridRefExtremes[13, 0] = new SourceGrid.Cells.Header(m_Str.NrOfMisFireCil4);
                 m_GridRefExtremes[13, 1] = new SourceGrid.Cells.Header(m_Model.GetExtremeNrOffMisfiresCil4().ToString("F1"));
-                m_GridRefExtremes[13, 1].View = clHeader;
+                m_GridRefExtremes[13, 1].View = clValue;
                 m_GridRefExtremes[14, 0] = new SourceGrid.Cells.Header(m_Str.FlyMapDelta);
                 m_GridRefExtremes[14, 1] = new SourceGrid.Cells.Header(m_Model.GetExtremeFlyMapDelta().ToString("F1"));
-                m_GridRefExtremes[14, 1].View = clHeader;
+                m_GridRefExtremes[14, 1].View = clValue;
 
                 m_GridRefExtremes.AutoSizeCells();   // Make sure that the cells are sized correctly
 
@@ -112,7 +112,7 @@ namespace PeldaRo
                 m_GridRefHistory.ColumnsCount = m_GridRefHistory.FixedColumns + 8;
 
                 m_GridRefHistory[0, 0] = new SourceGrid.Cells.Header(m_Str.ErrorHistory);
-                m_GridRefHistory[0, 0].View = clHeader2;
+                m_GridRefHistory[0, 0].View = clTitle;
 
                 // Eight slots are always shown, for history indexes 1 to 8, each in four-digit
                 // hex.
@@ -121,7 +121,7 @@ namespace PeldaRo
                 // Only the newest entry is highlighted, at position count-1. A count above 8 would
                 // point past the last column.
                 if (m_Model.GetNrOfErrorsInHistory() > 0)
-                    m_GridRefHistory[0, m_GridRefHistory.FixedColumns + m_Model.GetNrOfErrorsInHistory() - 1].View = clHeader;
+                    m_GridRefHistory[0, m_GridRefHistory.FixedColumns + m_Model.GetNrOfErrorsInHistory() - 1].View = clValue;
 
                 m_GridRefHistory.AutoSizeCells();   // Make sure that the cells are sized correctly
             }

@@ -523,7 +523,7 @@ namespace PeldaRo
                     double C0 = 0;
                     double C1 = 0;
                     double C2 = 0;
-                    double transmissionRatioGear1 = 0;
+                    double transmissionRatio = 0;
 
                     // Gear selects the gear ratio and the per-gear factors for mass, air drag and
                     // rolling resistance. Any gear other than 1, 3, 4 or 5 uses the gear 2 values.
@@ -531,7 +531,7 @@ namespace PeldaRo
                     {
                         case 1:
                         {
-                            transmissionRatioGear1 = 3.577;
+                            transmissionRatio = 3.577;
                             Fz = 0.0;
                             msFz = 1.35;
                             C0 = 1.0;
@@ -542,7 +542,7 @@ namespace PeldaRo
                         case 2:
                         default:
                         {
-                            transmissionRatioGear1 = 2.02;
+                            transmissionRatio = 2.02;
                             Fz = 0.0;
                             msFz = 1.16;
                             C0 = 1.0;
@@ -552,7 +552,7 @@ namespace PeldaRo
                         break;
                         case 3:
                         {
-                            transmissionRatioGear1 = 1.348;
+                            transmissionRatio = 1.348;
                             Fz = 0.0;
                             msFz = 1.08;
                             C0 = 1.0;
@@ -562,7 +562,7 @@ namespace PeldaRo
                         break;
                         case 4:
                         {
-                            transmissionRatioGear1 = 0.977;
+                            transmissionRatio = 0.977;
                             Fz = 0.0;
                             msFz = 1.04;
                             C0 = 1.0;
@@ -572,7 +572,7 @@ namespace PeldaRo
                         break;
                         case 5:
                         {
-                            transmissionRatioGear1 = 0.809;
+                            transmissionRatio = 0.809;
                             Fz = 0.0;
                             msFz = 0.85;
                             C0 = 1.0;
@@ -587,8 +587,8 @@ namespace PeldaRo
 
 		            // jetzt: Umfang in m
 
-                    double geschwindigkeitVor_m_sec = (((newSample.m_RpmMappedRpm) / transmissionRatioGear1) / (3.95*60.0)/1000.0) * aTireCircumference;  // 1/1000*Umfang*60 sec
-                    double geschwindigkeitNachher_m_sec = (((newSample.m_RpmMappedRpm + newSample.m_RpmMappedRpmDelta) / transmissionRatioGear1) / (3.95*60.0)/1000.0) * aTireCircumference;  // 1/1000*Umfang*60 sec
+                    double geschwindigkeitVor_m_sec = (((newSample.m_RpmMappedRpm) / transmissionRatio) / (3.95*60.0)/1000.0) * aTireCircumference;  // 1/1000*Umfang*60 sec
+                    double geschwindigkeitNachher_m_sec = (((newSample.m_RpmMappedRpm + newSample.m_RpmMappedRpmDelta) / transmissionRatio) / (3.95*60.0)/1000.0) * aTireCircumference;  // 1/1000*Umfang*60 sec
                             
                     // 2. Gesammte kinetische Energie: Fahrzeug + Rotierende Massen
                     double aCarEnergieVor = 0.5* (aCarWeightExclRot_Kg - 100.0) * (geschwindigkeitVor_m_sec*geschwindigkeitVor_m_sec);
@@ -661,16 +661,16 @@ namespace PeldaRo
 
             double dRpm_X_Range = 200.0;
             double fSkipFirstFewSec = 0;
-            double fSkipLastFewSec = 200;
-            double delta_rpm = 0;
+            double fSkipLastRpm = 200;
+            double max_rpm = 0;
 
-            // delta_rpm ends up as the highest mapped rpm among bins with a MAP value. Bins above
-            // delta_rpm - 200 are skipped later.
+            // max_rpm ends up as the highest mapped rpm among bins with a MAP value. Bins above
+            // max_rpm - 200 are skipped later.
             for (int i = 0; i < aResultRpmList.Count; i++)
             {
                 if (aResultRpmList[i].m_RpmMappedMap > 0)
-                    if (aResultRpmList[i].m_RpmMappedRpm > delta_rpm)
-                        delta_rpm = aResultRpmList[i].m_RpmMappedRpm; // Max-Wert finden
+                    if (aResultRpmList[i].m_RpmMappedRpm > max_rpm)
+                        max_rpm = aResultRpmList[i].m_RpmMappedRpm; // Max-Wert finden
             }
 
 
@@ -689,7 +689,7 @@ namespace PeldaRo
                 if ((x >= 0) && (x < Model.FUEL_COR_CLASS.NR_OF_COLS) && (y >= 0) && (y < Model.FUEL_COR_CLASS.NR_OF_ROWS))
                 {
                     // Bereich am Anfang Ende abschneiden..
-                    if (aResultRpmList[i].m_RpmMappedRpm < delta_rpm - fSkipLastFewSec)
+                    if (aResultRpmList[i].m_RpmMappedRpm < max_rpm - fSkipLastRpm)
                     {
                         // The first in-range bin with a timestamp above zero fixes the start time.
                         // Only bins later than start + aSkipFirstFewSec are added, so the first

@@ -42,10 +42,10 @@ namespace PeldaRo
         /// Constructor saves references and initializes display conversion.
         /// </summary>
         /////////////////////////////////////////////////////////////////////////////
-        public ViewThrottlePedalResponse(ref Model aModel, ref Grid aThrottleSpeedGrid, ref GroupBox aGroupBox, ref ComboBox aComboBox, ref ZedGraphControl aGraph)
+        public ViewThrottlePedalResponse(ref Model aModel, ref Grid aThrottlePedalResponseGrid, ref GroupBox aGroupBox, ref ComboBox aComboBox, ref ZedGraphControl aGraph)
         {
             m_Model          = aModel;
-            m_GridRef        = aThrottleSpeedGrid;
+            m_GridRef        = aThrottlePedalResponseGrid;
             m_ConnectedTableRam   = m_Model.m_TableArray[(int)Model.TableId.TT_THROTTLE_PEDAL_RESPONSE_RAM];
             m_ConnectedTableFlash = m_Model.m_TableArray[(int)Model.TableId.TT_THROTTLE_PEDAL_RESPONSE_FLASH];
 

@@ -9,7 +9,7 @@ namespace PeldaRo
         /// Receives the three option check boxes in the order auto fill, smoothen, process knock; a
         /// handler must read them in that order.
         /// </summary>
-        public delegate void PassControl( CheckBox sender1, CheckBox sender2, CheckBox sender3 );
+        public delegate void PassControl( CheckBox anAutoFill, CheckBox aSmoothen, CheckBox aProcessKnock );
         public PassControl passControl;
 
         private Util m_Util     = new Util();

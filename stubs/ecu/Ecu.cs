@@ -252,8 +252,8 @@ namespace EcuStandIn
                 case 0x0B: return Lines(new byte[] { 0x41, 0x0B, (byte)e.MapKpa });
                 case 0x0C:
                     // The program's rpm check wants 6 bytes.
-                    int q = (int)(e.Rpm * 4);
-                    return Lines(new byte[] { 0x41, 0x0C, (byte)(q >> 8), (byte)q, 0x00, 0x00 });
+                    int quarterRpm = (int)(e.Rpm * 4);
+                    return Lines(new byte[] { 0x41, 0x0C, (byte)(quarterRpm >> 8), (byte)quarterRpm, 0x00, 0x00 });
                 case 0x0D: return Lines(new byte[] { 0x41, 0x0D, (byte)e.SpeedKmh });
                 case 0x0E: return Lines(new byte[] { 0x41, 0x0E, (byte)((e.IgnitionDeg + 64) * 2) });
                 case 0x0F: return Lines(new byte[] { 0x41, 0x0F, (byte)(e.AirTempC + 40) });
