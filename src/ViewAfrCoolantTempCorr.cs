@@ -85,8 +85,6 @@ namespace PeldaRo
 		   }
 		   catch(Exception ee)
            {
-               // The message names ViewCoolantAirTempCorr, so a text search for this class name
-               // will not find it.
                MessageBox.Show("ViewCoolantAirTempCorr: GiveCellFocus " + ee.Message, "Exception", MessageBoxButtons.OK, MessageBoxIcon.Error);
            }
 		} //GiveCellFocus()

@@ -252,8 +252,6 @@ namespace PeldaRo
 
             catch (Exception ex)
             {
-                // The message text names a different method from this one, so search by class name
-                // when tracing it.
                 MessageBox.Show("ViewThrottlePedalResponse: GiveCellFocus " + ex.Message, "Exception", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
